@@ -493,11 +493,11 @@ namespace Ralderix.Core
                 case AuthorityOperationKind.Carve:
                 case AuthorityOperationKind.Tear:
                     applied = SdfOps.ApplySphere(
-                        field, center, radius, subtract: true, owned, tearNoise);
+                        field, center, radius, carve: true, owned, tearNoise);
                     break;
                 case AuthorityOperationKind.Add:
                     applied = SdfOps.ApplySphere(
-                        field, center, radius, subtract: false, owned);
+                        field, center, radius, carve: false, owned);
                     break;
                 case AuthorityOperationKind.Level:
                     // The target height is converted to voxel units, so Y 10 with offset 0 at

@@ -233,7 +233,7 @@ namespace Ralderix.Core
                                         transfer.Id,
                                         transfer.NextPage,
                                         page,
-                                        final: true),
+                                        takeOwnership: true),
                                     application: true))
                             {
                                 break;

@@ -8,7 +8,7 @@ namespace Ralderix.Core {
       _service = service ?? throw new ArgumentNullException(nameof(service));
     }
     public AuthorityTransportZoneStatus TryGetCurrent(ZoneKey zone, out AuthorityTransportSource source, out string blockedReason) {
-      // Outputs are set up front so every non-Available return leaves source null.
+      // Outputs are set up front so every non-Ready return leaves source null.
       source = null; blockedReason = "";
       // Phase is checked first, so before Ready every zone reports NotReady, even an unknown one.
       if (_service.Phase != AuthorityServicePhase.Ready) return AuthorityTransportZoneStatus.NotReady;
@@ -19,7 +19,7 @@ namespace Ralderix.Core {
       // A record with no state counts as not ready, not as uninitialized.
       if (!_service.TryGetState(zone, out AuthorityZoneState state)) return AuthorityTransportZoneStatus.NotReady;
       source = new AuthorityTransportSource(zone, _service.Generation, state.Revision, state.BaselineDocument, state.FullDocument, state.SnapshotDigest);
-      return AuthorityTransportZoneStatus.Available;
+      return AuthorityTransportZoneStatus.Ready;
     }
   }
 

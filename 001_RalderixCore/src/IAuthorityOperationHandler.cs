@@ -1,0 +1,10 @@
+namespace Ralderix.Core
+{
+    /// <summary>
+    /// Server side of a submitted terrain operation: returns the result sent back to the peer.
+    /// </summary>
+    public interface IAuthorityOperationHandler
+    {
+        OperationResultMessage Handle(long peerId, SubmitOperationMessage operation);
+    }
+}
