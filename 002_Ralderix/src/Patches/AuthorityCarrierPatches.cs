@@ -269,11 +269,11 @@ namespace Ralderix.Patches
     {
       bool server = ZNet.instance != null && ZNet.instance.IsServer();
       // Clients always scrub; a server only while its authority service is
-      // still provisional.
+      // still loading.
       bool compatibilityPath =
         !server
         || Ralderix.Unity.AuthoritySessionRuntime.Service?.Phase
-          == Ralderix.Core.AuthorityServicePhase.Provisional;
+          == Ralderix.Core.AuthorityServicePhase.Loading;
       if (compatibilityPath)
       {
         byte[] rawVoxelData =

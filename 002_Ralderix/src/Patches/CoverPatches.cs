@@ -16,8 +16,8 @@ internal static class CoverPatches
         // Voxel roofs only ADD coverage here: a vanilla hit stands as it is.
         if (__result) return;
         bool voxelAnswered = VoxelZone.TryGetSkyOccluded(startPos, out var occluded);
-        // roofHit is false here because a vanilla hit already returned above; the policy is also
+        // vanillaUnderRoof is false here because a vanilla hit already returned above; the policy is also
         // told whether any voxel zone answered.
-        __result = SkyOcclusionPolicy.IsUnderRoof(roofHit: false, voxelAnswered, occluded);
+        __result = SkyOcclusionPolicy.IsUnderRoof(vanillaUnderRoof: false, voxelAnswered, occluded);
     }
 }

@@ -258,7 +258,7 @@ namespace Ralderix.Patches
         static void UnburyItemOnSpawn(ItemDrop __instance)
         {
             // When Refresh returns true, the item is not relocated here as well.
-            if (ItemTerrainMotion.Refresh(__instance, relocateTerrain: true))
+            if (ItemTerrainMotion.Refresh(__instance, spawning: true))
                 return;
 
             TryUnbury(__instance.m_nview, __instance.transform,
@@ -415,14 +415,14 @@ namespace Ralderix.Patches
                 // raise sends two intents and is handled if either is accepted.
                 voxelAuthorityHandled |= Submit(
                     __instance,
-                    AuthorityOperationKind.TerrainLevel,
+                    AuthorityOperationKind.Level,
                     s.m_levelRadius, "level terrain");
             }
             if (s.m_raise)
             {
                 bool raised = Submit(
                     __instance,
-                    AuthorityOperationKind.TerrainRaise,
+                    AuthorityOperationKind.Raise,
                     s.m_raiseRadius, "raise terrain");
                 voxelAuthorityHandled |= raised;
             }
@@ -430,7 +430,7 @@ namespace Ralderix.Patches
             {
                 voxelAuthorityHandled |= Submit(
                     __instance,
-                    AuthorityOperationKind.TerrainSmooth,
+                    AuthorityOperationKind.Smooth,
                     s.m_smoothRadius, "smooth terrain");
             }
             // A paint-clear counts as success even when every submission failed, because its paint
@@ -473,13 +473,13 @@ namespace Ralderix.Patches
             try
             {
                 // Support is ignored only for a lowering raise while a run button is held.
-                bool ignoreSupport = kind == AuthorityOperationKind.TerrainRaise
+                bool ignoreSupport = kind == AuthorityOperationKind.Raise
                     && s.m_raiseDelta < 0f
                     && (ZInput.GetButton("Run") || ZInput.GetButton("JoyRun"));
                 // The hash stays 0 for any op other than a lowering raise, and also when no prefab
                 // is found.
                 int materialHash = 0;
-                if (kind == AuthorityOperationKind.TerrainRaise
+                if (kind == AuthorityOperationKind.Raise
                     && s.m_raiseDelta < 0f)
                 {
                     // Identify the held tool's prefab so successive ticks of
@@ -510,7 +510,7 @@ namespace Ralderix.Patches
                     intent,
                     label,
                     position,
-                    allowRemoteLocalStateClear: false,
+                    playDestructionEffect: false,
                     out _,
                     out error))
                     return true;

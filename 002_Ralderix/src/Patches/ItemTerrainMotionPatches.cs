@@ -23,7 +23,7 @@ internal static class ItemTerrainMotionPatches
         // Skips the owner sync while Refresh reports that the projected transform is held; objects
         // without an ItemDrop always sync normally.
         return !__instance.TryGetComponent(out ItemDrop item) ||
-               !ItemTerrainMotion.Refresh(item, releaseNow: false);
+               !ItemTerrainMotion.Refresh(item, spawning: false);
     }
 
     [HarmonyPatch(typeof(ItemDrop), "OnDestroy")]

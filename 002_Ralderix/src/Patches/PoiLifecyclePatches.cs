@@ -49,7 +49,7 @@ internal static class PoiLifecyclePatches
         // One rebaseline covers all departing locations and runs before the original removes them,
         // while their modifiers still exist.
         VoxelZone.RebaselineForLocationModifiers(
-            s_departingModifiers, "before POI unload", requireVanillaVisitRecord: true);
+            s_departingModifiers, "before POI unload", waitForDestruction: true);
         s_retained.Clear();
         s_departingModifiers.Clear();
     }
@@ -68,7 +68,7 @@ internal static class PoiLifecyclePatches
                     instance.GetComponentsInChildren<TerrainModifier>(true));
         }
         VoxelZone.RebaselineForLocationModifiers(
-            s_departingModifiers, "before scene shutdown", requireVanillaVisitRecord: true);
+            s_departingModifiers, "before scene shutdown", waitForDestruction: true);
         s_departingModifiers.Clear();
     }
 
@@ -98,7 +98,7 @@ internal static class PoiLifecyclePatches
         s_departingModifiers.Clear();
         s_departingModifiers.AddRange(root.GetComponentsInChildren<TerrainModifier>(true));
         VoxelZone.RebaselineForLocationModifiers(
-            s_departingModifiers, reason, requireVanillaVisitRecord: true);
+            s_departingModifiers, reason, waitForDestruction: true);
         s_departingModifiers.Clear();
     }
 
@@ -111,7 +111,7 @@ internal static class PoiLifecyclePatches
         {
             VoxelZone.RebaselineForLocationModifiers(
                 new[] { __instance }, "before POI modifier destroy",
-                requireVanillaVisitRecord: true);
+                waitForDestruction: true);
         }
     }
 
@@ -131,9 +131,9 @@ internal static class PoiLifecyclePatches
         if (!__result) return;
         s_departingModifiers.Clear();
         s_departingModifiers.AddRange(__instance.GetComponentsInChildren<TerrainModifier>(true));
-        // No vanilla visit record is required at load, unlike every departure path.
+        // Nothing departs at load, so no destruction is waited for, unlike every departure path.
         VoxelZone.RebaselineForLocationModifiers(
-            s_departingModifiers, "after POI load", requireVanillaVisitRecord: false);
+            s_departingModifiers, "after POI load", waitForDestruction: false);
         s_departingModifiers.Clear();
     }
 }

@@ -38,16 +38,16 @@ namespace Ralderix.Unity
         {
             state = null;
             initializedNow = false;
-            // Early returns that only log keep InvalidInput; the service calls below overwrite
-            // failure through ref.
-            failure = AuthorityFailure.InvalidInput;
+            // Early returns that only log keep InvalidBaseline; the service calls below overwrite
+            // failure through out.
+            failure = AuthorityFailure.InvalidBaseline;
 
             AuthorityZoneRecord record;
             bool hasRecord = _service.TryGetRecord(zone, out record);
             // Blocked wins over any cached state, so a refusal artifact never serves reads.
             if (hasRecord && record.IsBlocked)
             {
-                failure = AuthorityFailure.NoAuthority;
+                failure = AuthorityFailure.ZoneBlocked;
                 return false;
             }
 
@@ -118,13 +118,13 @@ namespace Ralderix.Unity
 
                 AuthorityCarrierId carrierId = AuthorityAdapters.ToCarrierId(carrierZdo.m_uid);
                 AuthorityZoneRecord bootstrapped = default;
-                // The service reports failure here through ref, and it is not logged.
+                // The service reports failure here through out, and it is not logged.
                 if (!_service.TryCreateVirginRecord(
                     zone,
                     carrierId,
                     result,
-                    ref bootstrapped,
-                    ref failure))
+                    out bootstrapped,
+                    out failure))
                 {
                     return false;
                 }
@@ -138,9 +138,9 @@ namespace Ralderix.Unity
             if (!_service.TryMaterialize(
                 zone,
                 result,
-                ref state,
-                ref failure,
-                ref transition))
+                out state,
+                out failure,
+                out transition))
             {
                 return false;
             }
@@ -172,7 +172,7 @@ namespace Ralderix.Unity
 
         /// <summary>
         /// Primes an imported record's baseline from the zone's live terrain input. A blocked
-        /// record, or a NoAuthority priming result, counts as success with nothing primed.
+        /// record, or a ZoneBlocked priming result, counts as success with nothing primed.
         /// </summary>
         internal bool TryPrimeImportedRecord(ZoneKey zone, out string failure)
         {
@@ -213,10 +213,10 @@ namespace Ralderix.Unity
             }
 
             AuthorityFailure priming = default;
-            if (!_service.TryPrimeRecordBaseline(zone, result, ref priming))
+            if (!_service.TryPrimeRecordBaseline(zone, result, out priming))
             {
-                // NoAuthority is treated like a blocked record: not an error for first load.
-                if (priming == AuthorityFailure.NoAuthority)
+                // ZoneBlocked (the record is, or has just become, blocked): not an error for first load.
+                if (priming == AuthorityFailure.ZoneBlocked)
                 {
                     return true;
                 }
@@ -1063,13 +1063,13 @@ namespace Ralderix.Unity
             UnityEngine.Vector3 position = ToVector(consequence.WorldPosition);
             switch (consequence.Kind)
             {
-                case AuthorityConsequenceKind.IslandExposed:
+                case AuthorityConsequenceKind.IslandLoot:
                     IslandCleanup.SpawnConsequences(position, consequence.VoxelCount);
                     return default(AuthorityCarrierId);
                 case AuthorityConsequenceKind.PickaxeLoot:
                     IslandCleanup.SpawnPickaxeLoot(position, consequence.SourcePrefabHash);
                     return default(AuthorityCarrierId);
-                case AuthorityConsequenceKind.CaptureTornChunk:
+                case AuthorityConsequenceKind.TearChunk:
                     if (consequence.Capture == null)
                     {
                         return default(AuthorityCarrierId);
@@ -1128,12 +1128,12 @@ namespace Ralderix.Unity
             float weightZ = DUtils.SmoothStep(0f, 1f,
                 UnityEngine.Mathf.Clamp01((position.z - (input.CenterZ - width * 0.5f)) / width));
             UnityEngine.Color32 low = UnityEngine.Color32.Lerp(
-                Heightmap.GetBiomeColor(input.Corner0),
-                Heightmap.GetBiomeColor(input.Corner1),
+                Heightmap.GetBiomeColor((Heightmap.Biome)input.Corner0),
+                Heightmap.GetBiomeColor((Heightmap.Biome)input.Corner1),
                 weightX);
             UnityEngine.Color32 high = UnityEngine.Color32.Lerp(
-                Heightmap.GetBiomeColor(input.Corner2),
-                Heightmap.GetBiomeColor(input.Corner3),
+                Heightmap.GetBiomeColor((Heightmap.Biome)input.Corner2),
+                Heightmap.GetBiomeColor((Heightmap.Biome)input.Corner3),
                 weightX);
             return UnityEngine.Color32.Lerp(low, high, weightZ);
         }

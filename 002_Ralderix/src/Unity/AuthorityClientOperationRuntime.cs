@@ -130,8 +130,8 @@ namespace Ralderix.Unity
 		{
 			foreach (var zone in result.Zones)
 			{
-				if (zone.Status != ZoneOperationStatus.Changed &&
-					zone.Status != ZoneOperationStatus.Unchanged &&
+				if (zone.Status != ZoneOperationStatus.Committed &&
+					zone.Status != ZoneOperationStatus.NoChange &&
 					zone.Status != ZoneOperationStatus.ConsequenceFailed) continue;
 				// Zones the client is not subscribed to never hold up completion.
 				if (client.TryGetZone(zone.Zone, out var state) &&
@@ -187,7 +187,7 @@ namespace Ralderix.Unity
 		private static string ResultMessage(PendingOperation pending)
 		{
 			var result = pending.Result;
-			if (result.Status == OperationOverallStatus.Applied)
+			if (result.Status == OperationOverallStatus.Committed)
 			{
 				if (!HasCommittedChange(result)) return pending.Kind == AuthorityOperationKind.Tear ? "tear: nothing solid inside the sphere" : pending.Label + ": no terrain changed";
 				foreach (var zone in result.Zones)
@@ -195,8 +195,8 @@ namespace Ralderix.Unity
 				// Null means a clean success, and no message is shown.
 				return null;
 			}
-			if (result.Status == OperationOverallStatus.PartiallyApplied) return pending.Label + ": completed partially; one or more zones refused";
-			if (result.Status == OperationOverallStatus.Duplicate) return pending.Label + ": the server already processed this request";
+			if (result.Status == OperationOverallStatus.Partial) return pending.Label + ": completed partially; one or more zones refused";
+			if (result.Status == OperationOverallStatus.AlreadyProcessed) return pending.Label + ": the server already processed this request";
 			return pending.Label + ": refused by the terrain authority";
 		}
 
@@ -204,7 +204,7 @@ namespace Ralderix.Unity
 		{
 			if (result == null) return false;
 			foreach (var zone in result.Zones)
-				if (zone.Status == ZoneOperationStatus.Changed || zone.Status == ZoneOperationStatus.ConsequenceFailed)
+				if (zone.Status == ZoneOperationStatus.Committed || zone.Status == ZoneOperationStatus.ConsequenceFailed)
 					return true;
 			return false;
 		}

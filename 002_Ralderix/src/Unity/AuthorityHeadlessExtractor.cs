@@ -183,7 +183,7 @@ namespace Ralderix.Unity
                 if (!TryReadPersistedLegacy(legacyCarrier, width, out LegacyCompilerDeltas legacy, out failure))
                     return false;
                 HeadlessZoneInput value = new HeadlessZoneInput(center.x, center.y, center.z, width, scale,
-                    corners[0].Biome, corners[1].Biome, corners[2].Biome, corners[3].Biome, build.m_baseHeights.ToArray(),
+                    (HeadlessBiome)corners[0].Biome, (HeadlessBiome)corners[1].Biome, (HeadlessBiome)corners[2].Biome, (HeadlessBiome)corners[3].Biome, build.m_baseHeights.ToArray(),
                     modifiers, legacy, tar, 8f,
                     WorldGenerator.instance.m_world == null ? 0 : WorldGenerator.instance.m_world.m_seed);
                 baseline = HeadlessBaselineBuilder.Build(value);
@@ -471,7 +471,7 @@ namespace Ralderix.Unity
             // Hash 0 counts as an empty reference.
             if (hash == 0)
             {
-                issue = LocationProxyIssue.EmptyHash;
+                issue = LocationProxyIssue.EmptyLocationHash;
                 failure = context + " has an empty location hash";
                 return false;
             }
@@ -480,7 +480,7 @@ namespace Ralderix.Unity
             location = ZoneSystem.instance.GetLocation(hash);
             if (location == null)
             {
-                issue = LocationProxyIssue.UnregisteredHash;
+                issue = LocationProxyIssue.UnregisteredLocation;
                 failure = context + " references unregistered location hash " +
                           $"{hash} (0x{unsignedHash:X8})";
                 return false;

@@ -73,7 +73,7 @@ namespace Ralderix.Unity
                 throw new InvalidOperationException("the eager authority import previously failed",
                     s_importFailure);
             }
-            if (s_service.Phase != AuthorityServicePhase.Initializing) {
+            if (s_service.Phase != AuthorityServicePhase.Loading) {
                 throw new InvalidOperationException("authority persistence import must finish while loading");
             }
 
@@ -129,7 +129,7 @@ namespace Ralderix.Unity
                     AuthorityPersistenceValue candidate = default(AuthorityPersistenceValue);
                     string failure = null;
                     if (!AuthorityPersistenceImporter.TryConsolidateCopies(zone.Key, recorded, copies,
-                            ref candidate, ref failure)) {
+                            out candidate, out failure)) {
                         throw new InvalidOperationException(failure);
                     }
                     consolidated.Add(zone.Key, candidate);
@@ -174,7 +174,7 @@ namespace Ralderix.Unity
                     }
                 }
                 string importFailure = null;
-                if (!AuthorityPersistenceImporter.TryImport(s_service, normalized, ref importFailure)) {
+                if (!AuthorityPersistenceImporter.TryImport(s_service, normalized, out importFailure)) {
                     throw new InvalidOperationException(importFailure);
                 }
             } catch (Exception ex) {
@@ -299,7 +299,7 @@ namespace Ralderix.Unity
             if (s_service == null || ZNet.instance == null || !ZNet.instance.IsServer()
                 || ZNet.m_loadError || ZoneSystem.instance == null ||
                 !ZoneSystem.instance.LocationsGenerated ||
-                s_service.Phase != AuthorityServicePhase.Initializing) {
+                s_service.Phase != AuthorityServicePhase.Loading) {
                 return;
             }
             try {

@@ -54,7 +54,7 @@ internal static class AuthoritySessionRuntime
         // The host plays both roles: client and server share the host's peer id, and the direct
         // channel connects the two transports without a socket.
         long hostPeerId = ZNet.GetUID();
-        var clientTransport = new AuthorityClientTransport(hostPeerId, clientApplication: new UnityAuthorityClientApplication());
+        var clientTransport = new AuthorityClientTransport(hostPeerId, application: new UnityAuthorityClientApplication());
         var direct = new AuthorityDirectChannel(hostPeerId, hostPeerId, serverTransport, clientTransport);
         AuthorityTransportRuntime.ConfigureServer(serverTransport);
         AuthorityTransportRuntime.ConfigureClient(clientTransport, hostPeerId);
@@ -78,14 +78,14 @@ internal static class AuthoritySessionRuntime
     internal static void ObserveZdoChanged(ZDO zdo)
     {
         // ZDO observations are dropped unless a running session exists on the server.
-        if (Service is { Phase: AuthorityServicePhase.Running }
+        if (Service is { Phase: AuthorityServicePhase.Ready }
             && ZNet.instance != null && ZNet.instance.IsServer())
             s_baselineLifecycle?.ObserveChanged(zdo);
     }
 
     internal static void ObserveZdoDestroyed(ZDOID id)
     {
-        if (Service is { Phase: AuthorityServicePhase.Running }
+        if (Service is { Phase: AuthorityServicePhase.Ready }
             && ZNet.instance != null && ZNet.instance.IsServer())
             s_baselineLifecycle?.ObserveDestroyed(id);
     }
@@ -114,7 +114,7 @@ internal static class AuthoritySessionRuntime
     {
         // A blocked or unknown record, or a non-running service, makes the subscription check fail
         // without touching the resolver.
-        if (Service is not { Phase: AuthorityServicePhase.Running }
+        if (Service is not { Phase: AuthorityServicePhase.Ready }
             || s_resolver == null
             || !Service.TryGetRecord(zone, out var record)
             || record.IsBlocked) return false;

@@ -91,7 +91,7 @@ internal static class AuthorityTransportRuntime
         // On a non-server, the first connected peer is treated as the server for the client
         // transport.
         if (ZNet.instance != null && !ZNet.instance.IsServer() && s_client == null)
-            ConfigureClient(new AuthorityClientTransport(peer.m_uid, clientApplication: new UnityAuthorityClientApplication()), peer.m_uid);
+            ConfigureClient(new AuthorityClientTransport(peer.m_uid, application: new UnityAuthorityClientApplication()), peer.m_uid);
     }
 
     internal static void RemovePeer(ZNetPeer peer)

@@ -104,9 +104,9 @@ internal static class SeamDebug
         float strictTolerance = scale * 0.00001f;
         float coarseTolerance = scale * 0.001f;
         SeamTopologyResult strict = SeamTopology.Analyze(topologyMeshes, worldPoint,
-            radius, strictTolerance, maxRecordedIssues: 64);
+            radius, strictTolerance, maxIssues: 64);
         SeamTopologyResult coarse = SeamTopology.Analyze(topologyMeshes, worldPoint,
-            radius, coarseTolerance, maxRecordedIssues: 0);
+            radius, coarseTolerance, maxIssues: 0);
         // This pass combines all meshes, so boundaries that span more than one mesh can be
         // counted.
         SubmeshTopologyResult paintBoundaries = SubmeshTopology.Analyze(

@@ -824,7 +824,7 @@ namespace Ralderix.Unity
             ulong requestId;
             // The radius is clamped to 0.5..8 before submission.
             RequestAuthoritySphereOperation(best.point, best.normal, Mathf.Clamp(radius, 0.5f, 8f),
-                AuthorityOperationKind.SphereCarve, "voxel_carve", false, out message, out requestId);
+                AuthorityOperationKind.Carve, "voxel_carve", false, out message, out requestId);
             return message;
         }
 
@@ -832,7 +832,7 @@ namespace Ralderix.Unity
             out string message)
         {
             return RequestAuthoritySphereOperation(hitPoint, hitNormal, Mathf.Clamp(radius, 0.5f, 8f),
-                carve ? AuthorityOperationKind.SphereCarve : AuthorityOperationKind.SphereAdd,
+                carve ? AuthorityOperationKind.Carve : AuthorityOperationKind.Add,
                 "carver", carve, out message, out _);
         }
 
@@ -841,7 +841,7 @@ namespace Ralderix.Unity
         {
             // The tear radius is passed on unclamped, with an upward normal.
             return RequestAuthoritySphereOperation(hitPoint, Vector3.up, radius,
-                AuthorityOperationKind.ProcedurallyFractureTerrain, "tear", false,
+                AuthorityOperationKind.Tear, "tear", false,
                 out message, out requestId);
         }
 
@@ -993,11 +993,11 @@ namespace Ralderix.Unity
                 !zone._authorityClient.TryGetZone(ToAuthorityZoneKey(zoneKey), out client) ||
                 client.SubscriptionId != zone._authoritySubscriptionId)
                 return false;
-            // Resolved means installed with a snapshot, blocked in the Mutated phase, or absent
-            // with the server confirming there is nothing.
-            return (client.Phase == AuthorityClientZonePhase.Installed && zone._authoritySnapshot != null) ||
-                client.Phase == AuthorityClientZonePhase.Mutated ||
-                (client.Phase == AuthorityClientZonePhase.Absent && client.ServerConfirmedUninitialized);
+            // Resolved means Ready with a snapshot, Blocked, or Provisional (absent) with the server
+            // confirming there is nothing.
+            return (client.Phase == AuthorityClientZonePhase.Ready && zone._authoritySnapshot != null) ||
+                client.Phase == AuthorityClientZonePhase.Blocked ||
+                (client.Phase == AuthorityClientZonePhase.Provisional && client.ServerConfirmedUninitialized);
         }
 
         /// <summary>
@@ -1075,9 +1075,9 @@ namespace Ralderix.Unity
             if (_authorityClient != client || _authoritySubscriptionId == 0UL ||
                 !client.TryGetZone(ToAuthorityZoneKey(_zoneKey), out remote) ||
                 remote.SubscriptionId != _authoritySubscriptionId) return;
-            // The error is logged once per stretch in the Mutated phase; leaving that phase
+            // The error is logged once per stretch in the Blocked phase; leaving that phase
             // re-arms the log.
-            if (remote.Phase != AuthorityClientZonePhase.Mutated)
+            if (remote.Phase != AuthorityClientZonePhase.Blocked)
             {
                 _authorityBlockedLogged = false;
                 return;
