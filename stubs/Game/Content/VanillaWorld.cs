@@ -1,4 +1,4 @@
-// Stand-in for the game's world content: the player, a creature, a tombstone, a rock, a pickable stone, a fish, an effect, a tar pit, a levelled location and the environments; not the game's data.
+// Stand-in for the game's world content: the player, a creature, a tombstone, a rock, a felled log, a pickable stone, a fish, an effect, a tar pit, a levelled location and the environments; not the game's data.
 using UnityEngine;
 
 public static partial class VanillaContent
@@ -31,6 +31,19 @@ public static partial class VanillaContent
         rock.AddComponent<ZNetView>().m_persistent = true;
         rock.GetComponent<MeshRenderer>().sharedMaterial = NewMaterial("rock4_coast", "Custom/StaticRock");
         rock.AddComponent<StaticPhysics>().m_fall = false;
+
+        // A felled log: a physics body that hurts what it hits.
+        GameObject log = NewPrefab("Beech_log", LayerMask.NameToLayer("Default"), true);
+        log.transform.localScale = new Vector3(0.5f, 0.5f, 4f);
+        log.AddComponent<ZNetView>().m_persistent = true;
+        log.AddComponent<Rigidbody>();
+        ImpactEffect impact = log.AddComponent<ImpactEffect>();
+        impact.m_damages.m_blunt = 20f;
+        impact.m_damages.m_chop = 40f;
+        impact.m_minVelocity = 3f;
+        impact.m_maxVelocity = 10f;
+        impact.m_toolTier = 1;
+        impact.m_triggerMask = LayerMask.GetMask("Default", "character", "piece", "static_solid");
 
         GameObject pickable = NewPrefab("Pickable_Stone", LayerMask.NameToLayer("item"), true);
         pickable.transform.localScale = Vector3.one * 0.4f;

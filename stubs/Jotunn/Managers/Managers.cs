@@ -21,6 +21,13 @@ namespace Jotunn.Managers
             OnItemsRegistered?.Invoke();
         }
 
+        // A new process: no handlers, no custom items (the host's StandInProcess.Reset).
+        public static void StandInReset()
+        {
+            OnItemsRegistered = null;
+            Instance.Items.Clear();
+        }
+
         public bool AddItem(CustomItem customItem)
         {
             if (customItem?.ItemPrefab == null || Items.Contains(customItem)) return false;
@@ -47,6 +54,13 @@ namespace Jotunn.Managers
 
         public readonly Dictionary<string, PieceTable> PieceTables = new Dictionary<string, PieceTable>();
         public readonly List<CustomPiece> Pieces = new List<CustomPiece>();
+
+        // A new process: no custom tables or pieces (the host's StandInProcess.Reset).
+        public static void StandInReset()
+        {
+            Instance.PieceTables.Clear();
+            Instance.Pieces.Clear();
+        }
 
         public bool AddPieceTable(CustomPieceTable customPieceTable)
         {

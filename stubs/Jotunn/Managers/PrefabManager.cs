@@ -29,6 +29,13 @@ namespace Jotunn.Managers
         // Raised by the host once the vanilla prefabs exist (VanillaContent.Setup).
         public static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
 
+        // A new process: no handlers, no container (the host's StandInProcess.Reset).
+        public static void StandInReset()
+        {
+            OnVanillaPrefabsAvailable = null;
+            Instance._container = null;
+        }
+
         // A placeholder cube prefab (MeshFilter, MeshRenderer, BoxCollider) with a ZNetView; null
         // when a prefab of that name exists already.
         public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
