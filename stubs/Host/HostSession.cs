@@ -174,6 +174,14 @@ namespace Host
                     // The game's primary button: a build tool places its selected piece, another tool swings.
                     ZInput.PressButton("Attack");
                     break;
+                case "hold" when words.Length > 1:
+                case "release" when words.Length > 1:
+                case "press" when words.Length > 1:
+                    // A game button kept down (hold … release, e.g. Attack to drag) or down for one frame.
+                    if (words[0] == "press") ZInput.PressButton(words[1]);
+                    else ZInput.SetButton(words[1], words[0] == "hold");
+                    Print("[Host] " + words[0] + " " + words[1]);
+                    break;
                 case "goto":
                 case "look":
                     Print("[Host] " + words[0] + " takes X Y Z and needs the local player");
