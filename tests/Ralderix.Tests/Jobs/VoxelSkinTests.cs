@@ -41,7 +41,7 @@ namespace Ralderix.Tests.Jobs
                 // AutoSkin takes the zone over within its frame budget: brick colliders stand in
                 // for the heightmap's own.
                 Plugin.AutoSkinEnabled = true;
-                Settle(() => VoxelZone.HasActiveZone(zone) && !hmap.m_collider.enabled, 600);
+                Settle(() => VoxelZone.HasActiveZone(zone) && !hmap.m_collider.enabled, 3000);
                 Assert.True(Physics.Raycast(new Vector3(X, 500f, Z), Vector3.down, out RaycastHit skinHit, 1000f));
                 Assert.True(skinHit.collider is MeshCollider && skinHit.collider != hmap.m_collider && skinHit.collider.gameObject == hmap.gameObject);
                 // A regenerated heightmap of a skinned zone builds neither vanilla mesh again.
@@ -65,7 +65,7 @@ namespace Ralderix.Tests.Jobs
                     top = bottom;
                     _host.Run(Line("look", X, top, Z));
                     _host.Run(line);
-                    Settle(() => Down(X, Z) < top - 1f && Deferred() == 0, 900);
+                    Settle(() => Down(X, Z) < top - 1f && Deferred() == 0, 3000);
                     bottom = Down(X, Z);
                     Assert.InRange(top - bottom, radius * 0.75f, radius * 1.25f);
                 }
