@@ -71,7 +71,7 @@ public class Game : MonoBehaviour
     }
 
     // The logout point (unless respawning after death), else the custom spawn point, else the
-    // world's spawn just above the ground; false while the zone there is not loaded yet.
+    // world's spawn just above the ground; false until the scene has the area there ready.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
@@ -92,7 +92,7 @@ public class Game : MonoBehaviour
             onGround = true;
         }
         ZNet.instance?.SetReferencePosition(point);
-        if (ZoneSystem.instance == null || !ZoneSystem.instance.IsZoneLoaded(point)
+        if (ZoneSystem.instance == null || ZNetScene.instance == null || !ZNetScene.instance.IsAreaReady(point)
             || !ZoneSystem.instance.GetGroundHeight(point, out float ground))
         {
             m_respawnWait += dt;

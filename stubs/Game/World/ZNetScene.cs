@@ -13,6 +13,8 @@ public class ZNetScene : MonoBehaviour
 
     readonly List<ZDO> m_tempCurrentObjects = new List<ZDO>();
     readonly List<ZDO> m_tempCurrentDistantObjects = new List<ZDO>();
+    // The zone around which the last pass placed the objects with the whole active area loaded.
+    public Vector2s? m_readyArea;
 
     public void Awake()
     {
@@ -58,7 +60,16 @@ public class ZNetScene : MonoBehaviour
             new SimulationDistance(area, 0, true), m_tempCurrentObjects, m_tempCurrentDistantObjects);
         CreateObjects(m_tempCurrentObjects, m_tempCurrentDistantObjects);
         RemoveObjects(m_tempCurrentObjects, m_tempCurrentDistantObjects);
+        Vector2s center = ZoneSystem.GetZone(ZNet.instance.GetReferencePosition());
+        m_readyArea = null;
+        for (int y = -area; y <= area; y++)
+            for (int x = -area; x <= area; x++)
+                if (ZoneSystem.instance == null || !ZoneSystem.instance.IsZoneLoaded(new Vector2i(center.x + x, center.y + y))) return;
+        m_readyArea = center;
     }
+
+    /// <summary>True once a pass placed the objects around point with its active area loaded: the game places the player only then.</summary>
+    public bool IsAreaReady(Vector3 point) => m_readyArea == ZoneSystem.GetZone(point);
 
     void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
