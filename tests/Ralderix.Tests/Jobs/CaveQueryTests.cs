@@ -202,7 +202,11 @@ namespace Ralderix.Tests.Jobs
                 _host.Run("goto " + Text(feet));
                 _host.Run("look " + Text(aim));
                 Transform eye = GameCamera.instance.transform;
-                Assert.True(Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 100f, terrain));
+                RaycastHit hit = default;
+                // The zone's colliders may still be on their way in after the goto.
+                for (int i = 0; i < 600 && !Physics.Raycast(eye.position, eye.forward, out hit, 100f, terrain); i++)
+                    _host.Frames(5);
+                Assert.NotNull(hit.collider);
                 _host.Run("voxel_carve 3");
                 // The carve has landed once the crosshair reaches past the carved point.
                 bool landed = false;
