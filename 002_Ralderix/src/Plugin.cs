@@ -167,7 +167,7 @@ namespace Ralderix
 			VoxelizationRadius = Config.Bind("Debug", "VoxelizationRadius", 2, "Radius in zones (Chebyshev) around the player within which every loaded zone gets the voxel skin. 2 = everything vanilla keeps loaded (5x5 zones, the default claim); 0 = only the player's zone. Zones beyond radius+1 unskin as you move away.").Value;
 			SkinBudgetMs = Config.Bind("Debug", "SkinBudgetMs", 6f, "Per-frame main-thread budget (milliseconds) for meshing a newly skinned zone's bricks. A zone streams in over a handful of frames instead of one 40-60 ms hitch; it only becomes solid/diggable once fully meshed. Login-hold and voxel_skin skins ignore the budget (synchronous).").Value;
 			IslandCleanupEnabled = Config.Bind("Debug", "IslandCleanup", true, "Structural integrity phase 1: digging can no longer leave floating terrain — a solid chunk that loses its connection to the ground (or to the zone border) despawns into stone loot and dust.").Value;
-			Unity.HitchMonitor.Configure(Config.Bind("Debug", "HitchMonitor", false, "Log gameplay frames of at least 25 ms, including voxel phase timings, GC, streaming deltas, and player position. Writes buffered output to RalderixDiagnostics/hitches.txt. Disabled by default.").Value);
+			Unity.HitchMonitor.Configure(Config.Bind("Debug", "HitchMonitor", false, "Log gameplay frames of at least 25 ms, including voxel phase timings, GC, streaming deltas, and player position. Writes buffered output to VoxDiag/hitches.txt. Disabled by default.").Value);
 		}
 
 		private void CreateAboutSection()

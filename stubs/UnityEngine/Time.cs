@@ -12,6 +12,7 @@ namespace UnityEngine
         private static float s_UnscaledTime;
         private static float s_UnscaledDeltaTime;
         private static float s_FixedTime;
+        private static double s_LastFrameStart = -1;
         internal static bool s_InFixedStep;
 
         // Inside FixedUpdate, time and deltaTime are the fixed step's, as in Unity.
@@ -35,8 +36,11 @@ namespace UnityEngine
         internal static void BeginFrame(float dt)
         {
             frameCount++;
-            s_UnscaledDeltaTime = dt;
-            s_UnscaledTime += dt;
+            // Unscaled time is the real clock, as in Unity: the interval since the previous frame began.
+            double now = s_Clock.Elapsed.TotalSeconds;
+            s_UnscaledDeltaTime = s_LastFrameStart < 0 ? dt : (float)(now - s_LastFrameStart);
+            s_LastFrameStart = now;
+            s_UnscaledTime += s_UnscaledDeltaTime;
             s_DeltaTime = Math.Min(dt, maximumDeltaTime) * timeScale;
             s_Time += s_DeltaTime;
         }

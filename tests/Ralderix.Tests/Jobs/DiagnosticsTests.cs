@@ -1,0 +1,93 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+using BepInEx;
+using BepInEx.Configuration;
+using Ralderix.Unity;
+using UnityEngine;
+using Xunit;
+
+namespace Ralderix.Tests.Jobs
+{
+    /// <summary>Job 18 (issue 16): voxel_meshdebug's capture and the traffic log.</summary>
+    [Collection("Host")]
+    public sealed class DiagnosticsTests
+    {
+        private readonly HostFixture _host;
+
+        public DiagnosticsTests(HostFixture host) => _host = host;
+
+        [Fact]
+        public void MeshDebugWritesItsCaptureOfSkinnedTerrain()
+        {
+            const float X = -200f, Z = -180f;
+            float ground = StandOnSkin(X, Z);
+            _host.Run(Line("look", X, ground, Z));
+            string said = _host.Run("voxel_meshdebug 50");
+            Match capture = Regex.Match(said, @"voxel_meshdebug: [^\n]*; send (Ralderix-Seams[/\\]seam-\S+)");
+            Assert.True(capture.Success, said);
+            string folder = Path.Combine(Paths.ConfigPath, capture.Groups[1].Value);
+            // The radius of 50 is clamped to 12; the capture holds the voxel bricks around the aim.
+            string report = File.ReadAllText(Path.Combine(folder, "report.txt"));
+            Assert.Matches(@"radius=12 meshes=[1-9]", report);
+            Assert.Contains("name='zone(", report);
+            foreach (string name in new[] { "meshes.obj", "vertices.tsv", "material-boundaries.tsv" })
+                Assert.True(File.Exists(Path.Combine(folder, name)), name);
+
+            _host.Run(Line("look", X, ground + 500f, Z));
+            Assert.Contains("no terrain under the crosshair", _host.Run("voxel_meshdebug"));
+        }
+
+        [Fact]
+        public void TrafficLogWritesAWindowLineAfterAnEdit()
+        {
+            const float X = -190f, Z = -205f;
+            string folder = Path.Combine(Paths.ConfigPath, "VoxDiag");
+            // Both switches are off by default, so neither log has been written.
+            Assert.False(File.Exists(Path.Combine(folder, "hitches.txt")) || File.Exists(Path.Combine(folder, "nettraffic.txt")));
+            float ground = StandOnSkin(X, Z);
+            ConfigFile config = _host.Session.Plugin.Config;
+            ZNetPeer peer = ZNet.instance.ConnectInProcessPeer(0x5EED16L, "job16peer", out ZRpc _);
+            try
+            {
+                NetTrafficMonitor.Configure(true, 1f);
+                int mark = _host.Session.LogCount;
+                _host.Run(Line("look", X, ground, Z));
+                _host.Run("voxel_carve 2");
+                Settle(() => _host.Session.LogSince(mark).Contains("[nettraffic] window="), 3000);
+                string line = Regex.Match(_host.Session.LogSince(mark), @"\[nettraffic\] (window=[^\n]*)").Groups[1].Value;
+                Assert.Matches(@"peers=1 \| authorityOut n=\d+ [^|]*\| authorityIn n=\d+ [^|]*\| chunkW n=\d+ [^|]*\| zdoDataOut n=[1-9]\d* [^|]*\| sendQueue avg=", line);
+                Assert.Contains(line, File.ReadAllText(Path.Combine(folder, "nettraffic.txt")));
+            }
+            finally
+            {
+                NetTrafficMonitor.Configure((bool)config["Diagnostics", "NetTrafficLogEnabled"].BoxedValue,
+                    (float)config["Diagnostics", "NetTrafficLogPeriodSeconds"].BoxedValue);
+                ZNet.instance.Disconnect(peer);
+            }
+        }
+
+        // Stands beside the spot until its zone is voxel-skinned; returns the generator's ground height there.
+        private float StandOnSkin(float x, float z)
+        {
+            float ground = WorldGenerator.instance.GetHeight(x, z);
+            _host.Run(Line("goto", x, ground + 2f, z + 4f));
+            Vector2i zone = ZoneSystem.GetZone(new Vector3(x, 0f, z)).ToVector2i();
+            Settle(() => VoxelZone.HasActiveZone(zone) && !Heightmap.FindHeightmap(new Vector3(x, 0f, z)).m_collider.enabled, 3000);
+            return ground;
+        }
+
+        private void Settle(Func<bool> done, int maxFrames)
+        {
+            for (int frames = 0; !done(); frames += 5)
+            {
+                Assert.True(frames < maxFrames, "not settled within " + maxFrames + " frames");
+                _host.Frames(5);
+            }
+        }
+
+        private static string Line(string verb, float x, float y, float z) =>
+            string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", verb, x, y, z);
+    }
+}
