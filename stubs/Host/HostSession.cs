@@ -169,6 +169,14 @@ namespace Host
                 case "select" when words.Length > 1 && player != null:
                     Print(player.SelectPiece(words[1]) ? "[Host] selected " + words[1] : "[Host] no piece " + words[1] + " in the equipped tool's table");
                     break;
+                case "scroll" when words.Length > 1 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float delta):
+                    // The mouse wheel turns for one frame; with "run", Run (Shift) is held meanwhile.
+                    bool run = words.Length > 2 && words[2] == "run";
+                    if (run) ZInput.SetButton("Run", true);
+                    ZInput.SetMouseScrollWheel(delta);
+                    RunFrames(ActionFrames);
+                    if (run) ZInput.SetButton("Run", false);
+                    return LogSince(mark);
                 case "attack":
                 case "place":
                     // The game's primary button: a build tool places its selected piece, another tool swings.
