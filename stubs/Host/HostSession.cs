@@ -172,6 +172,8 @@ namespace Host
                 case "attack":
                 case "place":
                     // The game's primary button: a build tool places its selected piece, another tool swings.
+                    // `attack run` holds the Run button through that frame, as a player swinging while running.
+                    if (words.Length > 1 && words[1] == "run") ZInput.PressButton("Run");
                     ZInput.PressButton("Attack");
                     break;
                 case "goto":
