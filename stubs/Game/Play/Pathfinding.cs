@@ -110,7 +110,8 @@ public class Pathfinding : MonoBehaviour
         foreach (NavMeshTile tile in m_tiles.Values)
         {
             bool never = tile.m_data == null;
-            bool poked = tile.m_pokeTime > tile.m_buildTime && now - tile.m_buildTime > m_updateInterval;
+            // A poked tile waits until the poke is m_updateInterval old, so the terrain has settled.
+            bool poked = tile.m_pokeTime > tile.m_buildTime && now - tile.m_pokeTime > m_updateInterval;
             if (!never && !poked) continue;
             BuildTile(tile);
             return;
