@@ -100,7 +100,7 @@ public static partial class VanillaContent
             m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(SoftReferenceableAssets.AssetRegistry.Register(ruin)),
             m_quantity = 3,
             m_minDistance = 0f,
-            m_maxDistance = 300f,
+            m_maxDistance = 150f,
             m_exteriorRadius = 10f,
         });
     }
