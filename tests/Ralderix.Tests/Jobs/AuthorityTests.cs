@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -100,9 +99,9 @@ namespace Ralderix.Tests.Jobs
         private float CarveAt(float x, float z)
         {
             float height = WorldGenerator.instance.GetHeight(x, z + 5f) + 2f;
-            _host.Run(string.Format(CultureInfo.InvariantCulture, "goto {0} {1} {2}", x, height, z + 5f));
+            _host.Run("goto", x, height, z + 5f);
             float before = WaitForGround(x, z, y => !float.IsNaN(y));
-            _host.Run(string.Format(CultureInfo.InvariantCulture, "look {0} {1} {2}", x, before, z));
+            _host.Run("look", x, before, z);
             _host.Run("voxel_carve 3");
             return before;
         }

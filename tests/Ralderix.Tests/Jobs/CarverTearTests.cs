@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -106,7 +105,7 @@ namespace Ralderix.Tests.Jobs
                 Assert.True(Vector3.Distance(shot, chunk.GetComponent<Rigidbody>().linearVelocity) < 0.1f, shot + " vs " + chunk.GetComponent<Rigidbody>().linearVelocity);
 
                 _host.Run("release Attack");
-                _host.Run(FormattableString.Invariant($"look {point.x - 2f} {WorldGenerator.instance.GetHeight(point.x - 2f, point.z - 5f)} {point.z - 5f}"));
+                _host.Run("look", point.x - 2f, WorldGenerator.instance.GetHeight(point.x - 2f, point.z - 5f), point.z - 5f);
                 HashSet<TornChunk> torn = Chunks();
                 _host.Run("hold Attack");
                 TornChunk second = NewChunk(torn);
@@ -142,12 +141,12 @@ namespace Ralderix.Tests.Jobs
         private Vector3 AimTearAt(float x, float z)
         {
             var point = new Vector3(x + 6f, WorldGenerator.instance.GetHeight(x + 6f, z), z);
-            _host.Run(FormattableString.Invariant($"goto {x} {WorldGenerator.instance.GetHeight(x, z) + 1f} {z}"));
+            _host.Run("goto", x, WorldGenerator.instance.GetHeight(x, z) + 1f, z);
             for (int i = 0; i < 600 && !VoxelZone.TryGetSolidAt(point, out _); i++) _host.Frames(1);
             _host.Frames(10);
             _host.Run("equip Carver");
             _host.Run("select voxel_carver_tear");
-            _host.Run(FormattableString.Invariant($"look {point.x} {point.y} {point.z}"));
+            _host.Run("look", point);
             return point;
         }
 

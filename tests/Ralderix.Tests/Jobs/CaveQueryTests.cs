@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using Ralderix.Unity;
 using UnityEngine;
 using Xunit;
@@ -53,7 +52,7 @@ namespace Ralderix.Tests.Jobs
         {
             Vector3 inside = DigTunnel(90f, 105f, 35f, 6);
             float floor = ZoneSystem.instance.GetGroundHeight(inside);
-            _host.Run("goto " + Text(OnFloor(inside - Vector3.right * 2f)));
+            _host.Run("goto", OnFloor(inside - Vector3.right * 2f));
             _host.Run("spawn fire_pit");
             Fireplace fire = Fireplace.s_instances[^1];
             try
@@ -79,7 +78,7 @@ namespace Ralderix.Tests.Jobs
         public void ClutterFindsVoxelGroundAndNoGroundOnATerrainColliderWithoutHeightmap()
         {
             Vector3 spot = Feet(150f, -40f);
-            _host.Run("goto " + Text(spot));
+            _host.Run("goto", spot);
             _host.Frames(150);
             Assert.True(VoxelZone.HasActiveColumn(spot));
             Assert.True(ClutterSystem.instance.GetGroundInfo(spot, out Vector3 point, out _, out Heightmap hmap, out _));
@@ -120,7 +119,7 @@ namespace Ralderix.Tests.Jobs
             Assert.True(Floating.IsUnderWater(open, ref volume));
 
             // Bodies in the cave are told there is no water.
-            _host.Run("goto " + Text(OnFloor(cave - Vector3.right * 2f)));
+            _host.Run("goto", OnFloor(cave - Vector3.right * 2f));
             _host.Run("spawn Wood");
             _host.Run("spawn Fish1");
             Player player = Player.m_localPlayer;
@@ -148,8 +147,8 @@ namespace Ralderix.Tests.Jobs
             // The ground falls about 2 m over the 7 m from uphill to downhill. The tar pool lies
             // around x 255; a ruin spawned from downhill levels the ground towards its own height.
             Vector3 uphill = Feet(257f, 24f), downhill = Feet(264f, 24f);
-            _host.Run("goto " + Text(uphill));
-            _host.Run("look " + Text(uphill + Vector3.left * 50f));
+            _host.Run("goto", uphill);
+            _host.Run("look", uphill + Vector3.left * 50f);
             _host.Frames(200);
             _host.Run("spawn TarLiquid");
             LiquidVolume tar = LiquidVolume.s_instances[^1];
@@ -162,7 +161,7 @@ namespace Ralderix.Tests.Jobs
                 TarPolicy.CollectProtectedColumns(pool, 1f, 1f, footprints);
                 Assert.Single(footprints);
 
-                _host.Run("goto " + Text(downhill));
+                _host.Run("goto", downhill);
                 _host.Run("spawn LevelledRuin");
                 TerrainModifier level = TerrainModifier.s_instances[^1];
                 ruin = level.gameObject;
@@ -193,14 +192,14 @@ namespace Ralderix.Tests.Jobs
             float radians = pitch * Mathf.Deg2Rad;
             Vector3 aim = feet + Vector3.up * 1.6f + new Vector3(Mathf.Cos(radians), -Mathf.Sin(radians), 0f) * 80f;
             int terrain = LayerMask.GetMask("terrain");
-            _host.Run("goto " + Text(feet));
+            _host.Run("goto", feet);
             _host.Frames(150);
             Vector3 end = feet;
             for (int carved = 0, tries = 0; carved < carves; tries++)
             {
                 Assert.True(tries < carves * 2, "the tunnel stopped growing");
-                _host.Run("goto " + Text(feet));
-                _host.Run("look " + Text(aim));
+                _host.Run("goto", feet);
+                _host.Run("look", aim);
                 Transform eye = GameCamera.instance.transform;
                 RaycastHit hit = default;
                 // The zone's colliders may still be on their way in after the goto.
@@ -226,7 +225,5 @@ namespace Ralderix.Tests.Jobs
         private static Vector3 OnFloor(Vector3 p) => new Vector3(p.x, ZoneSystem.instance.GetGroundHeight(p) + 0.2f, p.z);
 
         private static Vector3 Feet(float x, float z) => new Vector3(x, WorldGenerator.instance.GetHeight(x, z) + 0.2f, z);
-
-        private static string Text(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", p.x, p.y, p.z);
     }
 }

@@ -1,5 +1,3 @@
-using System;
-using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using BepInEx;
@@ -23,7 +21,7 @@ namespace Ralderix.Tests.Jobs
         {
             const float X = -200f, Z = -180f;
             float ground = StandOnSkin(X, Z);
-            _host.Run(Line("look", X, ground, Z));
+            _host.Run("look", X, ground, Z);
             string said = _host.Run("voxel_meshdebug 50");
             Match capture = Regex.Match(said, @"voxel_meshdebug: [^\n]*; send (Ralderix-Seams[/\\]seam-\S+)");
             Assert.True(capture.Success, said);
@@ -35,7 +33,7 @@ namespace Ralderix.Tests.Jobs
             foreach (string name in new[] { "meshes.obj", "vertices.tsv", "material-boundaries.tsv" })
                 Assert.True(File.Exists(Path.Combine(folder, name)), name);
 
-            _host.Run(Line("look", X, ground + 500f, Z));
+            _host.Run("look", X, ground + 500f, Z);
             Assert.Contains("no terrain under the crosshair", _host.Run("voxel_meshdebug"));
         }
 
@@ -53,9 +51,9 @@ namespace Ralderix.Tests.Jobs
             {
                 NetTrafficMonitor.Configure(true, 1f);
                 int mark = _host.Session.LogCount;
-                _host.Run(Line("look", X, ground, Z));
+                _host.Run("look", X, ground, Z);
                 _host.Run("voxel_carve 2");
-                Settle(() => _host.Session.LogSince(mark).Contains("[nettraffic] window="), 3000);
+                _host.Until(() => _host.Session.LogSince(mark).Contains("[nettraffic] window="));
                 string line = Regex.Match(_host.Session.LogSince(mark), @"\[nettraffic\] (window=[^\n]*)").Groups[1].Value;
                 Assert.Matches(@"peers=1 \| authorityOut n=\d+ [^|]*\| authorityIn n=\d+ [^|]*\| chunkW n=\d+ [^|]*\| zdoDataOut n=[1-9]\d* [^|]*\| sendQueue avg=", line);
                 Assert.Contains(line, File.ReadAllText(Path.Combine(folder, "nettraffic.txt")));
@@ -72,22 +70,10 @@ namespace Ralderix.Tests.Jobs
         private float StandOnSkin(float x, float z)
         {
             float ground = WorldGenerator.instance.GetHeight(x, z);
-            _host.Run(Line("goto", x, ground + 2f, z + 4f));
+            _host.Run("goto", x, ground + 2f, z + 4f);
             Vector2i zone = ZoneSystem.GetZone(new Vector3(x, 0f, z)).ToVector2i();
-            Settle(() => VoxelZone.HasActiveZone(zone) && !Heightmap.FindHeightmap(new Vector3(x, 0f, z)).m_collider.enabled, 3000);
+            _host.Until(() => VoxelZone.HasActiveZone(zone) && !Heightmap.FindHeightmap(new Vector3(x, 0f, z)).m_collider.enabled);
             return ground;
         }
-
-        private void Settle(Func<bool> done, int maxFrames)
-        {
-            for (int frames = 0; !done(); frames += 5)
-            {
-                Assert.True(frames < maxFrames, "not settled within " + maxFrames + " frames");
-                _host.Frames(5);
-            }
-        }
-
-        private static string Line(string verb, float x, float y, float z) =>
-            string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", verb, x, y, z);
     }
 }

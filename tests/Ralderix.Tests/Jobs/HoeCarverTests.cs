@@ -1,4 +1,3 @@
-using System.Globalization;
 using BepInEx.Configuration;
 using Ralderix.Unity;
 using UnityEngine;
@@ -33,7 +32,7 @@ namespace Ralderix.Tests.Jobs
                 Vector3 carveAt = Aim(-25f, -46f);
                 float before = Ground(carveAt);
                 _host.Run("place");
-                Assert.True(Until(() => Ground(carveAt) < before - 1f), "carve left the ground at " + Ground(carveAt));
+                _host.Until(() => Ground(carveAt) < before - 1f, 600, "no carve under the aim", 10);
                 // Level 5 costs 10 stamina (the vanilla hoe 5) and 1 durability; the vanilla cost returns afterwards.
                 Assert.Equal(90f, player.m_stamina, 3);
                 Assert.Equal(durability - 1f, hoe.m_durability, 3);
@@ -63,7 +62,7 @@ namespace Ralderix.Tests.Jobs
                 Vector3 addAt = Aim(-37f, -40f);
                 before = Ground(addAt);
                 _host.Run("place");
-                Assert.True(Until(() => Ground(addAt) > before + 0.5f), "add left the ground at " + Ground(addAt));
+                _host.Until(() => Ground(addAt) > before + 0.5f, 600, "no add under the aim", 10);
                 Assert.Equal(0, player.m_inventory.CountItems("$item_stone"));
 
                 // Out of the level's reach (35 m), or no terrain under the aim: nothing is placed.
@@ -124,7 +123,7 @@ namespace Ralderix.Tests.Jobs
         // Stands the player at (x, z) with the Hoe at that quality.
         private ItemDrop.ItemData EquipHoe(float x, float z, int quality)
         {
-            _host.Run(Line("goto", x, WorldGenerator.instance.GetHeight(x, z) + 0.5f, z));
+            _host.Run("goto", x, WorldGenerator.instance.GetHeight(x, z) + 0.5f, z);
             _host.Run("equip Hoe");
             ItemDrop.ItemData hoe = Player.m_localPlayer.GetRightItem();
             hoe.m_quality = quality;
@@ -132,17 +131,10 @@ namespace Ralderix.Tests.Jobs
             return hoe;
         }
 
-        // Runs frames until the edit shows in the terrain colliders (up to 20 s).
-        private bool Until(System.Func<bool> done)
-        {
-            for (int frame = 0; frame < 600 && !done(); frame += 10) _host.Frames(10);
-            return done();
-        }
-
         private Vector3 Aim(float x, float z)
         {
             var target = new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z);
-            _host.Run(Line("look", target.x, target.y, target.z));
+            _host.Run("look", target);
             // The voxel terrain there (skin, colliders, earlier edits) must be in place first.
             for (int frame = 0; frame < 600 && !TerrainSimulationReadiness.CanSimulate(target, "test"); frame++) _host.Frames(1);
             return target;
@@ -156,8 +148,5 @@ namespace Ralderix.Tests.Jobs
             Assert.True(_host.Session.Plugin.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));
             return entry;
         }
-
-        private static string Line(string verb, float x, float y, float z) =>
-            string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", verb, x, y, z);
     }
 }

@@ -1,6 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Host;
+using Ralderix.Core;
+using Ralderix.Unity;
+using UnityEngine;
 using Xunit;
 
 namespace Ralderix.Tests.Jobs
@@ -33,6 +37,64 @@ namespace Ralderix.Tests.Jobs
 
         /// <summary>Runs frames; returns what they printed.</summary>
         public string Frames(int count) => Session.RunFrames(count);
+
+        /// <summary>Runs a host line of a verb and a point, written with invariant culture.</summary>
+        public string Run(string verb, float x, float y, float z) =>
+            Run(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", verb, x, y, z));
+
+        public string Run(string verb, Vector3 p) => Run(verb, p.x, p.y, p.z);
+
+        /// <summary>Runs frames, step at a time, until done holds; fails after maxFrames.</summary>
+        public void Until(Func<bool> done, int maxFrames = 3000, string what = null, int step = 5)
+        {
+            for (int frames = 0; !done(); frames += step)
+            {
+                Assert.True(frames < maxFrames, (what ?? "not settled") + " within " + maxFrames + " frames");
+                Frames(step);
+            }
+        }
+
+        /// <summary>Runs frames until the zone of the point has its colliders again (at least 20 frames, at most 600).</summary>
+        public void SettleZone(Vector3 point)
+        {
+            Vector2i zone = ZoneSystem.GetZone(point).ToVector2i();
+            for (int i = 0; i < 60; i++)
+            {
+                Frames(10);
+                if (i > 0 && VoxelZone.SimulationStateIn(zone) == TerrainSimulationState.Ready) return;
+            }
+        }
+
+        public static Vector3 Surface(float x, float z) => new Vector3(x, WorldGenerator.instance.GetHeight(x, z) + 0.5f, z);
+
+        /// <summary>
+        /// Digs a shaft 8 m down at (x, z), then a tunnel east of it, one 4 m sphere at a time, and
+        /// (with stay) leaves the player at its end; returns the centre of the last sphere.
+        /// </summary>
+        public Vector3 DigTunnel(float x, float z, int sideCarves, bool stay = true)
+        {
+            Vector3 at = Surface(x, z);
+            Vector3 centre = at;
+            for (int i = 0; i < 2 + sideCarves; i++)
+            {
+                Run("goto", at);
+                SettleZone(at);
+                Vector3 eye = at + Vector3.up * 1.6f;
+                Run("look", i < 2 ? new Vector3(x, at.y - 50f, z + 0.01f) : eye + Vector3.right * 50f);
+                Transform cam = GameCamera.instance.transform;
+                Assert.True(Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 100f), "no terrain ahead at " + at);
+                centre = hit.point;
+                Run("voxel_carve 4");
+                SettleZone(centre);
+                at = i < 2 ? new Vector3(x, centre.y - 3.5f, z) : centre + new Vector3(1f, -1.5f, 0f);
+            }
+            if (stay)
+            {
+                Run("goto", at);
+                SettleZone(at);
+            }
+            return centre;
+        }
 
         public void Dispose()
         {

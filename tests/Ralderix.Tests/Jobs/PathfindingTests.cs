@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using System.Linq;
 using Ralderix.Unity;
@@ -22,14 +21,14 @@ namespace Ralderix.Tests.Jobs
             // The tunnel runs east from a shaft at x 150 across the tile edge at x 160.
             const float X = 150f, Z = 200f;
             Pathfinding pathfinding = Pathfinding.instance;
-            Run("goto", Surface(X, Z));
+            _host.Run("goto", HostFixture.Surface(X, Z));
             Pathfinding.NavMeshTile west = pathfinding.GetNavTile(new Vector3(X, 0f, Z), Humanoid);
             Pathfinding.NavMeshTile east = pathfinding.GetNavTile(new Vector3(X + 20f, 0f, Z), Humanoid);
             float dug = Time.time;
-            Vector3 centre = DigTunnel(X, Z);
+            Vector3 centre = _host.DigTunnel(X, Z, 3, false);
 
             // The carves poked both tiles; each is rebuilt once its poke has settled.
-            Wait(() => west.m_pokeTime > dug && east.m_pokeTime > dug
+            _host.Until(() => west.m_pokeTime > dug && east.m_pokeTime > dug
                 && west.m_buildTime > west.m_pokeTime && east.m_buildTime > east.m_pokeTime);
             Assert.True(Physics.Raycast(centre, Vector3.down, out RaycastHit floor, 10f));
             float surface = WorldGenerator.instance.GetHeight(centre.x, centre.z);
@@ -61,7 +60,7 @@ namespace Ralderix.Tests.Jobs
         [Fact]
         public void NavdebugReportsSpawnedCreature()
         {
-            Run("goto", Surface(-150f, -200f));
+            _host.Run("goto", HostFixture.Surface(-150f, -200f));
             _host.Frames(20);
             int before = BaseAI.Instances.Count;
             Assert.Contains("Spawning object Greyling", _host.Run("spawn Greyling"));
@@ -69,7 +68,7 @@ namespace Ralderix.Tests.Jobs
             try
             {
                 Assert.Equal(before + 1, BaseAI.Instances.Count);
-                Wait(() => greyling.m_lastFindPathResult && greyling.m_path.Count > 0);
+                _host.Until(() => greyling.m_lastFindPathResult && greyling.m_path.Count > 0);
 
                 // An unparseable range falls back to 20 m.
                 string report = _host.Run("voxel_navdebug abc");
@@ -86,52 +85,5 @@ namespace Ralderix.Tests.Jobs
                 ZNetScene.instance.Destroy(greyling.gameObject);
             }
         }
-
-        private static Vector3 Surface(float x, float z) => new Vector3(x, WorldGenerator.instance.GetHeight(x, z) + 0.5f, z);
-
-        // Digs a shaft 8 m down at (x, z), then three 4 m spheres east of it; returns the centre of
-        // the last one.
-        private Vector3 DigTunnel(float x, float z)
-        {
-            Vector3 at = Surface(x, z);
-            Vector3 centre = at;
-            for (int i = 0; i < 5; i++)
-            {
-                Run("goto", at);
-                Settle(at);
-                Vector3 eye = at + Vector3.up * 1.6f;
-                Run("look", i < 2 ? new Vector3(x, at.y - 50f, z + 0.01f) : eye + Vector3.right * 50f);
-                Transform cam = GameCamera.instance.transform;
-                Assert.True(Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 100f), "no terrain ahead at " + at);
-                centre = hit.point;
-                _host.Run("voxel_carve 4");
-                Settle(centre);
-                at = i < 2 ? new Vector3(x, centre.y - 3.5f, z) : centre + new Vector3(1f, -1.5f, 0f);
-            }
-            return centre;
-        }
-
-        // Runs frames until the zone of the point has its colliders again (at least 20 frames).
-        private void Settle(Vector3 point)
-        {
-            Vector2i zone = ZoneSystem.GetZone(point).ToVector2i();
-            for (int i = 0; i < 60; i++)
-            {
-                _host.Frames(10);
-                if (i > 0 && VoxelZone.SimulationStateIn(zone) == Ralderix.Core.TerrainSimulationState.Ready) return;
-            }
-        }
-
-        private void Wait(Func<bool> done)
-        {
-            for (int frames = 0; !done(); frames += 5)
-            {
-                Assert.True(frames < 3000, "not settled within 3000 frames");
-                _host.Frames(5);
-            }
-        }
-
-        private string Run(string verb, Vector3 p) =>
-            _host.Run(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", verb, p.x, p.y, p.z));
     }
 }

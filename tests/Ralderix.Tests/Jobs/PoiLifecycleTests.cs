@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Ralderix.Unity;
@@ -33,22 +32,22 @@ namespace Ralderix.Tests.Jobs
                 // Three zones away the location's proxy is unloaded while its zone stays loaded; a
                 // radius of 3 keeps that zone skinned, so it is rebaselined both ways.
                 Plugin.VoxelizationRadius = 3;
-                _host.Run(Line("goto", c.x + 2.5f, p.y + 1f, c.y));
-                Settle(() => Spawned(p) && VoxelZone.HasActiveZone(zone) && Follows(ring, q => p.y) && !float.IsNaN(Voxel(c)), "level voxel ground under the location");
+                _host.Run("goto", c.x + 2.5f, p.y + 1f, c.y);
+                _host.Until(() => Spawned(p) && VoxelZone.HasActiveZone(zone) && Follows(ring, q => p.y) && !float.IsNaN(Voxel(c)), what: "no level voxel ground under the location");
                 float before = Voxel(c);
-                _host.Run(Line("look", c.x, before, c.y));
+                _host.Run("look", c.x, before, c.y);
                 _host.Run("voxel_carve 2");
-                Settle(() => Voxel(c) < before - 1f, "the carve beside the location");
+                _host.Until(() => Voxel(c) < before - 1f, what: "no the carve beside the location");
 
                 // The authority's baseline takes the location from its proxy's ZDO, which stays when
                 // its objects go: the reskinned zone keeps the level ground and the carve.
                 int mark = _host.Session.LogCount;
-                _host.Run(Line("goto", p.x - 192f, WorldGenerator.instance.GetHeight(p.x - 192f, p.z) + 1f, p.z));
-                Settle(() => !Spawned(p) && VoxelZone.HasActiveZone(zone) && Follows(ring, q => p.y) && Voxel(c) < before - 1f,
-                    "level voxel ground with the carve after the location left");
-                _host.Run(Line("goto", c.x + 2.5f, p.y + 1f, c.y));
-                Settle(() => Spawned(p) && VoxelZone.HasActiveZone(zone) && Follows(ring, q => p.y) && Voxel(c) < before - 1f,
-                    "level voxel ground with the carve after the location came back");
+                _host.Run("goto", p.x - 192f, WorldGenerator.instance.GetHeight(p.x - 192f, p.z) + 1f, p.z);
+                _host.Until(() => !Spawned(p) && VoxelZone.HasActiveZone(zone) && Follows(ring, q => p.y) && Voxel(c) < before - 1f,
+                    what: "no level voxel ground with the carve after the location left");
+                _host.Run("goto", c.x + 2.5f, p.y + 1f, c.y);
+                _host.Until(() => Spawned(p) && VoxelZone.HasActiveZone(zone) && Follows(ring, q => p.y) && Voxel(c) < before - 1f,
+                    what: "no level voxel ground with the carve after the location came back");
                 // Each way the zone was released and then skinned again.
                 string at = Regex.Escape(" on zone at " + ZoneSystem.GetZonePos(ZoneSystem.GetZone(p)));
                 Assert.Matches("released" + at + " before POI unload[\\s\\S]*queued" + at + "[\\s\\S]*released" + at + " after POI load[\\s\\S]*queued" + at,
@@ -74,17 +73,5 @@ namespace Ralderix.Tests.Jobs
             return hmap != null && Physics.Raycast(new Vector3(q.x, 500f, q.y), Vector3.down, out RaycastHit hit, 1000f, LayerMask.GetMask("terrain"))
                 && hit.collider != hmap.m_collider ? hit.point.y : float.NaN;
         }
-
-        private void Settle(Func<bool> done, string what)
-        {
-            for (int frames = 0; !done(); frames += 5)
-            {
-                Assert.True(frames < 3000, "no " + what + " within 3000 frames");
-                _host.Frames(5);
-            }
-        }
-
-        private static string Line(string verb, float x, float y, float z) =>
-            string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", verb, x, y, z);
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using Ralderix.Core;
 using Ralderix.Unity;
 using UnityEngine;
@@ -18,7 +17,7 @@ namespace Ralderix.Tests.Jobs
         public void ItemSpawnedInsideSolidTerrainEndsInAir()
         {
             Vector3 spot = GoFar(1400f, -2300f);
-            Assert.True(RunUntil(() => Ready(spot), 600), "the player's zone never became ready");
+            _host.Until(() => Ready(spot), 600, "the player's zone never became ready", 1);
 
             int mark = _host.Session.LogCount;
             var buried = new Vector3(spot.x + 1f, WorldGenerator.instance.GetHeight(spot.x + 1f, spot.z) - 2f, spot.z);
@@ -49,7 +48,7 @@ namespace Ralderix.Tests.Jobs
             Assert.Equal(-1f, smelter.m_lastUpdateTime);
             Assert.Equal(3, smelter.GetQueueSize());
 
-            Assert.True(RunUntil(() => smelter.GetProcessedQueueSize() > 0, 900), "the smelter never ran");
+            _host.Until(() => smelter.GetProcessedQueueSize() > 0, 900, "the smelter never ran", 1);
             Assert.True(Ready(place));
             UnityEngine.Object.Destroy(smelter.gameObject);
         }
@@ -67,7 +66,7 @@ namespace Ralderix.Tests.Jobs
                 int mark = _host.Session.LogCount;
                 Player dead = Player.m_localPlayer;
                 dead.m_health = 0f;
-                Assert.True(RunUntil(() => Player.m_localPlayer != null && Player.m_localPlayer != dead, 600), "the player did not respawn");
+                _host.Until(() => Player.m_localPlayer != null && Player.m_localPlayer != dead, 600, "the player did not respawn", 1);
 
                 Assert.Contains("spawn hold released after", _host.Session.LogSince(mark));
                 Assert.True(VoxelZone.AuthorityResolvedIn(zone));
@@ -76,24 +75,18 @@ namespace Ralderix.Tests.Jobs
             finally
             {
                 profile.m_haveCustomSpawnPoint = false;
-                RunUntil(() => Player.m_localPlayer != null, 600);
+                for (int i = 0; i < 600 && Player.m_localPlayer == null; i++) _host.Frames(1);
             }
         }
 
         private Vector3 GoFar(float x, float z)
         {
             var spot = new Vector3(x, WorldGenerator.instance.GetHeight(x, z) + 1f, z);
-            _host.Run(FormattableString.Invariant($"goto {spot.x} {spot.y} {spot.z}"));
+            _host.Run("goto", spot);
             return spot;
         }
 
         private static bool Ready(Vector3 point) =>
             TerrainSimulationPolicy.CanSimulate(VoxelZone.SimulationStateIn(ZoneSystem.GetZone(point).ToVector2i()));
-
-        private bool RunUntil(Func<bool> done, int maxFrames)
-        {
-            for (int i = 0; i < maxFrames && !done(); i++) _host.Frames(1);
-            return done();
-        }
     }
 }

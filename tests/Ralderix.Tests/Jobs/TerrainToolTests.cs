@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using Ralderix.Unity;
 using UnityEngine;
@@ -28,7 +27,7 @@ namespace Ralderix.Tests.Jobs
                 float angle = swing * Mathf.PI / 8f;
                 float ax = x + 2.5f * Mathf.Cos(angle), az = z + 2.5f * Mathf.Sin(angle);
                 int before = SolidCount(ax, az, 2);
-                _host.Run(Point("look", ax, Ground(ax, az) - 0.2f, az));
+                _host.Run("look", ax, Ground(ax, az) - 0.2f, az);
                 string printed = _host.Run("attack") + _host.Frames(10);
                 Assert.DoesNotContain("raise terrain:", printed);
                 Assert.True(SolidCount(ax, az, 2) < before, "swing " + swing + " removed no voxel");
@@ -51,8 +50,8 @@ namespace Ralderix.Tests.Jobs
                 {
                     float ax = x + 5.5f * Mathf.Cos(i * Mathf.PI / 3f), az = z + 5.5f * Mathf.Sin(i * Mathf.PI / 3f);
                     float ground = Ground(ax, az);
-                    _host.Run(Point("goto", ax, ground + 0.1f, az));
-                    _host.Run(Point("look", ax, ground - 1f, az));
+                    _host.Run("goto", ax, ground + 0.1f, az);
+                    _host.Run("look", ax, ground - 1f, az);
                     _host.Run("voxel_carve 4");
                 }
                 Settle(x, z);
@@ -77,8 +76,8 @@ namespace Ralderix.Tests.Jobs
                 // Undercut from east and west: the second cut leaves the pillar's top with no ground.
                 foreach (float side in new[] { 4f, -4f })
                 {
-                    _host.Run(Point("goto", x + side, Ground(x + side, z) + 0.2f, z));
-                    _host.Run(Point("look", x, bottom + 1f, z));
+                    _host.Run("goto", x + side, Ground(x + side, z) + 0.2f, z);
+                    _host.Run("look", x, bottom + 1f, z);
                     _host.Run("voxel_carve 2.5");
                     _host.Frames(10);
                 }
@@ -99,7 +98,7 @@ namespace Ralderix.Tests.Jobs
         // Stands at the spot and runs frames until every zone is skinned and every edit remeshed.
         private void Settle(float x, float z)
         {
-            _host.Run(Point("goto", x, Ground(x, z) + 0.2f, z));
+            _host.Run("goto", x, Ground(x, z) + 0.2f, z);
             for (int i = 0; i < 300; i++)
             {
                 VoxelZone.DeferredQueueDepth(out _, out int entries, out _);
@@ -123,8 +122,5 @@ namespace Ralderix.Tests.Jobs
                         if (VoxelZone.TryGetSolidAtContinuous(new Vector3(x + dx, y * 0.1f, z + dz), out bool solid) && solid) count++;
             return count;
         }
-
-        private static string Point(string line, float x, float y, float z) =>
-            string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", line, x, y, z);
     }
 }

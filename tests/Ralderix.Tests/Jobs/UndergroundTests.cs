@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using Ralderix.Unity;
 using UnityEngine;
@@ -24,7 +23,7 @@ namespace Ralderix.Tests.Jobs
                 // A 12 m fade keeps the tunnel short: its end lies about 11 m of air from open sky.
                 Plugin.UndergroundLightFadeDistance = 12f;
                 _host.Run("env");
-                DigTunnel(-60f, -40f, 3);
+                _host.DigTunnel(-60f, -40f, 3);
                 _host.Frames(120);
 
                 EnvMan envMan = EnvMan.instance;
@@ -36,7 +35,7 @@ namespace Ralderix.Tests.Jobs
                 Assert.Equal(0f, envMan.m_dirLight.intensity);
 
                 // Leaving cross-fades four times faster: 1.5 s is enough only with the speed-up.
-                Run("goto", Surface(-60f, -70f));
+                _host.Run("goto", HostFixture.Surface(-60f, -70f));
                 _host.Frames(40);
                 Assert.Contains(envMan.m_currentEnv.m_name, envMan.m_weatherEnvironments);
                 Assert.True(envMan.m_dirLight.intensity > 0f);
@@ -60,7 +59,7 @@ namespace Ralderix.Tests.Jobs
                 Plugin.UndergroundEnvName = "NoSuchCave";
                 Plugin.UndergroundEnvByBiome[biome] = "";
                 _host.Run("env");
-                Vector3 end = DigTunnel(60f, -100f, 3);
+                Vector3 end = _host.DigTunnel(60f, -100f, 3);
                 Assert.Equal(biome, Heightmap.FindBiome(end));
                 _host.Frames(120);
                 EnvMan envMan = EnvMan.instance;
@@ -89,8 +88,8 @@ namespace Ralderix.Tests.Jobs
         public void RainUnderRoofIsCulledAndOpenRainKept()
         {
             // The far side of the tunnel's first sphere lies under rock; the shaft above its centre is open.
-            Vector3 roofed = DigTunnel(-100f, 60f, 1) + Vector3.right * 2.5f;
-            Vector3 open = Surface(-100f, 40f) + Vector3.up * 10f;
+            Vector3 roofed = _host.DigTunnel(-100f, 60f, 1) + Vector3.right * 2.5f;
+            Vector3 open = HostFixture.Surface(-100f, 40f) + Vector3.up * 10f;
             ParticleSystem rain = EnvMan.instance.GetEnv("Rain").m_psystems[0].GetComponent<ParticleSystem>();
             bool enabled = Plugin.WeatherParticleCollisionEnabled;
             var snow = new GameObject("TestSnow");
@@ -143,45 +142,5 @@ namespace Ralderix.Tests.Jobs
             EnvSetup env = EnvMan.instance.GetEnv(name);
             return Color.Lerp(Color.Lerp(env.m_ambColorNight, env.m_ambColorDay, 0.5f), Color.black, -Plugin.UndergroundAmbientLift);
         }
-
-        private static Vector3 Surface(float x, float z) => new Vector3(x, WorldGenerator.instance.GetHeight(x, z) + 0.5f, z);
-
-        // Digs a shaft 8 m down at (x, z), then a tunnel east of it, one 4 m sphere at a time, and
-        // leaves the player at its end; returns the centre of the last sphere.
-        private Vector3 DigTunnel(float x, float z, int sideCarves)
-        {
-            Vector3 at = Surface(x, z);
-            Vector3 centre = at;
-            for (int i = 0; i < 2 + sideCarves; i++)
-            {
-                Run("goto", at);
-                Settle(at);
-                Vector3 eye = at + Vector3.up * 1.6f;
-                Run("look", i < 2 ? new Vector3(x, at.y - 50f, z + 0.01f) : eye + Vector3.right * 50f);
-                Transform cam = GameCamera.instance.transform;
-                Assert.True(Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 100f), "no terrain ahead at " + at);
-                centre = hit.point;
-                _host.Run("voxel_carve 4");
-                Settle(centre);
-                at = i < 2 ? new Vector3(x, centre.y - 3.5f, z) : centre + new Vector3(1f, -1.5f, 0f);
-            }
-            Run("goto", at);
-            Settle(at);
-            return centre;
-        }
-
-        // Runs frames until the zone of the point has its colliders again (at least 20 frames).
-        private void Settle(Vector3 point)
-        {
-            Vector2i zone = ZoneSystem.GetZone(point).ToVector2i();
-            for (int i = 0; i < 60; i++)
-            {
-                _host.Frames(10);
-                if (i > 0 && VoxelZone.SimulationStateIn(zone) == Ralderix.Core.TerrainSimulationState.Ready) return;
-            }
-        }
-
-        private string Run(string verb, Vector3 p) =>
-            _host.Run(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", verb, p.x, p.y, p.z));
     }
 }

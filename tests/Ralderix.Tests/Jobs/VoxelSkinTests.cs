@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using Ralderix.Unity;
 using UnityEngine;
@@ -28,7 +27,7 @@ namespace Ralderix.Tests.Jobs
                 // With AutoSkin off nothing is skinned until voxel_skin; voxel_unskin gives the
                 // zone back to the heightmap's own collider.
                 Plugin.AutoSkinEnabled = false;
-                _host.Run(Line("goto", X - 2.5f, ground + 0.5f, Z));
+                _host.Run("goto", X - 2.5f, ground + 0.5f, Z);
                 Heightmap hmap = Heightmap.FindHeightmap(new Vector3(X, 0f, Z));
                 _host.Frames(30);
                 Assert.False(VoxelZone.HasActiveZone(zone));
@@ -41,7 +40,7 @@ namespace Ralderix.Tests.Jobs
                 // AutoSkin takes the zone over within its frame budget: brick colliders stand in
                 // for the heightmap's own.
                 Plugin.AutoSkinEnabled = true;
-                Settle(() => VoxelZone.HasActiveZone(zone) && !hmap.m_collider.enabled, 3000);
+                _host.Until(() => VoxelZone.HasActiveZone(zone) && !hmap.m_collider.enabled);
                 Assert.True(Physics.Raycast(new Vector3(X, 500f, Z), Vector3.down, out RaycastHit skinHit, 1000f));
                 Assert.True(skinHit.collider is MeshCollider && skinHit.collider != hmap.m_collider && skinHit.collider.gameObject == hmap.gameObject);
                 // A regenerated heightmap of a skinned zone builds neither vanilla mesh again.
@@ -63,9 +62,9 @@ namespace Ralderix.Tests.Jobs
                 foreach ((string line, float radius) in new[] { ("voxel_carve", 2f), ("voxel_carve abc", 2f), ("voxel_carve", 2f), ("voxel_carve 4", 4f) })
                 {
                     top = bottom;
-                    _host.Run(Line("look", X, top, Z));
+                    _host.Run("look", X, top, Z);
                     _host.Run(line);
-                    Settle(() => Down(X, Z) < top - 1f && Deferred() == 0, 3000);
+                    _host.Until(() => Down(X, Z) < top - 1f && Deferred() == 0);
                     bottom = Down(X, Z);
                     Assert.InRange(top - bottom, radius * 0.75f, radius * 1.25f);
                 }
@@ -91,22 +90,10 @@ namespace Ralderix.Tests.Jobs
             return bricks;
         }
 
-        private void Settle(Func<bool> done, int maxFrames)
-        {
-            for (int frames = 0; !done(); frames += 5)
-            {
-                Assert.True(frames < maxFrames, "not settled within " + maxFrames + " frames");
-                _host.Frames(5);
-            }
-        }
-
         private static float Down(float x, float z) =>
             Physics.Raycast(new Vector3(x, 500f, z), Vector3.down, out RaycastHit hit, 1000f) ? hit.point.y : float.NaN;
 
         private static string ZoneLine(string report, Vector2i zone) =>
             report.Split('\n').FirstOrDefault(line => line.StartsWith("zone (" + zone.x + "," + zone.y + ")"));
-
-        private static string Line(string verb, float x, float y, float z) =>
-            string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", verb, x, y, z);
     }
 }
