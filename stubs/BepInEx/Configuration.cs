@@ -52,7 +52,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -75,26 +74,7 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
-    }
-
-    // A value not in the list becomes the first one.
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            AcceptableValues = acceptableValues;
-        }
-
-        public virtual T[] AcceptableValues { get; }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues.Length > 0 ? AcceptableValues[0] : value;
-
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
@@ -262,8 +242,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin m_Owner;
         private bool m_Binding;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -274,16 +252,11 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public int Count => m_Entries.Count;
-        public ICollection<ConfigDefinition> Keys => m_Entries.Keys;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public event EventHandler ConfigReloaded;
 
-        public ConfigEntryBase this[ConfigDefinition key] => m_Entries[key];
         public ConfigEntryBase this[string section, string key] => m_Entries[new ConfigDefinition(section, key)];
-
-        public bool ContainsKey(ConfigDefinition key) => m_Entries.ContainsKey(key);
 
         public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
         {

@@ -17,11 +17,6 @@ namespace UnityEngine
 
         public GameObject(string name) : this(name, true) { }
 
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-
         internal GameObject(string name, bool activeSelf)
         {
             this.name = name;
@@ -32,10 +27,8 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
 
         public bool activeSelf => m_ActiveSelf;
 
@@ -50,8 +43,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -78,13 +69,6 @@ namespace UnityEngine
             {
                 Debug.LogWarning("Can't add component '" + componentType.Name + "' to " + name + " because such a component is already added to the game object!");
                 return null;
-            }
-            foreach (RequireComponent req in componentType.GetCustomAttributes<RequireComponent>(true))
-            {
-                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                {
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
-                }
             }
             var c = (Component)Activator.CreateInstance(componentType, true);
             StandInAttach(c, true);
@@ -149,8 +133,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var result = new List<T>();
@@ -176,8 +158,6 @@ namespace UnityEngine
             foreach (Transform child in go.m_Transform.m_Children) CollectInChildren(child.gameObject, includeInactive, results);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_Transform; !ReferenceEquals(t, null); t = t.m_Parent)
@@ -188,47 +168,6 @@ namespace UnityEngine
                 if (found != null) return found;
             }
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var result = new List<T>();
-            for (Transform t = m_Transform; !ReferenceEquals(t, null); t = t.m_Parent)
-            {
-                GameObject go = t.gameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (Component c in go.m_Components)
-                {
-                    if (c is T found && !c.m_Destroyed) result.Add(found);
-                }
-            }
-            return result.ToArray();
-        }
-
-        // An active object by name, or by path from a root ("a/b/c").
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in s_All.Snapshot())
-            {
-                if (!IsAlive(go) || !go.activeInHierarchy) continue;
-                if (name.Contains('/'))
-                {
-                    if (ReferenceEquals(go.m_Transform.m_Parent, null))
-                    {
-                        string first = name.Split('/')[0];
-                        if (go.name == first)
-                        {
-                            Transform t = name.Length > first.Length + 1 ? go.m_Transform.Find(name.Substring(first.Length + 1)) : go.m_Transform;
-                            if (IsAlive(t) && t.gameObject.activeInHierarchy) return t.gameObject;
-                        }
-                    }
-                }
-                else if (go.name == name)
-                {
-                    return go;
-                }
-            }
-            return null;
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -259,7 +198,6 @@ namespace UnityEngine
     {
         Sphere = 0,
         Capsule = 1,
-        Cylinder = 2,
         Cube = 3,
         Plane = 4,
         Quad = 5

@@ -29,8 +29,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
-        public static string LayerToName(int layer) => s_Names.TryGetValue(layer, out string n) ? n : string.Empty;
-
         public static int NameToLayer(string layerName)
         {
             foreach (var kv in s_Names)

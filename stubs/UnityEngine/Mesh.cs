@@ -1,19 +1,9 @@
 // Stand-in for UnityEngine.Mesh and MeshFilter (Unity's triangle mesh and its holder); keeps what is set, not Unity's code.
 using System;
 using System.Collections.Generic;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology
-    {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
-    }
-
     public sealed class Mesh : Object
     {
         private Vector3[] m_Vertices = Array.Empty<Vector3>();
@@ -32,8 +22,6 @@ namespace UnityEngine
             for (int i = 0; i < m_UVs.Length; i++) m_UVs[i] = Array.Empty<Vector2>();
         }
 
-        public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => true;
         public int vertexCount => m_Vertices.Length;
 
         public Bounds bounds
@@ -73,16 +61,7 @@ namespace UnityEngine
             set => m_Colors = value == null ? Array.Empty<Color32>() : (Color32[])value.Clone();
         }
 
-        public Color[] colors
-        {
-            get => Array.ConvertAll(m_Colors, c => (Color)c);
-            set => m_Colors = value == null ? Array.Empty<Color32>() : Array.ConvertAll(value, c => (Color32)c);
-        }
-
         public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
-        public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
-        public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
-        public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
 
         private Vector2[] GetUV(int channel) => (Vector2[])m_UVs[channel].Clone();
         private void SetUV(int channel, Vector2[] value) => m_UVs[channel] = value == null ? Array.Empty<Vector2>() : (Vector2[])value.Clone();
@@ -116,39 +95,12 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetTangents(List<Vector4> inTangents) => m_Tangents = inTangents.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetColors(List<Color32> inColors) => m_Colors = inColors.ToArray();
-        public void SetColors(List<Color> inColors) => m_Colors = inColors.ConvertAll(c => (Color32)c).ToArray();
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetUVs(int channel, List<Vector2> uvs) => m_UVs[channel] = uvs.ToArray();
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs);
-
-        public void GetVertices(List<Vector3> result)
-        {
-            result.Clear();
-            result.AddRange(m_Vertices);
-        }
-
-        public void GetNormals(List<Vector3> result)
-        {
-            result.Clear();
-            result.AddRange(m_Normals);
-        }
-
-        public void GetUVs(int channel, List<Vector2> result)
-        {
-            result.Clear();
-            result.AddRange(m_UVs[channel]);
-        }
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true, 0);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0) =>
-            SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex);
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0)
         {
@@ -167,17 +119,7 @@ namespace UnityEngine
             Changed();
         }
 
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetTriangles(indices.ToArray(), submesh);
-
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-
-        public void GetTriangles(List<int> triangles, int submesh)
-        {
-            triangles.Clear();
-            triangles.AddRange(m_SubMeshes[submesh]);
-        }
 
         public void Clear() => Clear(true);
 
@@ -230,45 +172,6 @@ namespace UnityEngine
             m_Normals = n;
         }
 
-        // Tangents from the first UV channel, made orthogonal to the normals.
-        public void RecalculateTangents()
-        {
-            Vector2[] uv0 = m_UVs[0];
-            var t = new Vector3[m_Vertices.Length];
-            if (uv0.Length == m_Vertices.Length)
-            {
-                foreach (int[] sub in m_SubMeshes)
-                {
-                    for (int i = 0; i + 2 < sub.Length; i += 3)
-                    {
-                        int i0 = sub[i], i1 = sub[i + 1], i2 = sub[i + 2];
-                        Vector3 e1 = m_Vertices[i1] - m_Vertices[i0], e2 = m_Vertices[i2] - m_Vertices[i0];
-                        Vector2 d1 = uv0[i1] - uv0[i0], d2 = uv0[i2] - uv0[i0];
-                        float r = d1.x * d2.y - d2.x * d1.y;
-                        if (Math.Abs(r) < 1e-12f) continue;
-                        Vector3 dir = (e1 * d2.y - e2 * d1.y) / r;
-                        t[i0] += dir;
-                        t[i1] += dir;
-                        t[i2] += dir;
-                    }
-                }
-            }
-            var result = new Vector4[m_Vertices.Length];
-            for (int i = 0; i < result.Length; i++)
-            {
-                Vector3 n = i < m_Normals.Length ? m_Normals[i] : Vector3.up;
-                Vector3 tangent = (t[i] - n * Vector3.Dot(n, t[i])).normalized;
-                if (tangent.sqrMagnitude == 0f) tangent = Vector3.Cross(n, Math.Abs(n.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-                result[i] = new Vector4(tangent.x, tangent.y, tangent.z, 1f);
-            }
-            m_Tangents = result;
-        }
-
-        // Nothing to upload without a GPU.
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-
         internal StandInTriangleTree StandInTriangleTree()
         {
             if (m_Tree == null || m_TreeVersion != m_Version)
@@ -291,7 +194,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         private Mesh m_SharedMesh;
-        private bool m_OwnsInstance;
 
         public Mesh sharedMesh
         {
@@ -299,25 +201,7 @@ namespace UnityEngine
             set
             {
                 m_SharedMesh = value;
-                m_OwnsInstance = false;
             }
-        }
-
-        // As in Unity, reading mesh gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (!m_OwnsInstance && m_SharedMesh != null)
-                {
-                    Mesh copy = Object.Instantiate(m_SharedMesh);
-                    copy.name = m_SharedMesh.name + " Instance";
-                    m_SharedMesh = copy;
-                    m_OwnsInstance = true;
-                }
-                return m_SharedMesh;
-            }
-            set => sharedMesh = value;
         }
     }
 

@@ -11,11 +11,6 @@ namespace UnityEngine.AI
         public float agentHeight { get; set; }
         public float agentSlope { get; set; }
         public float agentClimb { get; set; }
-        public float minRegionArea { get; set; }
-        public bool overrideVoxelSize { get; set; }
-        public float voxelSize { get; set; }
-        public bool overrideTileSize { get; set; }
-        public int tileSize { get; set; }
     }
 
     public struct NavMeshQueryFilter
@@ -47,16 +42,12 @@ namespace UnityEngine.AI
     public struct NavMeshLinkInstance
     {
         internal int m_Id;
-        public bool valid => NavMesh.IsLinkValid(this);
-        public Object owner { get; set; }
-        public void Remove() => NavMesh.RemoveLink(this);
     }
 
     public struct NavMeshDataInstance
     {
         internal int m_Id;
         public bool valid => m_Id != 0 && NavMesh.s_Instances.ContainsKey(m_Id);
-        public Object owner { get; set; }
         public void Remove() => NavMesh.RemoveNavMeshData(this);
     }
 
@@ -80,8 +71,6 @@ namespace UnityEngine.AI
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Bounds sourceBounds { get; private set; }
 
-        public Vector3[] vertices => (Vector3[])m_Vertices.Clone();
-        public int[] indices => (int[])m_Indices.Clone();
         public int triangleCount => m_Indices.Length / 3;
 
         // Replaces the triangles (three indices each into vertices).
@@ -117,13 +106,6 @@ namespace UnityEngine.AI
         public Vector3[] corners => (Vector3[])m_Corners.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
 
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Math.Min(results.Length, m_Corners.Length);
-            Array.Copy(m_Corners, results, n);
-            return n;
-        }
-
         public void ClearCorners()
         {
             m_Corners = Array.Empty<Vector3>();
@@ -133,8 +115,6 @@ namespace UnityEngine.AI
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
-
         internal sealed class Placed
         {
             public NavMeshData Data;
@@ -146,13 +126,6 @@ namespace UnityEngine.AI
         private static readonly Dictionary<int, NavMeshLinkData> s_Links = new Dictionary<int, NavMeshLinkData>();
         private static int s_NextId;
         internal static int s_Version;
-
-        public static int linkCount => s_Links.Count;
-        public static int dataCount => s_Instances.Count;
-
-        // Placed at the data's own position and rotation.
-        public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData) =>
-            navMeshData == null ? default : AddNavMeshData(navMeshData, navMeshData.position, navMeshData.rotation);
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData, Vector3 position, Quaternion rotation)
         {
@@ -176,25 +149,12 @@ namespace UnityEngine.AI
             return new NavMeshLinkInstance { m_Id = id };
         }
 
-        public static NavMeshLinkInstance AddLink(NavMeshLinkData link, Vector3 position, Quaternion rotation)
-        {
-            link.startPosition = position + rotation * link.startPosition;
-            link.endPosition = position + rotation * link.endPosition;
-            return AddLink(link);
-        }
-
         public static bool IsLinkValid(NavMeshLinkInstance handle) => handle.m_Id != 0 && s_Links.ContainsKey(handle.m_Id);
 
         public static void RemoveLink(NavMeshLinkInstance handle)
         {
             if (s_Links.Remove(handle.m_Id)) s_Version++;
         }
-
-        // The links currently added (for the host and tests).
-        public static NavMeshLinkData[] GetLinks() => new List<NavMeshLinkData>(s_Links.Values).ToArray();
-
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) =>
-            Sample(sourcePosition, out hit, maxDistance, null, areaMask);
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) =>
             Sample(sourcePosition, out hit, maxDistance, filter.agentTypeID, filter.areaMask);
@@ -264,9 +224,6 @@ namespace UnityEngine.AI
         // reachable point nearest to it.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) =>
             FindPath(sourcePosition, targetPosition, filter.agentTypeID, filter.areaMask, path);
-
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path) =>
-            FindPath(sourcePosition, targetPosition, null, areaMask, path);
 
         private const float EndSearch = 2f;
 
@@ -468,82 +425,19 @@ namespace UnityEngine.AI
         }
     }
 
-    public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, Sphere = 3, Capsule = 4, ModifierBox = 5 }
-
-    public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
+    public enum NavMeshBuildSourceShape { Mesh = 0 }
 
     public struct NavMeshBuildSource
     {
         public Matrix4x4 transform { get; set; }
-        public Vector3 size { get; set; }
         public NavMeshBuildSourceShape shape { get; set; }
         public int area { get; set; }
         public Object sourceObject { get; set; }
-        public Component component { get; set; }
-    }
-
-    public struct NavMeshBuildMarkup
-    {
-        public bool overrideArea { get; set; }
-        public int area { get; set; }
-        public bool ignoreFromBuild { get; set; }
-        public Transform root { get; set; }
     }
 
     // A plain builder: walkable triangles are the source mesh triangles that face up within the agent's slope.
     public static class NavMeshBuilder
     {
-        public static void CollectSources(Bounds includedWorldBounds, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea,
-            List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
-        {
-            results.Clear();
-            if (geometry == NavMeshCollectGeometry.PhysicsColliders)
-            {
-                foreach (MeshCollider c in Object.FindObjectsOfType<MeshCollider>())
-                {
-                    if (!c.enabled || c.sharedMesh == null || (includedLayerMask & (1 << c.gameObject.layer)) == 0) continue;
-                    if (!c.bounds.Intersects(includedWorldBounds) || IsIgnored(c.transform, markups)) continue;
-                    results.Add(new NavMeshBuildSource
-                    {
-                        shape = NavMeshBuildSourceShape.Mesh, sourceObject = c.sharedMesh, component = c,
-                        transform = c.transform.localToWorldMatrix, area = defaultArea
-                    });
-                }
-            }
-            else
-            {
-                foreach (MeshFilter f in Object.FindObjectsOfType<MeshFilter>())
-                {
-                    Renderer r = f.GetComponent<Renderer>();
-                    if (f.sharedMesh == null || r == null || !r.enabled || (includedLayerMask & (1 << f.gameObject.layer)) == 0) continue;
-                    if (!r.bounds.Intersects(includedWorldBounds) || IsIgnored(f.transform, markups)) continue;
-                    results.Add(new NavMeshBuildSource
-                    {
-                        shape = NavMeshBuildSourceShape.Mesh, sourceObject = f.sharedMesh, component = f,
-                        transform = f.transform.localToWorldMatrix, area = defaultArea
-                    });
-                }
-            }
-        }
-
-        private static bool IsIgnored(Transform t, List<NavMeshBuildMarkup> markups)
-        {
-            if (markups == null) return false;
-            foreach (NavMeshBuildMarkup m in markups)
-            {
-                if (m.ignoreFromBuild && m.root != null && t.IsChildOf(m.root)) return true;
-            }
-            return false;
-        }
-
-        public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds,
-            Vector3 position, Quaternion rotation)
-        {
-            var data = new NavMeshData(buildSettings.agentTypeID) { position = position, rotation = rotation };
-            UpdateNavMeshData(data, buildSettings, sources, localBounds);
-            return data;
-        }
-
         public static bool UpdateNavMeshData(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
         {
             // Triangles go into the data's own space (its position and rotation); localBounds is in that space too.

@@ -28,8 +28,6 @@ namespace UnityEngine
             set => m_Name = value;
         }
 
-        public HideFlags hideFlags { get; set; }
-
         public int GetInstanceID() => m_InstanceID;
 
         // Alive: a real reference that has not been destroyed.
@@ -88,42 +86,9 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => StandInLifecycle.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => StandInLifecycle.DestroyNow(obj);
-
-        public static void DontDestroyOnLoad(Object target) { }
-
-        public static T Instantiate<T>(T original) where T : Object =>
-            (T)StandInCloner.Clone(original, null, false, null, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)StandInCloner.Clone(original, null, false, position, rotation);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)StandInCloner.Clone(original, parent, false, position, rotation);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object =>
-            (T)StandInCloner.Clone(original, parent, false, null, null);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)StandInCloner.Clone(original, parent, worldPositionStays, null, null);
-
-        public static Object Instantiate(Object original) => StandInCloner.Clone(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            StandInCloner.Clone(original, null, false, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            StandInCloner.Clone(original, parent, false, position, rotation);
-
-        public static Object Instantiate(Object original, Transform parent) => StandInCloner.Clone(original, parent, false, null, null);
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            T[] found = FindObjectsOfType<T>(includeInactive);
-            return found.Length > 0 ? found[0] : null;
-        }
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
@@ -142,20 +107,6 @@ namespace UnityEngine
             }
             return result.ToArray();
         }
-    }
-
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
     }
 
     // List of live objects that tolerates changes while it is walked: walkers take a snapshot,
@@ -182,8 +133,6 @@ namespace UnityEngine
             }
             m_Dirty = true;
         }
-
-        public int Count => m_Items.Count;
 
         public T[] Snapshot()
         {
@@ -261,7 +210,6 @@ namespace UnityEngine
             {
                 mb.m_OnEnableCalled = false;
                 mb.StandInSendMessage(MonoBehaviour.Message.OnDisable);
-                if (!go.activeInHierarchy) mb.StopAllCoroutines();
             }
         }
 
@@ -344,7 +292,6 @@ namespace UnityEngine
                     mb.StandInSendMessage(MonoBehaviour.Message.OnDestroy);
                 }
             }
-            if (c is MonoBehaviour behaviour) behaviour.StopAllCoroutines();
             c.m_Destroyed = true;
             if (!(c is Transform)) c.gameObject?.m_Components.Remove(c);
             c.StandInOnDestroyed();

@@ -38,14 +38,6 @@ namespace UnityEngine
             public float startLifetime { get; set; }
         }
 
-        // A constant; floats convert to it, as in Unity.
-        public struct MinMaxCurve
-        {
-            public float constant { get; set; }
-            public MinMaxCurve(float constant) { this.constant = constant; }
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-        }
-
         public struct MainModule
         {
             private readonly ParticleSystem m_System;
@@ -69,24 +61,6 @@ namespace UnityEngine
                 set => m_System.m_MaxParticles = value;
             }
 
-            public MinMaxCurve startLifetime
-            {
-                get => m_System.m_StartLifetime;
-                set => m_System.m_StartLifetime = value.constant;
-            }
-
-            public MinMaxCurve startSpeed
-            {
-                get => m_System.m_StartSpeed;
-                set => m_System.m_StartSpeed = value.constant;
-            }
-
-            public MinMaxCurve gravityModifier
-            {
-                get => m_System.m_GravityModifier;
-                set => m_System.m_GravityModifier = value.constant;
-            }
-
             public float startLifetimeMultiplier
             {
                 get => m_System.m_StartLifetime;
@@ -97,12 +71,6 @@ namespace UnityEngine
             {
                 get => m_System.m_StartSpeed;
                 set => m_System.m_StartSpeed = value;
-            }
-
-            public float gravityModifierMultiplier
-            {
-                get => m_System.m_GravityModifier;
-                set => m_System.m_GravityModifier = value;
             }
         }
 
@@ -115,12 +83,6 @@ namespace UnityEngine
             {
                 get => m_System.m_EmissionEnabled;
                 set => m_System.m_EmissionEnabled = value;
-            }
-
-            public MinMaxCurve rateOverTime
-            {
-                get => m_System.m_RateOverTime;
-                set => m_System.m_RateOverTime = value.constant;
             }
 
             public float rateOverTimeMultiplier
@@ -148,18 +110,13 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
 
         public int particleCount => m_Particles.Count;
-        public bool isPlaying => m_Playing;
         public bool isEmitting => m_Playing && m_EmissionEnabled;
 
         internal override void StandInOnAdded() => s_All.Add(this);
         internal override void StandInOnDestroyed() => s_All.MarkRemoved();
 
         public void Play() => m_Playing = true;
-        public void Play(bool withChildren) => m_Playing = true;
         public void Stop() => m_Playing = false;
-        public void Stop(bool withChildren) => m_Playing = false;
-        public void Clear() => m_Particles.Clear();
-        public void Clear(bool withChildren) => m_Particles.Clear();
 
         public int GetParticles(Particle[] particles)
         {
@@ -167,8 +124,6 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) particles[i] = m_Particles[i];
             return n;
         }
-
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length);
 
         // The first size entries become the system's particles.
         public void SetParticles(Particle[] particles, int size)

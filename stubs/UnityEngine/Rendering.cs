@@ -1,38 +1,30 @@
-// Stand-in for Unity's rendering-side types (Renderer, Material, Shader, textures, Light, Camera, RenderSettings); they hold what is set and draw nothing. Not Unity's code.
+// Stand-in for Unity's rendering-side types (Renderer, Material, Shader, textures, Light, RenderSettings); they hold what is set and draw nothing. Not Unity's code.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Repeat = 0 }
 
     public enum TextureFormat
     {
-        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12,
-        RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20,
-        BC7 = 25, R8 = 63
+        RGBA32 = 4
     }
 
     public enum RenderTextureFormat
     {
-        ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7,
-        ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16
+        ARGB32 = 0
     }
 
     [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
         None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3
+        EmissiveIsBlack = 4
     }
-
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
 
     public struct Rect
     {
@@ -115,23 +107,7 @@ namespace UnityEngine
             }
         }
 
-        internal static string IdToName(int id)
-        {
-            lock (s_PropertyIds) return id >= 1 && id <= s_PropertyNames.Count ? s_PropertyNames[id - 1] : "#" + id;
-        }
-
         public static void SetGlobalColor(int nameID, Color value) => s_Globals[nameID] = value;
-        public static void SetGlobalColor(string name, Color value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => s_Globals[nameID] = value;
-        public static void SetGlobalFloat(string name, float value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals[nameID] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => s_Globals[PropertyToID(name)] = value;
-        public static Color GetGlobalColor(int nameID) => s_Globals.TryGetValue(nameID, out object v) && v is Color c ? c : default;
-        public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => s_Globals.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => s_Globals.TryGetValue(nameID, out object v) && v is Vector4 f ? f : default;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
     }
 
     public class Material : Object
@@ -176,9 +152,7 @@ namespace UnityEngine
             set => m_Keywords = new HashSet<string>(value ?? Array.Empty<string>());
         }
 
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public Color color
         {
@@ -186,15 +160,8 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
-        public Texture mainTexture
-        {
-            get => GetTexture("_MainTex");
-            set => SetTexture("_MainTex", value);
-        }
-
         // True when the material's shader declares the property.
         public bool HasProperty(string name) => shader != null && shader.FindPropertyIndex(name) >= 0;
-        public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
 
         private T Get<T>(string name, T fallback)
         {
@@ -204,25 +171,13 @@ namespace UnityEngine
         }
 
         public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
         public float GetFloat(string name) => Get(name, 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public void SetInt(string name, int value) => m_Values[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public Color GetColor(string name) => Get(name, default(Color));
-        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
-        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdToName(nameID), value);
         public Vector4 GetVector(string name) => Get(name, default(Vector4));
-        public Vector4 GetVector(int nameID) => GetVector(Shader.IdToName(nameID));
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
         public void SetFloatArray(string name, float[] values) => m_Values[name] = (float[])values.Clone();
-        public void SetFloatArray(string name, List<float> values) => m_Values[name] = values.ToArray();
         public float[] GetFloatArray(string name) => m_Values.TryGetValue(name, out object v) && v is float[] a ? (float[])a.Clone() : null;
 
         // Offset and scale are kept as one "_ST" vector per texture, as Unity's shaders see them.
@@ -238,24 +193,6 @@ namespace UnityEngine
             return new Vector2(st.x, st.y);
         }
 
-        public void SetTextureOffset(string name, Vector2 value)
-        {
-            Vector2 scale = GetTextureScale(name);
-            m_Values[name + "_ST"] = new Vector4(scale.x, scale.y, value.x, value.y);
-        }
-
-        public void SetTextureScale(string name, Vector2 value)
-        {
-            Vector2 offset = GetTextureOffset(name);
-            m_Values[name + "_ST"] = new Vector4(value.x, value.y, offset.x, offset.y);
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            m_Values = new Dictionary<string, object>(mat.m_Values);
-            m_Keywords = new HashSet<string>(mat.m_Keywords);
-        }
-
         internal override Object StandInCloneAsset() => new Material(this);
     }
 
@@ -265,30 +202,11 @@ namespace UnityEngine
 
         public bool isEmpty => m_Values.Count == 0;
         public void Clear() => m_Values.Clear();
-
-        public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
-        public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
-        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdToName(nameID), value);
-        public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
-        public float GetFloat(string name) => m_Values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public Color GetColor(string name) => m_Values.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
-        public Vector4 GetVector(string name) => m_Values.TryGetValue(name, out object v) && v is Vector4 c ? c : default;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.IdToName(nameID));
-        public Texture GetTexture(string name) => m_Values.TryGetValue(name, out object v) ? v as Texture : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
-        public bool HasProperty(string name) => m_Values.ContainsKey(name);
     }
 
     public class Renderer : Component
     {
         private Material[] m_Materials = Array.Empty<Material>();
-        private bool m_OwnsInstances;
         [NonSerialized] private Dictionary<string, object> m_Block;
 
         public bool enabled { get; set; } = true;
@@ -302,10 +220,6 @@ namespace UnityEngine
         public int realtimeLightmapIndex { get; set; } = -1;
         public Vector4 realtimeLightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-
-        public bool isVisible => false;
 
         public Material sharedMaterial
         {
@@ -315,7 +229,6 @@ namespace UnityEngine
                 if (m_Materials.Length == 0) m_Materials = new Material[1];
                 else m_Materials = (Material[])m_Materials.Clone();
                 m_Materials[0] = value;
-                m_OwnsInstances = false;
             }
         }
 
@@ -325,42 +238,7 @@ namespace UnityEngine
             set
             {
                 m_Materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone();
-                m_OwnsInstances = false;
             }
-        }
-
-        // As in Unity, reading material(s) gives this renderer its own copies.
-        public Material material
-        {
-            get
-            {
-                OwnInstances();
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                OwnInstances();
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
-        }
-
-        private void OwnInstances()
-        {
-            if (m_OwnsInstances) return;
-            var copies = new Material[m_Materials.Length];
-            for (int i = 0; i < copies.Length; i++)
-            {
-                if (m_Materials[i] == null) continue;
-                copies[i] = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
-            }
-            m_Materials = copies;
-            m_OwnsInstances = true;
         }
 
         // World box of the mesh this renderer draws (a point at the position when there is none).
@@ -372,15 +250,6 @@ namespace UnityEngine
                 if (filter != null && filter.sharedMesh != null)
                     return StandInBounds.Transform(filter.sharedMesh.bounds, transform.localToWorldMatrix);
                 return new Bounds(transform.position, Vector3.zero);
-            }
-        }
-
-        public Bounds localBounds
-        {
-            get
-            {
-                MeshFilter filter = GetComponent<MeshFilter>();
-                return filter != null && filter.sharedMesh != null ? filter.sharedMesh.bounds : default;
             }
         }
 
@@ -442,17 +311,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
-            this.format = format;
-        }
-
-        public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
     }
 
@@ -468,50 +326,23 @@ namespace UnityEngine
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-    }
-
-    public class Camera : Behaviour
-    {
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-
-        // The first enabled camera tagged MainCamera on an active object.
-        public static Camera main
-        {
-            get
-            {
-                foreach (Camera c in Object.FindObjectsOfType<Camera>())
-                {
-                    if (c.enabled && c.CompareTag("MainCamera")) return c;
-                }
-                return null;
-            }
-        }
     }
 
     public static class RenderSettings
     {
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-        public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = Color.gray;
-        public static float fogDensity { get; set; } = 0.01f;
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
 
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
 
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
-
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4 }
 }

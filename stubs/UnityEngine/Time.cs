@@ -17,21 +17,15 @@ namespace UnityEngine
 
         // Inside FixedUpdate, time and deltaTime are the fixed step's, as in Unity.
         public static float time => s_InFixedStep ? s_FixedTime : s_Time;
-        public static double timeAsDouble => time;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float fixedTime => s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => s_Time;
-        public static float smoothDeltaTime => s_DeltaTime;
-        public static bool inFixedTimeStep => s_InFixedStep;
 
         internal static void BeginFrame(float dt)
         {
@@ -86,13 +80,6 @@ namespace UnityEngine
                 }
                 RunStarts();
                 Send(MonoBehaviour.Message.Update);
-                float now = Time.time;
-                foreach (MonoBehaviour mb in MonoBehaviour.s_All.Snapshot())
-                {
-                    if (!Object.IsAlive(mb)) continue;
-                    mb.StandInRunInvokes(now);
-                    if (Object.IsAlive(mb)) mb.StandInStepCoroutines();
-                }
                 ParticleSystem.StandInSimulateAll(Time.deltaTime);
                 Send(MonoBehaviour.Message.LateUpdate);
                 FrameEnded?.Invoke();

@@ -74,8 +74,6 @@ public class Character : MonoBehaviour
         m_liquidLevel = Mathf.Max(m_waterLevel, m_tarLevel);
     }
 
-    public bool InLiquid() => m_liquidLevel > transform.position.y;
-
     // One fixed step of the character's own simulation, run by MonoUpdaters.
     public virtual void CustomFixedUpdate(float dt)
     {

@@ -20,17 +20,7 @@ public class Skills : MonoBehaviour
     public enum SkillType
     {
         None = 0,
-        Swords = 1,
-        Knives = 2,
-        Clubs = 3,
-        Polearms = 4,
-        Spears = 5,
-        Blocking = 6,
-        Axes = 7,
-        Bows = 8,
-        Unarmed = 11,
         Pickaxes = 12,
-        WoodCutting = 13,
     }
 }
 
@@ -55,17 +45,9 @@ public class HitData
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage;
         public float m_blunt;
-        public float m_slash;
-        public float m_pierce;
         public float m_chop;
-        public float m_pickaxe;
     }
-
-    public DamageTypes m_damage;
-    public HitType m_hitType;
-    public Vector3 m_point;
 }
 
 // Damage dealt by a moving body on impact; the stand-in keeps the settings only.

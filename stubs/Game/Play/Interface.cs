@@ -29,12 +29,6 @@ public class GameCamera : MonoBehaviour
         UpdateCamera();
     }
 
-    public void SetDirection(Vector3 direction)
-    {
-        m_haveLookTarget = false;
-        if (direction.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(direction.normalized);
-    }
-
     public void LateUpdate()
     {
         UpdateCamera();
@@ -137,8 +131,6 @@ public static class ZInput
         s_wheel = delta;
     }
 
-    public static void SetGamepadActive(bool active) => s_gamepadActive = active;
-
     // Ends a frame's one-frame input; run from the LateUpdate of ZInputFrame.
     public static void EndFrame()
     {
@@ -162,8 +154,6 @@ public class ZInputFrame : MonoBehaviour
 public static class SystemResourceManager
 {
     public static int s_loadingScreenDepth;
-
-    public static void PushIsInLoadingScreen() => s_loadingScreenDepth++;
 
     public static void PopIsInLoadingScreen() => s_loadingScreenDepth = Mathf.Max(0, s_loadingScreenDepth - 1);
 }
@@ -209,11 +199,5 @@ public static class RenderGroupSystem
         if (handler == null || !s_handlers.TryGetValue(group, out GroupChangedHandler existing)) return false;
         s_handlers[group] = existing - handler;
         return true;
-    }
-
-    public static void SetGroupActive(RenderGroup group, bool active)
-    {
-        s_active[group] = active;
-        if (s_handlers.TryGetValue(group, out GroupChangedHandler handler)) handler?.Invoke(active);
     }
 }

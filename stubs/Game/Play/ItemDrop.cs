@@ -34,7 +34,6 @@ public class ItemDrop : MonoBehaviour
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_maxDurability = 100f;
             public bool m_useDurability;
             public float m_useDurabilityDrain = 1f;
             public Skills.SkillType m_skillType = Skills.SkillType.None;

@@ -99,9 +99,6 @@ public class Pathfinding : MonoBehaviour
         return tile;
     }
 
-    public bool HaveTile(Vector3 point, AgentType agentType) =>
-        m_tiles.TryGetValue(GetTile(point, agentType), out NavMeshTile tile) && tile.m_instance.valid;
-
     public void Update()
     {
         UpdateAsyncBuild();

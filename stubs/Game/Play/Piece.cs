@@ -10,8 +10,6 @@ public class Piece : MonoBehaviour
     {
         Misc = 0,
         Crafting = 1,
-        BuildingWorkbench = 2,
-        Furniture = 3,
         Max = 4,
     }
 

@@ -147,30 +147,6 @@ public class Player : Humanoid
         return near != null && near.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel);
     }
 
-    // Crafts (quality 1) or upgrades (one quality up) the item of that prefab name.
-    public bool CraftOrUpgrade(string prefabName)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        Recipe recipe = drop != null ? ObjectDB.instance.GetRecipe(drop.m_itemData) : null;
-        if (recipe == null) return false;
-        ItemDrop.ItemData item = m_inventory.GetItem(drop.m_itemData.m_shared.m_name);
-        int quality = item != null ? item.m_quality + 1 : 1;
-        if (quality > drop.m_itemData.m_shared.m_maxQuality || !HaveRequirements(recipe, false, quality)) return false;
-        if (!m_noPlacementCost) ConsumeResources(recipe.m_resources, quality);
-        if (item != null)
-        {
-            item.m_quality = quality;
-            return true;
-        }
-        item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_quality = 1;
-        item.m_stack = recipe.m_amount;
-        m_inventory.AddItem(item);
-        return true;
-    }
-
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel)
     {
         foreach (Piece.Requirement requirement in requirements)

@@ -120,20 +120,6 @@ public class Terminal : MonoBehaviour
             AddString("Unknown command " + args.Args[0]);
     }
 
-    // Runs a line and returns what it printed.
-    public string RunLine(string line)
-    {
-        int start = m_chatBuffer.Count;
-        TryRunCommand(line);
-        return string.Join("\n", m_chatBuffer.GetRange(start, m_chatBuffer.Count - start));
-    }
-
-    public static bool IsCommand(string line)
-    {
-        string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-        return words.Length > 0 && commands.ContainsKey(words[0]);
-    }
-
     public void ListCommands()
     {
         var names = new List<string>(commands.Keys);

@@ -55,12 +55,6 @@ public class BinarySearchDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKe
         return true;
     }
 
-    public void Clear()
-    {
-        m_keys.Clear();
-        m_values.Clear();
-    }
-
     public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
     {
         for (int i = 0; i < m_keys.Count; i++)

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 
 public interface ISocket
 {
-    bool IsConnected();
     void Send(ZPackage pkg);
     ZPackage Recv();
-    bool GotNewData();
     int GetSendQueueSize();
     string GetEndPointString();
     void Close();
@@ -34,8 +32,6 @@ public class InProcessSocket : ISocket
         second.m_remote = first;
     }
 
-    public bool IsConnected() => m_connected;
-
     public void Send(ZPackage pkg)
     {
         if (!m_connected) return;
@@ -49,11 +45,6 @@ public class InProcessSocket : ISocket
         {
             return m_inbox.Count == 0 ? null : new ZPackage(m_inbox.Dequeue());
         }
-    }
-
-    public bool GotNewData()
-    {
-        lock (m_lock) return m_inbox.Count > 0;
     }
 
     public int GetSendQueueSize()

@@ -90,8 +90,6 @@ public class ZDO
 
     public long GetOwner() => m_owner;
 
-    public bool HasOwner() => m_owner != 0L;
-
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
 
     public void SetOwner(long uid)
@@ -125,13 +123,6 @@ public class ZDO
         IncreaseDataRevision();
     }
 
-    public void Set(int hash, Quaternion value)
-    {
-        if (ZDOExtraData.TryGet(ZDOExtraData.s_quats, m_uid, hash, out Quaternion old) && old.Equals(value)) return;
-        ZDOExtraData.Set(ZDOExtraData.s_quats, m_uid, hash, value);
-        IncreaseDataRevision();
-    }
-
     public void Set(int hash, int value)
     {
         if (ZDOExtraData.TryGet(ZDOExtraData.s_ints, m_uid, hash, out int old) && old == value) return;
@@ -148,13 +139,6 @@ public class ZDO
         IncreaseDataRevision();
     }
 
-    public void Set(int hash, string value)
-    {
-        if (ZDOExtraData.TryGet(ZDOExtraData.s_strings, m_uid, hash, out string old) && old == value) return;
-        ZDOExtraData.Set(ZDOExtraData.s_strings, m_uid, hash, value);
-        IncreaseDataRevision();
-    }
-
     public void Set(int hash, byte[] bytes)
     {
         ZDOExtraData.Set(ZDOExtraData.s_byteArrays, m_uid, hash, bytes);
@@ -167,9 +151,6 @@ public class ZDO
     public Vector3 GetVec3(int hash, Vector3 defaultValue) =>
         ZDOExtraData.TryGet(ZDOExtraData.s_vec3, m_uid, hash, out Vector3 value) ? value : defaultValue;
 
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) =>
-        ZDOExtraData.TryGet(ZDOExtraData.s_quats, m_uid, hash, out Quaternion value) ? value : defaultValue;
-
     public int GetInt(int hash, int defaultValue = 0) =>
         ZDOExtraData.TryGet(ZDOExtraData.s_ints, m_uid, hash, out int value) ? value : defaultValue;
 
@@ -178,9 +159,6 @@ public class ZDO
 
     public long GetLong(int hash, long defaultValue = 0L) =>
         ZDOExtraData.TryGet(ZDOExtraData.s_longs, m_uid, hash, out long value) ? value : defaultValue;
-
-    public string GetString(int hash, string defaultValue = "") =>
-        ZDOExtraData.TryGet(ZDOExtraData.s_strings, m_uid, hash, out string value) ? value : defaultValue;
 
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) =>
         ZDOExtraData.TryGet(ZDOExtraData.s_byteArrays, m_uid, hash, out byte[] value) ? value : defaultValue;

@@ -18,6 +18,4 @@ public class ZNetPeer
         m_rpc = new ZRpc(socket);
         m_server = server;
     }
-
-    public bool IsReady() => m_socket.IsConnected();
 }

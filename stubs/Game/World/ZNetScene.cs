@@ -48,8 +48,6 @@ public class ZNetScene : MonoBehaviour
 
     public void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
 
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
-
     public void Update()
     {
         if (ZNet.instance == null || ZDOMan.instance == null) return;

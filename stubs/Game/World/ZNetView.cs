@@ -59,8 +59,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-
     public void ClaimOwnership()
     {
         if (!IsOwner() && IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
@@ -73,43 +71,4 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) =>
         m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender);
-
-    public void Register<T>(string name, Action<long, T> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)ZRpc.ReadParameter(typeof(T), pkg));
-
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) =>
-        {
-            T t = (T)ZRpc.ReadParameter(typeof(T), pkg);
-            f(sender, t, (U)ZRpc.ReadParameter(typeof(U), pkg));
-        };
-
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) =>
-        {
-            T t = (T)ZRpc.ReadParameter(typeof(T), pkg);
-            U u = (U)ZRpc.ReadParameter(typeof(U), pkg);
-            f(sender, t, u, (V)ZRpc.ReadParameter(typeof(V), pkg));
-        };
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
-    /// <summary>Calls the object's method on its owner, which is this process.</summary>
-    public void InvokeRPC(string method, params object[] parameters) =>
-        InvokeRPC(m_zdo != null ? m_zdo.GetOwner() : ZRoutedRpc.Everybody, method, parameters);
-
-    /// <summary>
-    /// Calls the object's method on target (Everybody for all). Every instance of this object
-    /// lives in this process, so the call is delivered here, marshalled as a network call is.
-    /// </summary>
-    public void InvokeRPC(long target, string method, params object[] parameters)
-    {
-        if (!IsValid()) return;
-        if (target != ZRoutedRpc.Everybody && target != ZDOMan.GetSessionID() && target != m_zdo.GetOwner()) return;
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out Action<long, ZPackage> handler)) return;
-        ZPackage pkg = new ZPackage();
-        ZRpc.WriteParameters(pkg, parameters);
-        pkg.SetPos(0);
-        handler(ZDOMan.GetSessionID(), pkg);
-    }
 }

@@ -35,12 +35,6 @@ public class ZPackage
         return (int)m_stream.Length;
     }
 
-    public void Clear()
-    {
-        m_stream.SetLength(0);
-        m_stream.Position = 0;
-    }
-
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);

@@ -36,9 +36,6 @@ public class ZRoutedRpc
         peer.m_rpc.Unregister("RoutedRPC");
     }
 
-    public void Register(string name, Action<long> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender);
-
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)ZRpc.ReadParameter(typeof(T), pkg));
 
@@ -48,16 +45,6 @@ public class ZRoutedRpc
             T t = (T)ZRpc.ReadParameter(typeof(T), pkg);
             f(sender, t, (U)ZRpc.ReadParameter(typeof(U), pkg));
         };
-
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) =>
-        {
-            T t = (T)ZRpc.ReadParameter(typeof(T), pkg);
-            U u = (U)ZRpc.ReadParameter(typeof(U), pkg);
-            f(sender, t, u, (V)ZRpc.ReadParameter(typeof(V), pkg));
-        };
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>
     /// Calls methodName on targetPeerID, or on everybody (this process included) for Everybody;

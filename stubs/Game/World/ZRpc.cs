@@ -11,28 +11,8 @@ public class ZRpc
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
-    public ISocket GetSocket() => m_socket;
-
-    public void Register(string name, Action<ZRpc> f) =>
-        m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc);
-
     public void Register<T>(string name, Action<ZRpc, T> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, (T)ReadParameter(typeof(T), pkg));
-
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (rpc, pkg) =>
-        {
-            T t = (T)ReadParameter(typeof(T), pkg);
-            f(rpc, t, (U)ReadParameter(typeof(U), pkg));
-        };
-
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) =>
-        m_functions[name.GetStableHashCode()] = (rpc, pkg) =>
-        {
-            T t = (T)ReadParameter(typeof(T), pkg);
-            U u = (U)ReadParameter(typeof(U), pkg);
-            f(rpc, t, u, (V)ReadParameter(typeof(V), pkg));
-        };
 
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 

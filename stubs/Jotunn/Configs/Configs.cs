@@ -29,8 +29,6 @@ namespace Jotunn.Configs
 
     public static class PieceTables
     {
-        public const string Hammer = "_HammerPieceTable";
         public const string Hoe = "_HoePieceTable";
-        public const string Cultivator = "_CultivatorPieceTable";
     }
 }

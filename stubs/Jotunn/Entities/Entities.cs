@@ -66,11 +66,5 @@ namespace Jotunn.Entities
                 m_translations[language] = table = new Dictionary<string, string>();
             foreach (KeyValuePair<string, string> entry in translations) table[entry.Key] = entry.Value;
         }
-
-        public bool TryTranslate(string language, string token, out string text)
-        {
-            text = null;
-            return m_translations.TryGetValue(language, out Dictionary<string, string> table) && table.TryGetValue(token, out text);
-        }
     }
 }

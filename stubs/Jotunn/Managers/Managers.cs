@@ -101,12 +101,5 @@ namespace Jotunn.Managers
         private readonly CustomLocalization _localization = new CustomLocalization();
 
         public CustomLocalization GetLocalization() => _localization;
-
-        // A "$token" in the language (English by default); the text itself when unknown.
-        public string TryTranslate(string text, string language = "English")
-        {
-            if (string.IsNullOrEmpty(text) || text[0] != '$') return text;
-            return _localization.TryTranslate(language, text.Substring(1), out string translated) ? translated : text;
-        }
     }
 }
