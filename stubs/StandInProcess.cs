@@ -46,6 +46,7 @@ public static class StandInProcess
         ZNet.instance = null;
         ZNet.m_world = null;
         ZNet.m_loadError = false;
+        ZNet.SetNetwork(-1, false, null);
         ZRoutedRpc.instance = null;
         ZDOMan.instance = null;
         ZDOExtraData.Reset();

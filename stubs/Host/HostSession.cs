@@ -36,6 +36,15 @@ namespace Host
 
         public string WorldName { get; }
         public string SaveFolder { get; }
+        /// <summary>A server listens for clients on this port (0: one the system hands out); -1 for none.</summary>
+        public int ListenPort { get; set; } = -1;
+        /// <summary>A server with no local player.</summary>
+        public bool Dedicated { get; set; }
+        /// <summary>HOST:PORT of the server this session joins as a client; null for a server.</summary>
+        public string ConnectAddress { get; set; }
+        /// <summary>Each frame takes at least its real time, as the game's do, so that a peer keeps pace.</summary>
+        public bool Paced { get; set; }
+        private readonly System.Diagnostics.Stopwatch _frameClock = System.Diagnostics.Stopwatch.StartNew();
         public BaseUnityPlugin Plugin { get; private set; }
         public bool Running { get; private set; }
         public string ConfigFilePath => Plugin != null ? Plugin.Config.ConfigFilePath : null;
@@ -73,7 +82,8 @@ namespace Host
 
             // 2. The vanilla content and the world's systems, then Jotunn's events and the console.
             VanillaContent.Setup();
-            ZNet.SetServerWorld(WorldName, SaveFolder);
+            if (ConnectAddress == null) ZNet.SetServerWorld(WorldName, SaveFolder);
+            ZNet.SetNetwork(ListenPort, Dedicated, ConnectAddress);
             var scene = new GameObject("_NetScene");
             scene.AddComponent<ZNetScene>();
             scene.AddComponent<ZoneSystem>();
@@ -82,9 +92,15 @@ namespace Host
             ItemManager.RaiseItemsRegistered();
             Terminal.InitTerminal();
 
-            // 3. The world (the saved one when there is one) and the local player.
+            // 3. The world (the saved one when there is one, or the server's for a client) and the local player.
             new GameObject("_ZNet").AddComponent<ZNet>();
-            ZNet.instance.ServerLoadWorld();
+            string refused = ZNet.instance.m_connectionError;
+            if (refused != null)
+            {
+                Stop();
+                throw new InvalidOperationException(refused);
+            }
+            if (ZNet.instance.IsServer()) ZNet.instance.ServerLoadWorld();
             var profile = new PlayerProfile(Path.Combine(SaveFolder, "characters", WorldName + ".fch"));
             profile.Load();
             VanillaContent.StartGame(profile);
@@ -93,16 +109,25 @@ namespace Host
             int frames = 0;
             while (!Ready())
             {
-                if (++frames > MaxStartFrames) throw new InvalidOperationException("the local player did not spawn within " + MaxStartFrames + " frames");
-                StandInLoop.RunFrame(FrameSeconds);
+                if (++frames > MaxStartFrames || ZNet.instance.m_lostServer)
+                {
+                    Stop();
+                    throw new InvalidOperationException(frames > MaxStartFrames
+                        ? "the local player did not spawn within " + MaxStartFrames + " frames" : "the server closed the connection");
+                }
+                RunFrame();
             }
-            Print("[Host] world " + WorldName + " started in " + frames + " frame(s), " + clock.ElapsedMilliseconds + " ms; player at "
-                + Format(Player.m_localPlayer.transform.position));
+            Print("[Host] world " + ZNet.m_world.m_name + " started in " + frames + " frame(s), " + clock.ElapsedMilliseconds + " ms; "
+                + (Player.m_localPlayer != null ? "player at " + Format(Player.m_localPlayer.transform.position) : "dedicated, no local player")
+                + (ZNet.instance.GetListenPort() >= 0 ? "; listening on 127.0.0.1:" + ZNet.instance.GetListenPort() : "")
+                + (ZNet.instance.IsServer() ? "" : "; joined " + ConnectAddress));
         }
 
-        // The local player exists and every zone of the active area around it is loaded.
+        // The local player exists and every zone of the active area around it is loaded (a
+        // dedicated server: the world is loaded).
         private static bool Ready()
         {
+            if (ZNet.instance != null && ZNet.instance.IsDedicated()) return ZNet.instance.m_worldLoaded;
             Player player = Player.m_localPlayer;
             ZoneSystem zones = ZoneSystem.instance;
             if (player == null || zones == null) return false;
@@ -212,14 +237,34 @@ namespace Host
         public string RunFrames(int count)
         {
             int mark = LogCount;
-            for (int i = 0; i < count; i++) StandInLoop.RunFrame(FrameSeconds);
+            for (int i = 0; i < count && Running; i++)
+            {
+                RunFrame();
+                if (ZNet.instance == null || !ZNet.instance.m_lostServer) continue;
+                Print("[Host] the server closed the connection");
+                Stop();
+            }
             return LogSince(mark);
+        }
+
+        private void RunFrame()
+        {
+            StandInLoop.RunFrame(FrameSeconds);
+            if (!Paced) return;
+            int wait = (int)(FrameSeconds * 1000f - _frameClock.ElapsedMilliseconds);
+            if (wait > 0) System.Threading.Thread.Sleep(wait);
+            _frameClock.Restart();
         }
 
         /// <summary>Stores the player's logout point and writes the world, as the game's save does.</summary>
         public void Save()
         {
             Game.instance?.SavePlayerProfile(true);
+            if (ZNet.instance != null && !ZNet.instance.IsServer())
+            {
+                Print("[Host] saved the player profile; the server saves the world");
+                return;
+            }
             ZNet.instance?.SaveWorld(true);
             Print("[Host] saved world " + WorldName + " to " + Path.Combine(SaveFolder, "worlds"));
         }
@@ -232,13 +277,14 @@ namespace Host
         public void Stop()
         {
             if (!Running) return;
+            string world = ZNet.m_world != null ? ZNet.m_world.m_name : WorldName;
             Game.instance?.SavePlayerProfile(true);
             StandInLoop.SendApplicationQuit();
             ZNet.instance?.Shutdown(true);
             StandInProcess.DestroyAllGameObjects(_pluginObject);
             UnityEngine.Object.DestroyImmediate(_pluginObject);
             StandInProcess.Reset();
-            Print("[Host] world " + WorldName + " shut down");
+            Print("[Host] world " + world + " shut down");
             Release();
             _pluginObject = null;
             Plugin = null;

@@ -29,8 +29,10 @@ public class Game : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // A dedicated server has no local player.
     public void Update()
     {
+        if (ZNet.instance != null && ZNet.instance.IsDedicated()) return;
         float dt = Time.deltaTime;
         Player player = Player.m_localPlayer;
         if (player != null && player.IsDead())

@@ -1,67 +1,100 @@
-// Stand-in for Valheim's ISocket (a peer connection), with an in-process socket pair; not the game's code.
-using System.Collections.Generic;
+// Stand-in for Valheim's ISocket (a peer connection) and its socket over TCP; not the game's code.
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
 
 public interface ISocket
 {
     void Send(ZPackage pkg);
     ZPackage Recv();
     int GetSendQueueSize();
+    bool IsConnected();
     string GetEndPointString();
     void Close();
 }
 
 /// <summary>
-/// One end of a connection inside this process: what it sends waits in the other end's queue until
-/// that end receives it, so the send queue is the bytes the other end has not read yet.
+/// A connection over a TCP socket: each package goes as one frame, its length (int32) then its
+/// bytes. A reader thread collects the frames that arrive and a writer thread sends the queued
+/// ones, so the send queue is the bytes not yet written to the socket.
 /// </summary>
-public class InProcessSocket : ISocket
+public class ZSocketTcp : ISocket
 {
-    readonly Queue<byte[]> m_inbox = new Queue<byte[]>();
-    readonly object m_lock = new object();
-    InProcessSocket m_remote;
-    readonly string m_name;
-    bool m_connected = true;
+    readonly TcpClient m_client;
+    readonly NetworkStream m_stream;
+    readonly string m_endPoint;
+    readonly ConcurrentQueue<byte[]> m_received = new ConcurrentQueue<byte[]>();
+    readonly BlockingCollection<byte[]> m_outbox = new BlockingCollection<byte[]>();
+    int m_queuedBytes;
+    volatile bool m_connected = true;
 
-    InProcessSocket(string name) { m_name = name; }
-
-    public static void CreatePair(string firstName, string secondName, out InProcessSocket first, out InProcessSocket second)
+    public ZSocketTcp(TcpClient client)
     {
-        first = new InProcessSocket(firstName);
-        second = new InProcessSocket(secondName);
-        first.m_remote = second;
-        second.m_remote = first;
+        m_client = client;
+        m_client.NoDelay = true;
+        m_stream = client.GetStream();
+        m_endPoint = client.Client.RemoteEndPoint?.ToString() ?? "";
+        new Thread(ReadLoop) { IsBackground = true, Name = "ZSocketTcp read " + m_endPoint }.Start();
+        new Thread(WriteLoop) { IsBackground = true, Name = "ZSocketTcp write " + m_endPoint }.Start();
     }
 
     public void Send(ZPackage pkg)
     {
         if (!m_connected) return;
         byte[] bytes = pkg.GetArray();
-        lock (m_remote.m_lock) m_remote.m_inbox.Enqueue(bytes);
+        Interlocked.Add(ref m_queuedBytes, bytes.Length);
+        try { m_outbox.Add(bytes); }
+        catch (InvalidOperationException) { }
     }
 
-    public ZPackage Recv()
-    {
-        lock (m_lock)
-        {
-            return m_inbox.Count == 0 ? null : new ZPackage(m_inbox.Dequeue());
-        }
-    }
+    public ZPackage Recv() => m_received.TryDequeue(out byte[] bytes) ? new ZPackage(bytes) : null;
 
-    public int GetSendQueueSize()
-    {
-        int size = 0;
-        lock (m_remote.m_lock)
-        {
-            foreach (byte[] bytes in m_remote.m_inbox) size += bytes.Length;
-        }
-        return size;
-    }
+    public int GetSendQueueSize() => Volatile.Read(ref m_queuedBytes);
 
-    public string GetEndPointString() => "inproc:" + m_remote.m_name;
+    /// <summary>True until either end closes the connection; frames that arrived before stay readable.</summary>
+    public bool IsConnected() => m_connected;
+
+    public string GetEndPointString() => m_endPoint;
 
     public void Close()
     {
         m_connected = false;
-        m_remote.m_connected = false;
+        m_outbox.CompleteAdding();
+    }
+
+    void ReadLoop()
+    {
+        try
+        {
+            var reader = new BinaryReader(m_stream);
+            while (m_connected)
+            {
+                int length = reader.ReadInt32();
+                m_received.Enqueue(reader.ReadBytes(length));
+            }
+        }
+        catch (Exception) { }
+        m_connected = false;
+        m_outbox.CompleteAdding();
+    }
+
+    // Writes the queued frames in order; once closed, the rest of the queue goes out before the
+    // socket is shut.
+    void WriteLoop()
+    {
+        try
+        {
+            foreach (byte[] bytes in m_outbox.GetConsumingEnumerable())
+            {
+                m_stream.Write(BitConverter.GetBytes(bytes.Length));
+                m_stream.Write(bytes);
+                Interlocked.Add(ref m_queuedBytes, -bytes.Length);
+            }
+        }
+        catch (Exception) { }
+        m_connected = false;
+        m_client.Close();
     }
 }

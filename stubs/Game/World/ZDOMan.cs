@@ -197,10 +197,14 @@ public class ZDOMan
         netPeer.m_rpc.Register<ZPackage>("ZDOData", RPC_ZDOData);
     }
 
+    /// <summary>On the server, the non-persistent ZDOs the peer owned (its player) go with it.</summary>
     public void RemovePeer(ZNetPeer netPeer)
     {
         m_peers.RemoveAll(peer => peer.m_peer == netPeer);
         netPeer.m_rpc.Unregister("ZDOData");
+        if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+        foreach (ZDO zdo in m_objectsByID.Values)
+            if (zdo.GetOwner() == netPeer.m_uid && !zdo.Persistent && !m_destroySendList.Contains(zdo.m_uid)) m_destroySendList.Add(zdo.m_uid);
     }
 
     public void ForceSendZDO(ZDOID id)
@@ -216,13 +220,17 @@ public class ZDOMan
 
     /// <summary>
     /// Sends the peer every ZDO around its reference position whose revisions it lacks, plus the
-    /// forced ones and those of dirty sectors, as one "ZDOData" package. True when anything was sent.
+    /// forced ones and those of dirty sectors, as one "ZDOData" package; a client sends the server
+    /// those around itself that it owns. True when anything was sent.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SendZDOs(ZDOPeer peer, bool flush)
     {
+        bool server = ZNet.instance == null || ZNet.instance.IsServer();
         List<ZDO> candidates = new List<ZDO>();
-        FindSectorObjects(ZoneSystem.GetZone(peer.m_peer.m_refPos), new SimulationDistance(m_sendAreaSize, 0, false), candidates);
+        FindSectorObjects(ZoneSystem.GetZone(server ? peer.m_peer.m_refPos : ZNet.instance.GetReferencePosition()),
+            new SimulationDistance(m_sendAreaSize, 0, false), candidates);
+        if (!server) candidates.RemoveAll(zdo => !zdo.IsOwner());
         foreach (ZDOID id in peer.m_forceSend)
         {
             ZDO forced = GetZDO(id);
@@ -317,18 +325,39 @@ public class ZDOMan
         UpdateSaveState();
     }
 
-    /// <summary>Takes ownership of the ZDOs around the local player that nobody connected owns.</summary>
+    /// <summary>
+    /// On the server: a ZDO around the local player (unless dedicated) or a peer, whose owner is
+    /// nobody or not within reach of it, goes to the nearest of them.
+    /// </summary>
     void ReleaseNearbyZDOs(Vector3 refPos)
     {
+        if (ZNet.instance != null && !ZNet.instance.IsServer()) return;
+        Dictionary<long, Vector2s> areas = new Dictionary<long, Vector2s>();
+        if (ZNet.instance == null || !ZNet.instance.IsDedicated()) areas[s_sessionID] = ZoneSystem.GetZone(refPos);
+        foreach (ZDOPeer peer in m_peers) areas[peer.m_peer.m_uid] = ZoneSystem.GetZone(peer.m_peer.m_refPos);
         List<ZDO> near = new List<ZDO>();
-        FindSectorObjects(ZoneSystem.GetZone(refPos), new SimulationDistance(m_sendAreaSize, 0, false), near);
-        foreach (ZDO zdo in near)
+        foreach (Vector2s area in areas.Values)
         {
-            long owner = zdo.GetOwner();
-            if (owner == s_sessionID) continue;
-            if (owner == 0L || ZNet.instance == null || ZNet.instance.GetPeer(owner) == null) zdo.SetOwner(s_sessionID);
+            near.Clear();
+            FindSectorObjects(area, new SimulationDistance(m_sendAreaSize, 0, false), near);
+            foreach (ZDO zdo in near)
+            {
+                Vector2s sector = zdo.GetSector();
+                long owner = zdo.GetOwner();
+                if (areas.TryGetValue(owner, out Vector2s ownerArea) && SectorDistance(ownerArea, sector) <= m_sendAreaSize) continue;
+                long nearest = 0L;
+                int best = int.MaxValue;
+                foreach (KeyValuePair<long, Vector2s> candidate in areas)
+                {
+                    int distance = SectorDistance(candidate.Value, sector);
+                    if (distance < best) (nearest, best) = (candidate.Key, distance);
+                }
+                zdo.SetOwner(nearest);
+            }
         }
     }
+
+    static int SectorDistance(Vector2s a, Vector2s b) => Math.Max(Math.Abs(a.x - b.x), Math.Abs(a.y - b.y));
 
     // ---- saving ----
 

@@ -9,8 +9,6 @@ public class ZNetPeer
     public string m_playerName = "";
     public Vector3 m_refPos;
     public bool m_server;
-    /// <summary>The other end of an in-process connection, pumped by ZNet with this one.</summary>
-    public ZRpc m_remoteRpc;
 
     public ZNetPeer(ISocket socket, bool server)
     {

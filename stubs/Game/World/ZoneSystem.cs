@@ -135,27 +135,36 @@ public class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector2i zone) =>
         m_zones.TryGetValue(zone, out ZoneData data) && data.m_heightmap != null && data.m_heightmap.m_heights.Count > 0;
 
-    /// <summary>Loads the zones within the active area around point and unloads those more than one zone beyond it.</summary>
+    /// <summary>
+    /// Loads the zones within the active area around point (not on a dedicated server) and, on a
+    /// server, around each peer, and unloads those more than one zone beyond all of them.
+    /// </summary>
     public void LoadZonesAround(Vector3 point)
     {
-        Vector2s center = GetZone(point);
-        for (int dy = -m_activeArea; dy <= m_activeArea; dy++)
-            for (int dx = -m_activeArea; dx <= m_activeArea; dx++)
-            {
-                Vector2i zone = new Vector2i(center.x + dx, center.y + dy);
-                if (!m_zones.ContainsKey(zone)) SpawnZone(zone);
-            }
+        List<Vector2s> centers = new List<Vector2s>();
+        if (ZNet.instance == null || !ZNet.instance.IsDedicated()) centers.Add(GetZone(point));
+        if (ZNet.instance != null && ZNet.instance.IsServer())
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers()) centers.Add(GetZone(peer.m_refPos));
+        foreach (Vector2s center in centers)
+            for (int dy = -m_activeArea; dy <= m_activeArea; dy++)
+                for (int dx = -m_activeArea; dx <= m_activeArea; dx++)
+                {
+                    Vector2i zone = new Vector2i(center.x + dx, center.y + dy);
+                    if (!m_zones.ContainsKey(zone)) SpawnZone(zone);
+                }
         List<Vector2i> far = new List<Vector2i>();
         foreach (Vector2i zone in m_zones.Keys)
-            if (Math.Max(Math.Abs(zone.x - center.x), Math.Abs(zone.y - center.y)) > m_activeArea + 1) far.Add(zone);
+            if (centers.TrueForAll(center => Math.Max(Math.Abs(zone.x - center.x), Math.Abs(zone.y - center.y)) > m_activeArea + 1)) far.Add(zone);
         foreach (Vector2i zone in far) UnloadZone(zone);
     }
 
+    // A zone's content (its location) is made once, by the server; a client gets it as ZDOs.
     void SpawnZone(Vector2i zone)
     {
         GameObject root = Instantiate(m_zonePrefab, GetZonePos(new Vector2s(zone.x, zone.y)), Quaternion.identity);
         root.name = "Zone " + zone;
         m_zones[zone] = new ZoneData { m_root = root, m_heightmap = root.GetComponentInChildren<Heightmap>() };
+        if (ZNet.instance != null && !ZNet.instance.IsServer()) return;
         if (m_generatedZones.Add(zone) && m_locationInstances.TryGetValue(zone, out LocationInstance location) && !location.m_placed)
             PlaceLocation(location);
     }
@@ -183,12 +192,12 @@ public class ZoneSystem : MonoBehaviour
     }
 
     /// <summary>
-    /// Chooses the zones of every location (once per world, from the seed), then reports that the
-    /// locations are ready.
+    /// Chooses the zones of every location (once per world, from the seed, on the server), then
+    /// reports that the locations are ready.
     /// </summary>
     public void GenerateLocations()
     {
-        if (!m_locationsPlaced && WorldGenerator.instance != null)
+        if (!m_locationsPlaced && WorldGenerator.instance != null && (ZNet.instance == null || ZNet.instance.IsServer()))
         {
             foreach (ZoneLocation location in m_locations) ChooseLocationZones(location);
             m_locationsPlaced = true;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -9,7 +10,7 @@ using Xunit;
 
 namespace Ralderix.Tests.Jobs
 {
-    /// <summary>Job 9 (server authority and persistence) and job 19 (voxel_orphans), issue 10.</summary>
+    /// <summary>Job 9 (server authority and persistence, issues 10 and 19: a client process joined over the network) and job 19 (voxel_orphans), issue 10.</summary>
     [Collection("Host")]
     public sealed class AuthorityTests
     {
@@ -93,6 +94,34 @@ namespace Ralderix.Tests.Jobs
                 ZDOMan.instance.DestroyZDO(stray);
             }
             Assert.DoesNotContain("ABORTED", _host.Run("save"));
+        }
+
+        [Fact]
+        public void AClientsCarveIsCommittedByTheServerAndReachesTheClient()
+        {
+            const float X = -420f, Z = 400f;
+            string zone = @"zone \(-7,6\) at [^\n]*";
+            float height = WorldGenerator.instance.GetHeight(X, Z + 5f) + 2f;
+            _host.Run("goto", X, height, Z + 5f);
+            float before = WaitForGround(X, Z, y => !float.IsNaN(y));
+            using HostClient client = _host.StartClient();
+            Assert.Contains("voxel_orphans is available only on a running server world", client.Run("voxel_orphans scan", "voxel_orphans"));
+            client.Run(string.Format(CultureInfo.InvariantCulture, "goto {0} {1} {2}", X, height, Z + 5f), "[Host] player at");
+            ReportOnClient(client, zone + @"canonical=0 views=[1-9]\d* verts=\d+\n");
+            client.Run(string.Format(CultureInfo.InvariantCulture, "look {0} {1} {2}", X, before, Z), "[Host] looking at");
+            client.Run("voxel_carve 3", "");
+
+            float carved = WaitForGround(X, Z, y => y < before - 1f);
+            Assert.True(carved < before - 1f, "the server did not commit the client's carve: " + before + " -> " + carved);
+            ReportOnClient(client, zone + "canonical=[1-9]");
+        }
+
+        // Runs voxel_report on the client until a line matches.
+        private static void ReportOnClient(HostClient client, string pattern)
+        {
+            string report = "";
+            for (int i = 0; i < 60 && !Regex.IsMatch(report, pattern); i++) report = client.Run("voxel_report", "voxel_report:");
+            Assert.Matches(pattern, report);
         }
 
         // Stands beside the spot, carves a sphere of radius 3 there and returns the ground height before.

@@ -38,31 +38,29 @@ namespace Ralderix.Tests.Jobs
         }
 
         [Fact]
-        public void TrafficLogWritesAWindowLineAfterAnEdit()
+        public void TrafficLogCountsAClientsAuthorityMessages()
         {
-            const float X = -190f, Z = -205f;
             string folder = Path.Combine(Paths.ConfigPath, "VoxDiag");
             // Both switches are off by default, so neither log has been written.
             Assert.False(File.Exists(Path.Combine(folder, "hitches.txt")) || File.Exists(Path.Combine(folder, "nettraffic.txt")));
-            float ground = StandOnSkin(X, Z);
             ConfigFile config = _host.Session.Plugin.Config;
-            ZNetPeer peer = ZNet.instance.ConnectInProcessPeer(0x5EED16L, "job16peer", out ZRpc _);
             try
             {
                 NetTrafficMonitor.Configure(true, 1f);
                 int mark = _host.Session.LogCount;
-                _host.Run("look", X, ground, Z);
-                _host.Run("voxel_carve 2");
-                _host.Until(() => _host.Session.LogSince(mark).Contains("[nettraffic] window="));
-                string line = Regex.Match(_host.Session.LogSince(mark), @"\[nettraffic\] (window=[^\n]*)").Groups[1].Value;
-                Assert.Matches(@"peers=1 \| authorityOut n=\d+ [^|]*\| authorityIn n=\d+ [^|]*\| chunkW n=\d+ [^|]*\| zdoDataOut n=[1-9]\d* [^|]*\| sendQueue avg=", line);
+                // The client subscribes to its zones: requests come in, snapshots go out.
+                using (HostClient client = _host.StartClient())
+                {
+                    _host.Until(() => Regex.IsMatch(_host.Session.LogSince(mark), @"\[nettraffic\] window=[^\n]*peers=1 \| authorityOut n=[1-9][^|]*\| authorityIn n=[1-9]"));
+                }
+                string line = Regex.Match(_host.Session.LogSince(mark), @"\[nettraffic\] (window=[^\n]*peers=1 \| authorityOut n=[1-9][^|]*\| authorityIn n=[1-9][^\n]*)").Groups[1].Value;
+                Assert.Matches(@"chunkW n=\d+ [^|]*\| zdoDataOut n=[1-9]\d* [^|]*\| sendQueue avg=", line);
                 Assert.Contains(line, File.ReadAllText(Path.Combine(folder, "nettraffic.txt")));
             }
             finally
             {
                 NetTrafficMonitor.Configure((bool)config["Diagnostics", "NetTrafficLogEnabled"].BoxedValue,
                     (float)config["Diagnostics", "NetTrafficLogPeriodSeconds"].BoxedValue);
-                ZNet.instance.Disconnect(peer);
             }
         }
 

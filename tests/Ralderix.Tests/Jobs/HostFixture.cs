@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using Host;
@@ -25,7 +27,8 @@ namespace Ralderix.Tests.Jobs
         public HostFixture()
         {
             SaveFolder = Path.Combine(Path.GetTempPath(), "ralderix-host-" + Guid.NewGuid().ToString("N"));
-            Session = new HostSession(WorldName, SaveFolder);
+            // A listen server, as `--listen 0`: a test's client process joins it.
+            Session = new HostSession(WorldName, SaveFolder) { ListenPort = 0 };
             Session.Start();
         }
 
@@ -96,10 +99,86 @@ namespace Ralderix.Tests.Jobs
             return centre;
         }
 
+        /// <summary>Starts the start program as a client of this server and runs frames until it has joined.</summary>
+        public HostClient StartClient() => new HostClient(this);
+
         public void Dispose()
         {
             Session.Stop();
             try { Directory.Delete(SaveFolder, true); }
+            catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// A second process of the start program, joined to the fixture's server as a client. The
+    /// fixture's frames run while the test waits for what the client prints.
+    /// </summary>
+    public sealed class HostClient : IDisposable
+    {
+        private readonly HostFixture _host;
+        private readonly Process _process;
+        private readonly List<string> _output = new List<string>();
+        private readonly string _saveFolder = Path.Combine(Path.GetTempPath(), "ralderix-client-" + Guid.NewGuid().ToString("N"));
+
+        public HostClient(HostFixture host)
+        {
+            _host = host;
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            foreach (string arg in new[] { typeof(HostSession).Assembly.Location, "--save", _saveFolder, "--connect", "127.0.0.1:" + ZNet.instance.GetListenPort() })
+                start.ArgumentList.Add(arg);
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (_, e) => { lock (_output) _output.Add(e.Data ?? ""); };
+            _process.ErrorDataReceived += (_, e) => { lock (_output) _output.Add(e.Data ?? ""); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            WaitFor(0, "[Host] world " + HostFixture.WorldName + " started");
+        }
+
+        public string Output
+        {
+            get { lock (_output) return string.Join("\n", _output); }
+        }
+
+        /// <summary>Sends the client a line; returns what it printed from then until a line holding until.</summary>
+        public string Run(string line, string until)
+        {
+            int mark;
+            lock (_output) mark = _output.Count;
+            _process.StandardInput.WriteLine(line);
+            return WaitFor(mark, until);
+        }
+
+        private string WaitFor(int mark, string until)
+        {
+            var clock = Stopwatch.StartNew();
+            while (true)
+            {
+                string said;
+                lock (_output) said = string.Join("\n", _output.GetRange(mark, _output.Count - mark));
+                if (said.Contains(until)) return said;
+                Assert.True(clock.Elapsed.TotalSeconds < 120 && !_process.HasExited, "the client did not print '" + until + "':\n" + Output);
+                _host.Frames(1);
+            }
+        }
+
+        /// <summary>Quits the client (killing it if it does not end) and lets the server see it go.</summary>
+        public void Dispose()
+        {
+            if (!_process.HasExited) _process.StandardInput.WriteLine("quit");
+            var clock = Stopwatch.StartNew();
+            while (!_process.HasExited && clock.Elapsed.TotalSeconds < 30) _host.Frames(1);
+            if (!_process.HasExited) _process.Kill(true);
+            _process.WaitForExit();
+            _process.Dispose();
+            _host.Until(() => ZNet.instance.GetPeers().Count == 0, 300, "the server still holds the client");
+            try { Directory.Delete(_saveFolder, true); }
             catch (IOException) { }
         }
     }
