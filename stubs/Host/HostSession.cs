@@ -169,6 +169,9 @@ namespace Host
                 case "select" when words.Length > 1 && player != null:
                     Print(player.SelectPiece(words[1]) ? "[Host] selected " + words[1] : "[Host] no piece " + words[1] + " in the equipped tool's table");
                     break;
+                case "craft" when words.Length > 1 && player != null:
+                    Print("[Host] " + player.Craft(words[1]));
+                    break;
                 case "scroll" when words.Length > 1 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float delta):
                     // The mouse wheel turns for one frame; with "run", Run (Shift) is held meanwhile.
                     bool run = words.Length > 2 && words[2] == "run";
@@ -198,6 +201,7 @@ namespace Host
                     return LogSince(mark);
                 case "equip":
                 case "select":
+                case "craft":
                     Print("[Host] " + words[0] + " takes a NAME and needs the local player");
                     return LogSince(mark);
                 default:

@@ -1,4 +1,4 @@
-// Stand-in for the game's items, tools (Hoe, pickaxes) and pieces (the Hoe's terrain pieces, workbench, smelter, fire) with their recipes; not the game's data.
+// Stand-in for the game's items, tools (Hoe, pickaxes) and pieces (the Hoe's terrain pieces, workbench and its extensions, smelter, fire) with their recipes; not the game's data.
 using UnityEngine;
 
 public static partial class VanillaContent
@@ -57,6 +57,13 @@ public static partial class VanillaContent
         Workbench = workbench.AddComponent<CraftingStation>();
         Workbench.m_name = "$piece_workbench";
         workbench.AddComponent<WearNTear>();
+        // Each extension near the workbench raises its level by one.
+        for (int i = 1; i <= 4; i++)
+        {
+            GameObject extension = NewPrefab("piece_workbench_ext" + i, LayerMask.NameToLayer("piece"), true);
+            extension.AddComponent<ZNetView>().m_persistent = true;
+            extension.AddComponent<StationExtension>().m_craftingStation = Workbench;
+        }
 
         GameObject smelter = NewPrefab("smelter", LayerMask.NameToLayer("piece"), true);
         smelter.AddComponent<ZNetView>().m_persistent = true;

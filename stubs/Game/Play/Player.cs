@@ -22,6 +22,7 @@ public class Player : Humanoid
     public float m_stamina = 100f;
     public float m_maxStamina = 100f;
     public float m_staminaRegen = 10f;
+    public float m_autoPickupRange = 2f;
 
     public PieceTable m_buildPieces;
     public float m_maxPlaceDistance = 5f;
@@ -68,6 +69,19 @@ public class Player : Humanoid
     {
         base.CustomFixedUpdate(dt);
         m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt);
+        if (this == m_localPlayer && !IsDead()) AutoPickup();
+    }
+
+    // Takes the items lying within the pickup range of the player's centre into the inventory.
+    public void AutoPickup()
+    {
+        Vector3 centre = GetCenterPoint();
+        foreach (ItemDrop item in ItemDrop.s_instances.ToArray())
+        {
+            if (item == null || !item.IsOwner() || Vector3.Distance(item.transform.position, centre) > m_autoPickupRange) continue;
+            m_inventory.AddItem(item.m_itemData);
+            ZNetScene.instance.Destroy(item.gameObject);
+        }
     }
 
     // --- Equipment and crafting ---
@@ -155,6 +169,32 @@ public class Player : Humanoid
             int amount = qualityLevel == 0 ? requirement.m_amount : requirement.GetAmount(qualityLevel);
             if (amount > 0) m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, amount);
         }
+    }
+
+    // Crafts the item of that prefab name, as the crafting panel does at the station in range: the
+    // next quality (1 for an item not held, else the held one's + 1), its station and level, its
+    // requirements, then a new item or the held one raised. Returns what it made, or why not.
+    public string Craft(string prefabName)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        Recipe recipe = drop != null ? ObjectDB.instance.GetRecipe(drop.m_itemData) : null;
+        if (recipe == null) return "no recipe for " + prefabName;
+        ItemDrop.ItemData held = m_inventory.GetItem(drop.m_itemData.m_shared.m_name);
+        int quality = held != null ? held.m_quality + 1 : 1;
+        if (quality > drop.m_itemData.m_shared.m_maxQuality) return prefabName + " is already at its maximum quality " + held.m_quality;
+        CraftingStation required = recipe.GetRequiredStation(quality);
+        CraftingStation station = required != null ? CraftingStation.HaveBuildStationInRange(required.m_name, transform.position) : null;
+        if (required != null && station == null) return "no " + required.m_name + " in range to craft " + prefabName;
+        int level = recipe.GetRequiredStationLevel(quality);
+        if (station != null && station.GetLevel() < level)
+            return prefabName + " quality " + quality + " needs station level " + level + ", " + required.m_name + " is level " + station.GetLevel();
+        if (!HaveRequirements(recipe, false, quality)) return "requirements missing for " + prefabName + " quality " + quality;
+        ConsumeResources(recipe.m_resources, quality);
+        if (held != null) held.m_quality = quality;
+        else m_inventory.AddItem(prefabName, 1);
+        UpdateAvailablePiecesList();
+        return "crafted " + prefabName + " quality " + quality;
     }
 
     public void FaceLookDirection()
