@@ -72,13 +72,14 @@ public class Player : Humanoid
         if (this == m_localPlayer && !IsDead()) AutoPickup();
     }
 
-    // Takes the items lying within the pickup range of the player's centre into the inventory.
+    // Takes the items lying within the pickup range of the player's centre into the inventory. An
+    // item taken (its ZDO gone) or owned by another peer stays where it is.
     public void AutoPickup()
     {
         Vector3 centre = GetCenterPoint();
         foreach (ItemDrop item in ItemDrop.s_instances.ToArray())
         {
-            if (item == null || !item.IsOwner() || Vector3.Distance(item.transform.position, centre) > m_autoPickupRange) continue;
+            if (item == null || item.m_nview == null || !item.m_nview.IsOwner() || Vector3.Distance(item.transform.position, centre) > m_autoPickupRange) continue;
             m_inventory.AddItem(item.m_itemData);
             ZNetScene.instance.Destroy(item.gameObject);
         }

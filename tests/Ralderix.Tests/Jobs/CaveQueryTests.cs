@@ -118,11 +118,14 @@ namespace Ralderix.Tests.Jobs
             Vector3 open = Feet(-120f, 45f);
             Assert.True(Floating.IsUnderWater(open, ref volume));
 
-            // Bodies in the cave are told there is no water.
+            // Bodies in the cave are told there is no water. The player, sliding down the tunnel,
+            // picks nothing up meanwhile.
+            Player player = Player.m_localPlayer;
+            float pickupRange = player.m_autoPickupRange;
+            player.m_autoPickupRange = 0f;
             _host.Run("goto", OnFloor(cave - Vector3.right * 2f));
             _host.Run("spawn Wood");
             _host.Run("spawn Fish1");
-            Player player = Player.m_localPlayer;
             Floating wood = Floating.s_instances[^1];
             Fish fish = Fish.s_instances[^1];
             try
@@ -136,6 +139,7 @@ namespace Ralderix.Tests.Jobs
             }
             finally
             {
+                player.m_autoPickupRange = pickupRange;
                 ZNetScene.instance.Destroy(wood.gameObject);
                 ZNetScene.instance.Destroy(fish.gameObject);
             }

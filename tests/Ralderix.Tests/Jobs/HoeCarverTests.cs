@@ -1,3 +1,4 @@
+using System.Linq;
 using BepInEx.Configuration;
 using Ralderix.Unity;
 using UnityEngine;
@@ -87,37 +88,110 @@ namespace Ralderix.Tests.Jobs
         }
 
         [Fact]
-        public void LowLevelHoeHasNoCarvePieceAndLevelRequirements()
+        public void HoeCraftedLevelByLevelAtTheWorkbenchUnlocksCarveThenAdd()
         {
             Player player = Player.m_localPlayer;
-            ItemDrop.ItemData hoe = EquipHoe(37f, -46f, 3);
+            Vector3 at = StandWithoutHoe(-40f, 150f);
+            // Each level's [Hoe.Level N] ingredients, crafted at the workbench level it asks (capped at 5).
+            string[][] ingredients =
+            {
+                new[] { "Wood 5", "Stone 2" }, new[] { "Wood 1", "Stone 1" }, new[] { "Wood 2", "Stone 2" },
+                new[] { "FineWood 10", "Bronze 3" }, new[] { "FineWood 15", "Iron 5" }, new[] { "FineWood 20", "BlackMetal 10" },
+            };
             try
             {
-                Assert.Contains("no piece", _host.Run("select voxel_carver_carve"));
-                hoe.m_quality = 4;
-                player.UpdateAvailablePiecesList();
-                Assert.Contains("selected", _host.Run("select voxel_carver_carve"));
-                Assert.Contains("no piece", _host.Run("select voxel_carver_add"));
-
-                // The recipe asks each level's [Hoe.Level N] ingredients at its workbench level (capped at 5).
-                Recipe recipe = ObjectDB.instance.GetRecipe(hoe);
-                Assert.Equal(HoeProgression.LevelCount, hoe.m_shared.m_maxQuality);
-                string[] expected = { "Wood:5 Stone:2", "Wood:1 Stone:1", "Wood:2 Stone:2", "FineWood:10 Bronze:3", "FineWood:15 Iron:5", "FineWood:20 BlackMetal:10" };
-                for (int quality = 1; quality <= 6; quality++)
+                _host.Run("spawn piece_workbench");
+                for (int level = 1; level <= 6; level++)
                 {
-                    string asked = "";
-                    foreach (Piece.Requirement requirement in recipe.m_resources)
-                        if (requirement.GetAmount(quality) > 0) asked += " " + requirement.m_resItem.name + ":" + requirement.GetAmount(quality);
-                    Assert.Equal(expected[quality - 1], asked.Trim());
-                    Assert.Equal("$piece_workbench", recipe.GetRequiredStation(quality).m_name);
-                    Assert.Equal(System.Math.Min(quality, 5), recipe.GetRequiredStationLevel(quality));
+                    if (level >= 2 && level <= 5) _host.Run("spawn piece_workbench_ext" + (level - 1));
+                    PickUp(at, ingredients[level - 1]);
+                    Assert.Contains("crafted Hoe quality " + level, _host.Run("craft Hoe"));
+                    // The craft took exactly that level's ingredients.
+                    Assert.Equal(0, Materials(player));
+                    if (level == 1) _host.Run("equip Hoe");
+                    Assert.Equal(level >= 4, _host.Run("select voxel_carver_carve").Contains("[Host] selected"));
+                    Assert.Equal(level >= 5, _host.Run("select voxel_carver_add").Contains("[Host] selected"));
                 }
+                Assert.Contains("already at its maximum quality 6", _host.Run("craft Hoe"));
+
+                // Add takes its Stone:2 from the inventory.
+                PickUp(at, "Stone 2");
+                Assert.Equal(2, player.m_inventory.CountItems("$item_stone"));
+                Vector3 addAt = Aim(at.x - 6f, at.z);
+                float before = Ground(addAt);
+                _host.Run("place");
+                _host.Until(() => Ground(addAt) > before + 0.5f, 600, "no add under the aim", 10);
+                Assert.Equal(0, player.m_inventory.CountItems("$item_stone"));
             }
             finally
             {
-                hoe.m_quality = 1;
-                player.UpdateAvailablePiecesList();
+                CleanUpCrafting(player);
             }
+        }
+
+        [Fact]
+        public void HoeUpgradeIsRefusedWithoutItsStationLevelMaterialsOrStation()
+        {
+            Player player = Player.m_localPlayer;
+            Vector3 at = StandWithoutHoe(40f, 150f);
+            _host.Run("equip Hoe");
+            ItemDrop.ItemData hoe = player.GetRightItem();
+            try
+            {
+                // Quality 2 asks Wood:1, Stone:1 at workbench level 2.
+                _host.Run("spawn piece_workbench");
+                PickUp(at, "Wood 1");
+                Assert.Contains("needs station level 2, $piece_workbench is level 1", _host.Run("craft Hoe"));
+                _host.Run("spawn piece_workbench_ext1");
+                Assert.Contains("requirements missing for Hoe quality 2", _host.Run("craft Hoe"));
+                PickUp(at, "Stone 1");
+                _host.Run("goto", HostFixture.Surface(at.x, at.z - 30f));
+                Assert.Contains("no $piece_workbench in range", _host.Run("craft Hoe"));
+                Assert.Equal(1, hoe.m_quality);
+                Assert.Equal(2, Materials(player));
+
+                _host.Run("goto", at);
+                Assert.Contains("crafted Hoe quality 2", _host.Run("craft Hoe"));
+            }
+            finally
+            {
+                CleanUpCrafting(player);
+            }
+        }
+
+        private static readonly string[] MaterialNames = { "$item_wood", "$item_stone", "$item_finewood", "$item_bronze", "$item_iron", "$item_blackmetal" };
+
+        private static int Materials(Player player) => MaterialNames.Sum(name => player.m_inventory.CountItems(name));
+
+        // Stands the player at (x, z), facing north, with no Hoe in the inventory.
+        private Vector3 StandWithoutHoe(float x, float z)
+        {
+            Vector3 at = HostFixture.Surface(x, z);
+            _host.Run("goto", at);
+            _host.Run("look", at + Vector3.forward * 10f);
+            Player player = Player.m_localPlayer;
+            player.m_inventory.RemoveItem("$item_hoe", player.m_inventory.CountItems("$item_hoe"));
+            return at;
+        }
+
+        // Spawns the items behind the player, steps onto them so they are picked up, and comes back.
+        private void PickUp(Vector3 at, params string[] spawns)
+        {
+            _host.Run("look", at - Vector3.forward * 10f);
+            foreach (string spawn in spawns) _host.Run("spawn " + spawn);
+            _host.Run("goto", HostFixture.Surface(at.x, at.z - 2f));
+            _host.Run("goto", at);
+            _host.Run("look", at + Vector3.forward * 10f);
+        }
+
+        // The stations go, the materials are dropped, and the held Hoe is back at quality 1.
+        private static void CleanUpCrafting(Player player)
+        {
+            foreach (CraftingStation station in CraftingStation.s_allStations.ToArray()) ZNetScene.instance.Destroy(station.gameObject);
+            foreach (StationExtension extension in StationExtension.s_allExtensions.ToArray()) ZNetScene.instance.Destroy(extension.gameObject);
+            foreach (string name in MaterialNames) player.m_inventory.RemoveItem(name, player.m_inventory.CountItems(name));
+            if (player.GetRightItem() != null) player.GetRightItem().m_quality = 1;
+            player.UpdateAvailablePiecesList();
         }
 
         // Stands the player at (x, z) with the Hoe at that quality.
