@@ -91,7 +91,7 @@ namespace Ralderix.Tests.Jobs
         public void HoeCraftedLevelByLevelAtTheWorkbenchUnlocksCarveThenAdd()
         {
             Player player = Player.m_localPlayer;
-            Vector3 at = StandWithoutHoe(-40f, 150f);
+            Vector3 at = StandEmptyHanded(-40f, 150f);
             // Each level's [Hoe.Level N] ingredients, crafted at the workbench level it asks (capped at 5).
             string[][] ingredients =
             {
@@ -133,7 +133,7 @@ namespace Ralderix.Tests.Jobs
         public void HoeUpgradeIsRefusedWithoutItsStationLevelMaterialsOrStation()
         {
             Player player = Player.m_localPlayer;
-            Vector3 at = StandWithoutHoe(40f, 150f);
+            Vector3 at = StandEmptyHanded(40f, 150f);
             _host.Run("equip Hoe");
             ItemDrop.ItemData hoe = player.GetRightItem();
             try
@@ -163,14 +163,14 @@ namespace Ralderix.Tests.Jobs
 
         private static int Materials(Player player) => MaterialNames.Sum(name => player.m_inventory.CountItems(name));
 
-        // Stands the player at (x, z), facing north, with no Hoe in the inventory.
-        private Vector3 StandWithoutHoe(float x, float z)
+        // Stands the player at (x, z), facing north, with an empty inventory (other tests' loot may
+        // have been picked up).
+        private Vector3 StandEmptyHanded(float x, float z)
         {
             Vector3 at = HostFixture.Surface(x, z);
             _host.Run("goto", at);
             _host.Run("look", at + Vector3.forward * 10f);
-            Player player = Player.m_localPlayer;
-            player.m_inventory.RemoveItem("$item_hoe", player.m_inventory.CountItems("$item_hoe"));
+            Player.m_localPlayer.m_inventory.m_inventory.Clear();
             return at;
         }
 
@@ -194,10 +194,11 @@ namespace Ralderix.Tests.Jobs
             player.UpdateAvailablePiecesList();
         }
 
-        // Stands the player at (x, z) with the Hoe at that quality.
+        // Stands the player at (x, z) with the Hoe at that quality and nothing else.
         private ItemDrop.ItemData EquipHoe(float x, float z, int quality)
         {
             _host.Run("goto", x, WorldGenerator.instance.GetHeight(x, z) + 0.5f, z);
+            Player.m_localPlayer.m_inventory.m_inventory.Clear();
             _host.Run("equip Hoe");
             ItemDrop.ItemData hoe = Player.m_localPlayer.GetRightItem();
             hoe.m_quality = quality;
