@@ -25,7 +25,7 @@ internal static class DumpCommands
 
         new Terminal.ConsoleCommand("voxel_skin", "[Ralderix] voxel-skin the zone you are standing in (other skinned zones stay)",
             args => args.Context.AddString(VoxelZone.SkinCurrent()));
-        new Terminal.ConsoleCommand("voxel_unskin", "[Ralderix] restore vanilla terrain on the zone you are standing in (AutoSkin re-skins it next frame unless [Voxelization] AutoSkin=false)",
+        new Terminal.ConsoleCommand("voxel_unskin", "[Ralderix] restore vanilla terrain on the zone you are standing in (AutoSkin re-skins it next frame unless [Debug] AutoSkin=false)",
             args => args.Context.AddString(VoxelZone.UnskinCurrent()));
         new Terminal.ConsoleCommand("voxel_report", "[Ralderix] per-zone voxel/mesh breakdown", args => args.Context.AddString(VoxelZone.Report()));
         new Terminal.ConsoleCommand("voxel_weather",

@@ -792,7 +792,7 @@ namespace Ralderix.Unity
             // With auto-skin on, ownership follows player proximity again on the next frame.
             return string.Format("voxel_unskin: restored vanilla terrain on zone at {0}", zonePos) +
                 (Plugin.AutoSkinEnabled
-                    ? " — AutoSkin will re-skin it next frame (set [Voxelization] AutoSkin=false for manual control)"
+                    ? " — AutoSkin will re-skin it next frame (set [Debug] AutoSkin=false for manual control)"
                     : "");
         }
 
