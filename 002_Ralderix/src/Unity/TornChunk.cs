@@ -9,7 +9,7 @@ namespace Ralderix.Unity
     // A detached chunk of a destroyed piece in flight or at rest.
     // Self-contained: the spawning peer compresses the chunk blob and ships it
     // as a ZDO property; every client rebuilds the same mesh + collider
-    // locally. No chunk keys, nothing on disk.
+    // locally. No chunk keys, no files of its own: the ZDO is saved with the world.
     internal sealed class TornChunk : MonoBehaviour
     {
         internal const string PrefabName = "voxelterrain_tornchunk";

@@ -36,8 +36,8 @@ namespace Jotunn.Managers
             Instance._container = null;
         }
 
-        // A placeholder cube prefab (MeshFilter, MeshRenderer, BoxCollider) with a ZNetView; null
-        // when a prefab of that name exists already.
+        // A placeholder cube prefab (MeshFilter, MeshRenderer, BoxCollider) with a persistent
+        // ZNetView; null when a prefab of that name exists already.
         public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
         {
             if (Cache.GetPrefab<GameObject>(name) != null)
@@ -48,7 +48,7 @@ namespace Jotunn.Managers
             GameObject prefab = GameObject.CreatePrimitive(PrimitiveType.Cube);
             prefab.name = name;
             prefab.transform.SetParent(PrefabContainer.transform, false);
-            if (addZNetView) prefab.AddComponent<ZNetView>();
+            if (addZNetView) prefab.AddComponent<ZNetView>().m_persistent = true;
             return prefab;
         }
 

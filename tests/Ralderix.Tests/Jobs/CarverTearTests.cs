@@ -121,6 +121,37 @@ namespace Ralderix.Tests.Jobs
         }
 
         [Fact]
+        public void TornChunkIsSavedAndRebuiltFromItsPayloadAfterRestart()
+        {
+            AimTearAt(323f, -171f);
+            var existing = Chunks();
+            try
+            {
+                _host.Run("hold Attack");
+                ZDO zdo = NewChunk(existing).GetComponent<ZNetView>().GetZDO();
+                ZDOID id = zdo.m_uid;
+                byte[] payload = zdo.GetByteArray(TornChunk.PayloadHash);
+                long spawnTime = zdo.GetLong(ZDOVars.s_spawnTime, 0L);
+                _host.Run("save");
+                _host.Session.Stop();
+                _host.Session.Start();
+
+                TornChunk restored = null;
+                _host.Until(() => (restored = Chunks().FirstOrDefault(c => c.GetComponent<ZNetView>().GetZDO()?.m_uid == id)) != null,
+                    600, "the torn chunk did not come back");
+                Assert.True(restored.IsPayloadReady, "the restored chunk was not rebuilt from its payload");
+                Assert.Equal(payload, restored.GetComponent<ZNetView>().GetZDO().GetByteArray(TornChunk.PayloadHash));
+                Assert.Equal(SolidCount(restored) * Plugin.TearChunkMassPerVoxel, restored.GetComponent<Rigidbody>().mass, 3);
+                Assert.Same(restored.GetComponent<MeshFilter>().sharedMesh, restored.GetComponent<MeshCollider>().sharedMesh);
+                Assert.Equal(spawnTime, restored.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_spawnTime, 0L));
+            }
+            finally
+            {
+                CleanUp(existing);
+            }
+        }
+
+        [Fact]
         public void TearTestSpawnsASyntheticChunk()
         {
             var existing = Chunks();
