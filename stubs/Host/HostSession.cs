@@ -220,8 +220,12 @@ namespace Host
         public void Save()
         {
             Game.instance?.SavePlayerProfile(true);
+            string file = Path.Combine(SaveFolder, "worlds", WorldName + ".db");
+            DateTime written = File.GetLastWriteTimeUtc(file);
             ZNet.instance?.SaveWorld(true);
-            Print("[Host] saved world " + WorldName + " to " + Path.Combine(SaveFolder, "worlds"));
+            Print(File.GetLastWriteTimeUtc(file) != written
+                ? "[Host] saved world " + WorldName + " to " + Path.Combine(SaveFolder, "worlds")
+                : "[Host] world " + WorldName + " not saved: " + file + " stayed as it was");
         }
 
         /// <summary>
