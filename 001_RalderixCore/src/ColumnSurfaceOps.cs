@@ -7,8 +7,10 @@ namespace Ralderix.Core
     /// Each column inside the disc (or square) moves its top surface, found between yLo and yHi,
     /// to a target height the way a heightmap edit would: lowering rewrites solid voxels upward
     /// from the target until the first air, raising rewrites air voxels downward from the target
-    /// until the first solid. Overhangs and caves beyond those runs are never rewritten; their
-    /// solid voxels are recorded in the protection set. Units and clip follow
+    /// until the first solid. That first air (or solid) voxel also takes the target's density,
+    /// keeping its kind, when it is the target's other neighbour, so the surface reaches the
+    /// target. Overhangs and caves beyond those runs are never rewritten; their solid voxels are
+    /// recorded in the protection set. Units and clip follow
     /// <see cref="SdfOps"/>. Each op returns the span it changed.
     /// </summary>
     public static class ColumnSurfaceOps
@@ -102,11 +104,26 @@ namespace Ralderix.Core
         private static VoxelBounds MoveTop(VoxelField field, int x, int z, float top, float target,
             int yLo, int yHi, ColumnRewriteProtection protection)
         {
-            if (target < top)
-                return HeightFieldVoxelizer.LowerColumnUntilAir(field, x, z, target, yHi, protection);
-            if (target > top)
-                return HeightFieldVoxelizer.RaiseColumnUntilSolid(field, x, z, target, yLo, protection);
-            return default;
+            if (target == top) return default;
+            bool lowering = target < top;
+            VoxelBounds moved = lowering
+                ? HeightFieldVoxelizer.LowerColumnUntilAir(field, x, z, target, yHi, protection)
+                : HeightFieldVoxelizer.RaiseColumnUntilSolid(field, x, z, target, yLo, protection);
+            // The crossing lies between the voxels just below and just above the target. When the
+            // run stopped at one of them (the first air above a lowering, the first solid below a
+            // raise), that one still holds the old top's density and gets the target's.
+            int below = (int)Math.Floor(target);
+            var beyond = new Int3(x, lowering ? below + 1 : below, z);
+            var near = new Int3(x, lowering ? below : below + 1, z);
+            sbyte current = field.Get(beyond);
+            sbyte density = HeightFieldVoxelizer.ColumnDensity(target, beyond.Y);
+            bool inside = Density.IsInside(current);
+            if (current == density || Density.IsInside(density) != inside
+                || Density.IsInside(field.Get(near)) == inside)
+                return moved;
+            field.Set(beyond, density);
+            moved.Include(beyond);
+            return moved;
         }
     }
 }

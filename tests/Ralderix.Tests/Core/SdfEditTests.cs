@@ -117,6 +117,20 @@ namespace Ralderix.Tests.Core
             Assert.Equal(10f, TestTerrain.Top(_field, 5, 0));
         }
 
+        [Theory]
+        [InlineData(10.9f, 10.5f)]
+        [InlineData(10.3f, 10.6f)]
+        public void ColumnLevelWithinOneVoxelReachesItsTarget(float height, float plane)
+        {
+            VoxelField field = TestTerrain.Field(height);
+
+            ColumnSurfaceOps.ApplyLevel(field, Center, 3f, plane, false, TestTerrain.Owned, 0, 40,
+                new ColumnRewriteProtection(), null);
+
+            Assert.Equal(plane, TestTerrain.Top(field, 0, 0), 2);
+            Assert.Equal(height, TestTerrain.Top(field, 5, 0), 2);
+        }
+
         [Fact]
         public void ColumnSmoothBlendsTopsTowardThePlaneByDistance()
         {
