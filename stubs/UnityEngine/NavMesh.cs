@@ -218,10 +218,10 @@ namespace UnityEngine.AI
             return a + ab * (vb * denom) + ac * (vc * denom);
         }
 
-        // A* over the triangles (neighbours share an edge) and the links (which join the triangles
-        // nearest their two ends). Corners are the path's edge crossings, straightened where the
-        // straight line stays on the mesh. An unreachable target gives a partial path to the
-        // reachable point nearest to it.
+        // A* over the triangles (neighbours share an edge within one added NavMeshData; separate
+        // data join only through links, which join the triangles nearest their two ends). Corners
+        // are the path's edge crossings, straightened where the straight line stays on the mesh.
+        // An unreachable target gives a partial path to the reachable point nearest to it.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) =>
             FindPath(sourcePosition, targetPosition, filter.agentTypeID, filter.areaMask, path);
 
@@ -315,9 +315,9 @@ namespace UnityEngine.AI
             m_Version = NavMesh.s_Version;
             m_Triangles.Clear();
             m_Edges.Clear();
-            var byEdge = new Dictionary<((long, long, long), (long, long, long)), List<int>>();
             foreach (NavMesh.Placed placed in NavMesh.Placements(agentTypeID, areaMask))
             {
+                var byEdge = new Dictionary<((long, long, long), (long, long, long)), List<int>>();
                 for (int i = 0; i < placed.Data.triangleCount; i++)
                 {
                     placed.Data.GetTriangle(i, out Vector3 a, out Vector3 b, out Vector3 c);

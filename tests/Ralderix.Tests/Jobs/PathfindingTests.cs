@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Ralderix.Unity;
@@ -55,6 +56,13 @@ namespace Ralderix.Tests.Jobs
             var atEdge = west.m_links1.Select(link => link.Key).Where(key => Mathf.Abs(key.x - 160f) < 0.01f && Mathf.Abs(key.z - Z) < 1f).ToList();
             Assert.Contains(atEdge, key => Mathf.Abs(key.y - tunnelFloor) < 0.5f);
             Assert.Contains(atEdge, key => key.y > surface - 2f);
+
+            // A creature in the tunnel east of the edge finds its way west across it, which
+            // separate tiles cross only through the floor's link.
+            var path = new List<Vector3>();
+            Assert.True(pathfinding.GetPath(new Vector3(162f, tunnelFloor + 1f, Z), new Vector3(156f, tunnelFloor + 1f, Z), path, Humanoid, true), "no path across the edge");
+            Assert.True(path[0].x > 160f && path[path.Count - 1].x < 160f, "the path runs " + path[0] + " to " + path[path.Count - 1]);
+            Assert.All(path, corner => Assert.True(corner.y < surface - 2f, "the path leaves the tunnel at " + corner));
         }
 
         [Fact]
