@@ -8,7 +8,8 @@ namespace Ralderix.Core
     /// The torn-chunk payload, little-endian: the magic "VTCB", a version byte (1), the grid
     /// dims (3 × int32), the chunk-local origin of cell (0, 0, 0) (3 × float32), the voxel size
     /// (float32) and the packed RGBA colour (uint32) make the 37-byte header; then one density
-    /// byte per cell, x fastest. TryRead refuses anything damaged or inconsistent.
+    /// byte per cell, x fastest. TryRead steps over the colour and refuses anything damaged or
+    /// inconsistent.
     /// </summary>
     public static class ChunkBlob
     {
@@ -70,7 +71,6 @@ namespace Ralderix.Core
                 BinaryPrimitives.ReadSingleLittleEndian(span.Slice(21)),
                 BinaryPrimitives.ReadSingleLittleEndian(span.Slice(25)));
             float voxelSize = BinaryPrimitives.ReadSingleLittleEndian(span.Slice(29));
-            uint rgba = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(33));
             if (!float.IsFinite(origin.X) || !float.IsFinite(origin.Y) || !float.IsFinite(origin.Z)
                 || !float.IsFinite(voxelSize) || voxelSize <= 0f)
                 return false;
@@ -84,7 +84,7 @@ namespace Ralderix.Core
                 if (Density.IsInside(density)) solid++;
                 densities[i] = density;
             }
-            data = new ChunkBlobData(dims, origin, voxelSize, rgba, solid, densities);
+            data = new ChunkBlobData(dims, origin, voxelSize, solid, densities);
             return true;
         }
     }

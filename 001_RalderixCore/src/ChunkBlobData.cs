@@ -5,13 +5,12 @@ namespace Ralderix.Core
     {
         private readonly sbyte[] _densities;
 
-        internal ChunkBlobData(Int3 dims, Float3 localOrigin, float voxelSize, uint rgba,
-            int solidCount, sbyte[] densities)
+        internal ChunkBlobData(Int3 dims, Float3 localOrigin, float voxelSize, int solidCount,
+            sbyte[] densities)
         {
             Dims = dims;
             LocalOrigin = localOrigin;
             VoxelSize = voxelSize;
-            Rgba = rgba;
             SolidCount = solidCount;
             _densities = densities;
         }
@@ -23,9 +22,6 @@ namespace Ralderix.Core
         public Float3 LocalOrigin { get; }
 
         public float VoxelSize { get; }
-
-        /// <summary>Red in the high byte, alpha in the low byte.</summary>
-        public uint Rgba { get; }
 
         /// <summary>Number of inside (solid) cells.</summary>
         public int SolidCount { get; }

@@ -28,7 +28,5 @@ public readonly struct Float3
         float length = Length();
         return length > 0f ? this * (1f / length) : new Float3(0f, 0f, 0f);
     }
-
-    public override string ToString() { return $"({X}, {Y}, {Z})"; }
 }
 }

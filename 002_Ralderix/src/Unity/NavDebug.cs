@@ -13,9 +13,9 @@ namespace Ralderix.Unity
     /// </summary>
     internal static class NavDebug
     {
-        enum Kind { Snap, EdgeBuild, LinkRefresh, Poke }
+        private enum Kind { Snap, EdgeBuild, LinkRefresh, Poke }
 
-        struct Event
+        private struct Event
         {
             internal Kind Kind;
             internal float Time;
@@ -28,15 +28,15 @@ namespace Ralderix.Unity
             internal float Value;
         }
 
-        const int RecentCapacity = 24;
-        static readonly Event[] s_recent = new Event[RecentCapacity];
-        static int s_recentNext;
-        static int s_recentCount;
+        private const int RecentCapacity = 24;
+        private static readonly Event[] s_recent = new Event[RecentCapacity];
+        private static int s_recentNext;
+        private static int s_recentCount;
 
-        static int s_snaps, s_snapsAnchored;
-        static int s_edgeBuilds, s_edgeStitchPoints, s_edgeLinks;
-        static int s_linkRefreshes, s_eastRefreshed, s_northRefreshed;
-        static int s_pokes, s_pokedTiles, s_pokesDuringBuild;
+        private static int s_snaps, s_snapsAnchored;
+        private static int s_edgeBuilds, s_edgeStitchPoints, s_edgeLinks;
+        private static int s_linkRefreshes, s_eastRefreshed, s_northRefreshed;
+        private static int s_pokes, s_pokedTiles, s_pokesDuringBuild;
 
         /// <summary>An endpoint embedded in solid voxel, snapped to a same-level sample or failed.</summary>
         internal static void RecordEmbeddedEndpointSnap(Vector3 requested, bool anchored, Vector3 result)
@@ -78,9 +78,9 @@ namespace Ralderix.Unity
                 Count0 = poked, Flag0 = buildInProgress });
         }
 
-        static void Add(Event entry)
+        private static void Add(Event entry)
         {
-            entry.Time = UnityEngine.Time.time;
+            entry.Time = Time.time;
             s_recent[s_recentNext] = entry;
             s_recentNext = (s_recentNext + 1) % RecentCapacity;
             if (s_recentCount < RecentCapacity) s_recentCount++;
@@ -152,7 +152,7 @@ namespace Ralderix.Unity
             return sb.ToString();
         }
 
-        static string VoxelState(Vector3 point)
+        private static string VoxelState(Vector3 point)
         {
             if (!VoxelZone.HasActiveColumn(point)) return "unskinned";
             bool solid;
@@ -160,7 +160,7 @@ namespace Ralderix.Unity
             return solid ? "embedded in voxel" : "voxel air";
         }
 
-        static string NavMeshState(Vector3 point, Pathfinding.AgentSettings settings)
+        private static string NavMeshState(Vector3 point, Pathfinding.AgentSettings settings)
         {
             if (settings == null) return "? (no agent settings)";
             var filter = new NavMeshQueryFilter { agentTypeID = settings.m_build.agentTypeID, areaMask = settings.m_areaMask };
@@ -168,7 +168,7 @@ namespace Ralderix.Unity
             return Format("{0:F2} m off, dy {1:F2}", hit.distance, hit.position.y - point.y);
         }
 
-        static string Recorded()
+        private static string Recorded()
         {
             var sb = new StringBuilder();
             sb.Append(Format("  recorded: {0} embedded snap(s) ({1} anchored, {2} failed); ",
@@ -209,9 +209,9 @@ namespace Ralderix.Unity
             return sb.ToString();
         }
 
-        static string V(Vector3 v) => Format("({0:F1}, {1:F1}, {2:F1})", v.x, v.y, v.z);
+        private static string V(Vector3 v) => Format("({0:F1}, {1:F1}, {2:F1})", v.x, v.y, v.z);
 
-        static string Format(string format, params object[] args) =>
+        private static string Format(string format, params object[] args) =>
             string.Format(CultureInfo.InvariantCulture, format, args);
     }
 }

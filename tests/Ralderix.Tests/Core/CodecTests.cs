@@ -163,7 +163,6 @@ namespace Ralderix.Tests.Core
             Assert.Equal(grid.Dims, data.Dims);
             Assert.Equal(new Float3(-1.5f, 2f, 0.25f), data.LocalOrigin);
             Assert.Equal(0.5f, data.VoxelSize);
-            Assert.Equal(0x11223344u, data.Rgba);
             Assert.Equal(2, data.SolidCount);
             Assert.Equal(-60 / 127f, data.ToSdfSamples()[3 + grid.Dims.X * (3 + grid.Dims.Y * 4)]);
             Assert.False(ChunkBlob.TryRead(Truncated(raw), out _));
