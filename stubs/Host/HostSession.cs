@@ -269,11 +269,11 @@ namespace Host
                 Print("[Host] saved the player profile; the server saves the world");
                 return;
             }
-            string file = Path.Combine(SaveFolder, "worlds", WorldName + ".db");
+            string file = ZNet.m_world.GetDBPath();
             DateTime written = File.GetLastWriteTimeUtc(file);
             ZNet.instance?.SaveWorld(true);
             Print(File.GetLastWriteTimeUtc(file) != written
-                ? "[Host] saved world " + WorldName + " to " + Path.Combine(SaveFolder, "worlds")
+                ? "[Host] saved world " + WorldName + " to " + Path.GetDirectoryName(file)
                 : "[Host] world " + WorldName + " not saved: " + file + " stayed as it was");
         }
 
