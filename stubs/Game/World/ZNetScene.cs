@@ -71,8 +71,9 @@ public class ZNetScene : MonoBehaviour
 
     void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
-        foreach (ZDO zdo in currentNearObjects) if (!m_instances.ContainsKey(zdo)) CreateObject(zdo);
-        foreach (ZDO zdo in currentDistantObjects) if (!m_instances.ContainsKey(zdo)) CreateObject(zdo);
+        // A ZDO queued for destruction is not instantiated again.
+        foreach (ZDO zdo in currentNearObjects) if (!m_instances.ContainsKey(zdo) && !ZDOMan.instance.m_destroySendList.Contains(zdo.m_uid)) CreateObject(zdo);
+        foreach (ZDO zdo in currentDistantObjects) if (!m_instances.ContainsKey(zdo) && !ZDOMan.instance.m_destroySendList.Contains(zdo.m_uid)) CreateObject(zdo);
     }
 
     /// <summary>Instantiates the ZDO's prefab; its ZNetView adopts the ZDO instead of making a new one.</summary>
