@@ -71,10 +71,12 @@ public class ZNetScene : MonoBehaviour
 
     void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
-        // A ZDO queued for destruction is not instantiated again.
-        foreach (ZDO zdo in currentNearObjects) if (!m_instances.ContainsKey(zdo) && !ZDOMan.instance.m_destroySendList.Contains(zdo.m_uid)) CreateObject(zdo);
-        foreach (ZDO zdo in currentDistantObjects) if (!m_instances.ContainsKey(zdo) && !ZDOMan.instance.m_destroySendList.Contains(zdo.m_uid)) CreateObject(zdo);
+        foreach (ZDO zdo in currentNearObjects) if (NeedsInstance(zdo)) CreateObject(zdo);
+        foreach (ZDO zdo in currentDistantObjects) if (NeedsInstance(zdo)) CreateObject(zdo);
     }
+
+    // A ZDO without an instance gets one, unless it is queued for destruction.
+    bool NeedsInstance(ZDO zdo) => !m_instances.ContainsKey(zdo) && !ZDOMan.instance.m_destroySendList.Contains(zdo.m_uid);
 
     /// <summary>Instantiates the ZDO's prefab; its ZNetView adopts the ZDO instead of making a new one.</summary>
     public GameObject CreateObject(ZDO zdo)
