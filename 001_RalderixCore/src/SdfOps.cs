@@ -52,8 +52,8 @@ namespace Ralderix.Core
         {
             float d = (p - centerVoxels).Length() - radiusVoxels;
             if (noise.Any)
-                d += noise.Amplitude * ValueNoise(p.X / NoiseWavelength,
-                    p.Y / NoiseWavelength, p.Z / NoiseWavelength, noise.Seed);
+                d += noise.Amplitude * (2f * ValueNoise(p.X / NoiseWavelength,
+                    p.Y / NoiseWavelength, p.Z / NoiseWavelength, noise.Seed) - 1f);
             return d;
         }
 

@@ -753,12 +753,20 @@ namespace Ralderix.Core {
             int firstBrickZ = originZ >> 4;
             int endBrickZ =
                 (originZ + width - 1) >> 4;
+            // The bricks holding the edge bands: the near band ends at origin + reach - 1, the far
+            // one starts at origin + width - reach, and either may span more than one brick.
+            int nearEndX = (originX + reach - 1) >> 4;
+            int farStartX = (originX + width - reach) >> 4;
+            int nearEndZ = (originZ + reach - 1) >> 4;
+            int farStartZ = (originZ + width - reach) >> 4;
             foreach (KeyValuePair<Int3, Brick> entry in field.Bricks)
             {
                 Int3 coord = entry.Key;
                 bool onEdge =
-                    coord.X == firstBrickX || coord.X == endBrickX ||
-                    coord.Z == firstBrickZ || coord.Z == endBrickZ;
+                    (coord.X >= firstBrickX && coord.X <= nearEndX) ||
+                    (coord.X >= farStartX && coord.X <= endBrickX) ||
+                    (coord.Z >= firstBrickZ && coord.Z <= nearEndZ) ||
+                    (coord.Z >= farStartZ && coord.Z <= endBrickZ);
                 if (onEdge)
                     _bricks.Add(coord, entry.Value.ShareForCopyOnWrite());
             }

@@ -44,6 +44,8 @@ namespace Ralderix.Unity
 			// propagates to the caller.
 			try { requestId = client.Submit(intent); }
 			catch (System.Exception exception) when (exception is System.ArgumentException || exception is System.InvalidOperationException) { failure = label + ": " + exception.Message; return false; }
+			// Operations pending on a previous transport complete with an unknown result, as in Tick.
+			if (s_client != client) Reset(s_client);
 			s_client = client;
 			// Add throws on a repeated id, so this depends on Submit returning unique request ids.
 			s_pending.Add(requestId, new PendingOperation {

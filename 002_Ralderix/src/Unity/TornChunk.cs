@@ -38,6 +38,7 @@ namespace Ralderix.Unity
         private Rigidbody _body;
         private ZSyncTransform _zsync;
         private Mesh _mesh;
+        private Mesh _colliderMesh;
         private Material _material;
         // Replicated properties are untrusted, so every rebuild re-runs the
         // bounded-gzip and chunk-blob parses.
@@ -537,6 +538,10 @@ namespace Ralderix.Unity
                 // so they are destroyed explicitly here.
                 UnityEngine.Object.Destroy(_mesh);
             }
+            if (_colliderMesh != null)
+            {
+                UnityEngine.Object.Destroy(_colliderMesh);
+            }
             if (_material != null)
             {
                 UnityEngine.Object.Destroy(_material);
@@ -586,6 +591,7 @@ namespace Ralderix.Unity
             BoxUvMapper.Result mapped = BoxUvMapper.Map(raw);
 
             var vertices = new List<Vector3>(mapped.Vertices.Count);
+            var exactVertices = new List<Vector3>(mapped.Vertices.Count);
             var normals = new List<Vector3>(mapped.Vertices.Count);
             var colors = new List<Color32>(mapped.Vertices.Count);
             var uvs = new List<Vector2>(mapped.Vertices.Count);
@@ -597,6 +603,7 @@ namespace Ralderix.Unity
                 Float3 v = mapped.Vertices[i];
                 Float3 n = mapped.Normals[i];
                 // Render-time visual inflation only; collider stays exact.
+                exactVertices.Add(new Vector3(v.X, v.Y, v.Z));
                 vertices.Add(new Vector3(v.X, v.Y, v.Z) * VisualInflation);
                 normals.Add(new Vector3(n.X, n.Y, n.Z));
                 colors.Add(white);
@@ -629,7 +636,10 @@ namespace Ralderix.Unity
             collider.convex = true;
             // Unity only lets a non-kinematic Rigidbody collide through a MeshCollider that is
             // convex.
-            collider.sharedMesh = _mesh;
+            _colliderMesh = new Mesh { name = PrefabName };
+            _colliderMesh.SetVertices(exactVertices);
+            _colliderMesh.SetTriangles(mapped.Triangles, 0);
+            collider.sharedMesh = _colliderMesh;
 
             _solidCount = data.SolidCount;
             float perVoxel = Mathf.Clamp(Plugin.TearChunkMassPerVoxel, MinMassPerVoxel, MaxMassPerVoxel);

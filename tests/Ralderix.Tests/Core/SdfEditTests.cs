@@ -22,6 +22,26 @@ namespace Ralderix.Tests.Core
         }
 
         [Fact]
+        public void NoiseMovesASphereBoundaryBothInAndOut()
+        {
+            var noise = new SdfOps.SphereNoise(1.5f, 7);
+            int bulged = 0, shrunk = 0;
+            for (int z = -6; z <= 6; z++)
+                for (int y = -6; y <= 6; y++)
+                    for (int x = -6; x <= 6; x++)
+                    {
+                        var p = new Float3(x, y, z);
+                        float distance = p.Length();
+                        float sdf = SdfOps.SphereSdf(p, new Float3(0f, 0f, 0f), 4f, noise);
+                        if (sdf < 0f && distance > 4f) bulged++;
+                        if (sdf > 0f && distance < 4f) shrunk++;
+                    }
+
+            Assert.True(bulged > 0, "the noisy sphere never bulges");
+            Assert.True(shrunk > 0, "the noisy sphere never shrinks");
+        }
+
+        [Fact]
         public void AddFillsTheSphereAboveGround()
         {
             SdfOps.ApplySphere(_field, new Float3(0f, 13f, 0f), 2f, carve: false, TestTerrain.Owned);

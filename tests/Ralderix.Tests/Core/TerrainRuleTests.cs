@@ -45,6 +45,20 @@ namespace Ralderix.Tests.Core
             Assert.Empty(new IslandDetector().FindDetached(_field, TestTerrain.Owned));
         }
 
+        [Fact]
+        public void StoredBricksOverrideTheFloorRule()
+        {
+            int floorTop = _field.Floor.Y - 1;
+            for (int y = floorTop; y <= 20; y++) _field.Set(new Int3(0, y, 0), 127);
+            Assert.Equal(floorTop - 1, _field.SolidScanCeiling(0, 0, floorTop - 20));
+
+            // An apron whose edge band reaches past its outermost bricks still reads their edits.
+            _field.Set(new Int3(-14, 30, 0), -127);
+            var apron = new VoxelBoundaryApron(_field, -32, -32, 64, 20);
+            Assert.True(apron.TryGet(new Int3(-14, 30, 0), out sbyte density));
+            Assert.Equal(-127, density);
+        }
+
         [Theory]
         [InlineData(1, 1, 5)]
         [InlineData(2, 0, 10)]

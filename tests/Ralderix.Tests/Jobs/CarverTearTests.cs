@@ -43,7 +43,8 @@ namespace Ralderix.Tests.Jobs
                 Assert.Equal(mapped.U[widest] * Plugin.TearChunkTextureRepeatsPerMeter, mesh.uv[widest].x, 4);
                 MeshCollider collider = chunk.GetComponent<MeshCollider>();
                 Assert.True(collider.convex);
-                Assert.Same(mesh, collider.sharedMesh);
+                Assert.Equal(mesh.triangles, collider.sharedMesh.triangles);
+                Assert.Equal(mapped.Vertices[widest].X, collider.sharedMesh.vertices[widest].x, 4);
                 Assert.Equal("Custom/StaticRock", chunk.GetComponent<MeshRenderer>().sharedMaterial.shader.name);
             }
             finally
@@ -142,7 +143,7 @@ namespace Ralderix.Tests.Jobs
                 Assert.True(restored.IsPayloadReady, "the restored chunk was not rebuilt from its payload");
                 Assert.Equal(payload, restored.GetComponent<ZNetView>().GetZDO().GetByteArray(TornChunk.PayloadHash));
                 Assert.Equal(SolidCount(restored) * Plugin.TearChunkMassPerVoxel, restored.GetComponent<Rigidbody>().mass, 3);
-                Assert.Same(restored.GetComponent<MeshFilter>().sharedMesh, restored.GetComponent<MeshCollider>().sharedMesh);
+                Assert.Equal(restored.GetComponent<MeshFilter>().sharedMesh.triangles, restored.GetComponent<MeshCollider>().sharedMesh.triangles);
                 Assert.Equal(spawnTime, restored.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_spawnTime, 0L));
             }
             finally
