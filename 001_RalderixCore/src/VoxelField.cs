@@ -315,8 +315,10 @@ namespace Ralderix.Core
                 ? this.Floor.Y - 1 : int.MinValue;
             // A stored brick overrides the floor rule, so the floor's top solid voxel lies in the
             // highest missing brick at or below Floor.Y - 1.
-            while (floor != int.MinValue && this.bricks.ContainsKey(new Int3(x >> 4, floor >> 4, z >> 4)))
-                floor = (floor & ~15) - 1 >= yLo ? (floor & ~15) - 1 : int.MinValue;
+            while (floor != int.MinValue && this.bricks.ContainsKey(new Int3(x >> 4, floor >> 4, z >> 4))) {
+                floor = (floor & ~15) - 1;
+                if (floor < yLo) floor = int.MinValue;
+            }
             if (this.maxBrickY == int.MinValue) {
                 return floor;
             }
