@@ -262,7 +262,7 @@ namespace Ralderix.Core
             if (length < needed)
                 length = needed;
             if (length > transfer.Begin.CompressedBytes)
-                length = (int)transfer.Begin.CompressedBytes;
+                length = transfer.Begin.CompressedBytes;
             Array.Resize(ref buffer, length);
             transfer.Compressed = buffer;
         }
