@@ -127,8 +127,7 @@ namespace Ralderix.Core
             var messages = new List<AuthorityMessage>(_outbound.Count);
             while (_outbound.Count > 0)
             {
-                var message = _outbound.Dequeue();
-                messages.Add(message);
+                messages.Add(_outbound.Dequeue());
             }
             return messages;
         }
