@@ -323,11 +323,11 @@ namespace Ralderix.Core
         // restart backoff. ResolvePendingZones calls it on a deferred attempt.
         private void DeferPendingZone(ZoneKey zone, long nowMilliseconds)
         {
-            long earliest = _options.RestartBackoffMilliseconds;
+            long backoff = _options.RestartBackoffMilliseconds;
             // Saturating, so nowMilliseconds + backoff cannot overflow.
-            long deferUntil = nowMilliseconds > long.MaxValue - earliest
+            long deferUntil = nowMilliseconds > long.MaxValue - backoff
                 ? long.MaxValue
-                : nowMilliseconds + earliest;
+                : nowMilliseconds + backoff;
             // This only moves deadlines later. A subscription that already has a later deadline
             // keeps it.
             foreach (Peer peer in _peers.Values)
