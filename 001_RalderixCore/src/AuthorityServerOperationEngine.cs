@@ -66,7 +66,7 @@ namespace Ralderix.Core
         /// </summary>
         public OperationResultMessage Handle(long peerId, SubmitOperationMessage operation)
         {
-            long start = System.Diagnostics.Stopwatch.GetTimestamp();
+            long start = Stopwatch.GetTimestamp();
             try
             {
                 return HandleCore(peerId, operation);
@@ -75,7 +75,7 @@ namespace Ralderix.Core
             {
                 // The profile accumulates across requests until ConsumeProfile resets it. Timing
                 // is recorded even when HandleCore throws.
-                _pendingProfile.ServerTicks += System.Diagnostics.Stopwatch.GetTimestamp() - start;
+                _pendingProfile.ServerTicks += Stopwatch.GetTimestamp() - start;
             }
         }
 
@@ -118,7 +118,7 @@ namespace Ralderix.Core
                 var item = new ZoneWork { Key = zone, ResultIndex = i };
                 bool resolved;
 
-                long rt0 = System.Diagnostics.Stopwatch.GetTimestamp();
+                long rt0 = Stopwatch.GetTimestamp();
                 try
                 {
                     resolved = _resolver.TryResolve(
@@ -126,7 +126,7 @@ namespace Ralderix.Core
                 }
                 finally
                 {
-                    _pendingProfile.ResolveTicks += System.Diagnostics.Stopwatch.GetTimestamp() - rt0;
+                    _pendingProfile.ResolveTicks += Stopwatch.GetTimestamp() - rt0;
                 }
 
                 if (!resolved)
@@ -393,7 +393,7 @@ namespace Ralderix.Core
         private void PublishTransition(
             ZoneKey zone, AuthorityZoneTransition transition, bool initializedNow)
         {
-            long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
+            long t0 = Stopwatch.GetTimestamp();
             try
             {
                 // The sink is optional, and a null sink is still timed as zero work.
@@ -404,7 +404,7 @@ namespace Ralderix.Core
             }
             finally
             {
-                _pendingProfile.TransitionTicks += System.Diagnostics.Stopwatch.GetTimestamp() - t0;
+                _pendingProfile.TransitionTicks += Stopwatch.GetTimestamp() - t0;
             }
         }
 
