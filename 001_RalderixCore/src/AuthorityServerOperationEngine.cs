@@ -895,8 +895,7 @@ namespace Ralderix.Core
                     {
                         continue;
                     }
-                    VoxelBounds b = CollapseTarColumn(field, tar, x, z, yLo, yHi);
-                    changed.Union(b);
+                    changed.Union(CollapseTarColumn(field, tar, x, z, yLo, yHi));
                 }
             }
             return changed;
@@ -920,8 +919,7 @@ namespace Ralderix.Core
             {
                 for (int x = x0; x <= x1; x++)
                 {
-                    VoxelBounds b = CollapseTarColumn(field, tar, x, z, yLo, yHi);
-                    changed.Union(b);
+                    changed.Union(CollapseTarColumn(field, tar, x, z, yLo, yHi));
                 }
             }
             return changed;
