@@ -451,14 +451,14 @@ namespace Ralderix.Core
             {
                 // The stage running at exit, whether by return, refusal or exception, is charged
                 // the time since that stage began.
-                long finish = Stopwatch.GetTimestamp() - start;
+                long elapsed = Stopwatch.GetTimestamp() - start;
                 switch (stage)
                 {
-                    case AuthorityCommitStage.Clone: profile.CloneTicks = finish; break;
-                    case AuthorityCommitStage.Mutation: profile.MutationTicks = finish; break;
-                    case AuthorityCommitStage.Snapshot: profile.SnapshotTicks = finish; break;
-                    case AuthorityCommitStage.Persistence: profile.PersistenceTicks = finish; break;
-                    case AuthorityCommitStage.Publication: profile.PublicationTicks = finish; break;
+                    case AuthorityCommitStage.Clone: profile.CloneTicks = elapsed; break;
+                    case AuthorityCommitStage.Mutation: profile.MutationTicks = elapsed; break;
+                    case AuthorityCommitStage.Snapshot: profile.SnapshotTicks = elapsed; break;
+                    case AuthorityCommitStage.Persistence: profile.PersistenceTicks = elapsed; break;
+                    case AuthorityCommitStage.Publication: profile.PublicationTicks = elapsed; break;
                 }
                 LastCommitProfile = profile;
                 _busyZones.Remove(key);
