@@ -128,7 +128,7 @@ namespace Ralderix.Core
             }
 
             // This holds the first copy, and every later copy must match it byte for byte.
-            byte[] newest = null;
+            byte[] firstCopy = null;
             int count = 0;
             foreach (byte[] copy in copies)
             {
@@ -140,11 +140,11 @@ namespace Ralderix.Core
                     return false;
                 }
 
-                if (newest == null)
+                if (firstCopy == null)
                 {
-                    newest = (byte[])copy.Clone();
+                    firstCopy = (byte[])copy.Clone();
                 }
-                else if (!BytesEqual(newest, copy))
+                else if (!BytesEqual(firstCopy, copy))
                 {
                     failure = string.Format(
                         "zone {0} contains conflicting voxel overlay copies",
@@ -156,13 +156,13 @@ namespace Ralderix.Core
             }
 
             // Having no copies at all is a failure, not an empty value.
-            if (newest == null)
+            if (firstCopy == null)
             {
                 failure = "persistence copies are empty";
                 return false;
             }
 
-            value = new AuthorityPersistenceValue(zone, carrier, newest);
+            value = new AuthorityPersistenceValue(zone, carrier, firstCopy);
             return true;
         }
 
