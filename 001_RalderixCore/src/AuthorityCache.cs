@@ -122,13 +122,13 @@ namespace Ralderix.Core
             // The smallest valid patch has both lists empty: 4 magic + 1 version + 32 + 32 digest
             // bytes + 20 floor bytes + three Int32 fields (sequence and both counts) = 101 bytes.
             if (encoded == null || encoded.Length > maxEncodedBytes || encoded.Length > MaxEncodedBytes
-                || encoded.Length < 4 + 1 + 32 + 32 + 4 * 5 + 4 + 4 + 4 || maxUpsertBricks < 0) return false;
+                || encoded.Length < 4 + 1 + VoxelSnapshotDigest.Size + VoxelSnapshotDigest.Size + 4 * 5 + 4 + 4 + 4 || maxUpsertBricks < 0) return false;
             int cursor = 0;
             // Each removed coordinate takes 12 bytes (three Int32), so the count is bounded by the
             // remaining length as well as by 4096.
             if (!ReadMagic(encoded, ref cursor) || encoded[cursor++] != Version
-                || !TryReadBytes(encoded, ref cursor, 32, out byte[] baseBytes)
-                || !TryReadBytes(encoded, ref cursor, 32, out byte[] targetBytes)
+                || !TryReadBytes(encoded, ref cursor, VoxelSnapshotDigest.Size, out byte[] baseBytes)
+                || !TryReadBytes(encoded, ref cursor, VoxelSnapshotDigest.Size, out byte[] targetBytes)
                 || !VoxelBlob.TryReadInt32(encoded, ref cursor, out int floorY)
                 || !VoxelBlob.TryReadInt32(encoded, ref cursor, out int floorX0)
                 || !VoxelBlob.TryReadInt32(encoded, ref cursor, out int floorX1)
