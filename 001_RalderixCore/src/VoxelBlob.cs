@@ -459,11 +459,11 @@ namespace Ralderix.Core {
                 version != PreviousVersion &&
                 version != Version)
                 return false;
-            if (!TryReadInt32(payload, ref at, out int fy) ||
-                !TryReadInt32(payload, ref at, out int ffx0) ||
-                !TryReadInt32(payload, ref at, out int ffx1) ||
-                !TryReadInt32(payload, ref at, out int ffz0) ||
-                !TryReadInt32(payload, ref at, out int ffz1)) {
+            if (!TryReadInt32(payload, ref at, out int floorY) ||
+                !TryReadInt32(payload, ref at, out int floorX0) ||
+                !TryReadInt32(payload, ref at, out int floorX1) ||
+                !TryReadInt32(payload, ref at, out int floorZ0) ||
+                !TryReadInt32(payload, ref at, out int floorZ1)) {
                 return false;
             }
             int sequence = 0;
@@ -500,7 +500,7 @@ namespace Ralderix.Core {
             if (at != payload.Length)
                 return false;
             data = new VoxelBlobData(
-                new SolidFloorRule(fy, ffx0, ffx1, ffz0, ffz1),
+                new SolidFloorRule(floorY, floorX0, floorX1, floorZ0, floorZ1),
                 sequence,
                 bricks);
             return true;
