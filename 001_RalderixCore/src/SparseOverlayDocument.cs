@@ -96,7 +96,7 @@ namespace Ralderix.Core
             document = null;
             // A document allows at most 4096 bricks, each with 4096 densities and a coordinate
             // that VoxelBlob accepts.
-            if (overlay == null || overlay.Count > 4096)
+            if (overlay == null || overlay.Count > VoxelBlob.MaxBrickCount)
             {
                 return false;
             }
@@ -140,8 +140,8 @@ namespace Ralderix.Core
             // before any work is done.
             if (replacements == null ||
                 operationSequence < 0 ||
-                replacements.Count > 4096 ||
-                (removals != null && removals.Count > 4096))
+                replacements.Count > VoxelBlob.MaxBrickCount ||
+                (removals != null && removals.Count > VoxelBlob.MaxBrickCount))
             {
                 return false;
             }
@@ -160,7 +160,7 @@ namespace Ralderix.Core
             }
 
             List<VoxelSnapshotBrick> bricks = new List<VoxelSnapshotBrick>(
-                Math.Min(4096, Bricks.Count + replacements.Count));
+                Math.Min(VoxelBlob.MaxBrickCount, Bricks.Count + replacements.Count));
             // An existing brick is dropped when it is replaced or removed. A coordinate found in
             // both sets ends up replaced, because the replacement is added afterwards.
             foreach (VoxelSnapshotBrick existing in Bricks)
@@ -178,7 +178,7 @@ namespace Ralderix.Core
                 if (replacement.Value == null ||
                     replacement.Value.Length != 4096 ||
                     !VoxelBlob.IsSafeBrickCoord(replacement.Key) ||
-                    bricks.Count >= 4096)
+                    bricks.Count >= VoxelBlob.MaxBrickCount)
                 {
                     return false;
                 }

@@ -604,7 +604,7 @@ namespace Ralderix.Core
             foreach (VoxelSnapshotBrick brick in bricks) {
                 // The count is checked before Add, so at most 4096 bricks are accepted. A single
                 // null rejects the whole document.
-                if (brick == null || ownedBricks.Count >= 4096) {
+                if (brick == null || ownedBricks.Count >= VoxelBlob.MaxBrickCount) {
                     return false;
                 }
                 ownedBricks.Add(brick);
