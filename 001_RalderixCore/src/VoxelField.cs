@@ -646,7 +646,7 @@ namespace Ralderix.Core
             // leaveOpen keeps the caller's stream open. BinaryWriter writes ints little-endian, so
             // the bytes are the same on every platform.
             using (var writer = new System.IO.BinaryWriter(destination, System.Text.Encoding.UTF8, true)) {
-                writer.Write(3);
+                writer.Write(VoxelBlob.Version);
                 writer.Write(this.Floor.Y);
                 writer.Write(this.Floor.X0);
                 writer.Write(this.Floor.X1);
