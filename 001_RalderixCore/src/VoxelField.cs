@@ -552,11 +552,11 @@ namespace Ralderix.Core
             // Without ownership the array is cloned, so later writes by the caller cannot reach
             // the snapshot. Callers passing true must not touch the array afterwards.
             this._densities = takeOwnership ? densities : (sbyte[])densities.Clone();
-            this._densityView = System.Array.AsReadOnly(this._densities);
+            this._densityView = Array.AsReadOnly(this._densities);
         }
 
         public Int3 Coordinate { get; }
-        public System.Collections.Generic.IReadOnlyList<sbyte> Densities { get { return this._densityView; } }
+        public IReadOnlyList<sbyte> Densities { get { return this._densityView; } }
 
         internal sbyte[] UnsafeDensities { get { return this._densities; } }
     }
@@ -571,12 +571,12 @@ namespace Ralderix.Core
         /// first brick.
         /// </summary>
         private const int HeaderBytes = 4 + sizeof(int) + 5 * sizeof(int) + sizeof(int);
-        private readonly System.Collections.Generic.List<VoxelSnapshotBrick> _bricks;
+        private readonly List<VoxelSnapshotBrick> _bricks;
         private readonly System.Collections.ObjectModel.ReadOnlyCollection<VoxelSnapshotBrick> _brickView;
         private VoxelSnapshotDigest _digest;
 
         internal VoxelSnapshotDocument(SolidFloorRule floor, int sequence,
-            System.Collections.Generic.List<VoxelSnapshotBrick> bricks)
+            List<VoxelSnapshotBrick> bricks)
         {
             this.Floor = floor;
             this.Sequence = sequence;
@@ -586,7 +586,7 @@ namespace Ralderix.Core
 
         public SolidFloorRule Floor { get; }
         public int Sequence { get; }
-        public System.Collections.Generic.IReadOnlyList<VoxelSnapshotBrick> Bricks { get { return this._brickView; } }
+        public IReadOnlyList<VoxelSnapshotBrick> Bricks { get { return this._brickView; } }
         /// <summary>
         /// Computed on first use and then cached. The brick list is never changed after
         /// construction.
@@ -594,13 +594,13 @@ namespace Ralderix.Core
         public VoxelSnapshotDigest Digest { get { return this._digest ?? (this._digest = ComputeDigest(this.Floor, this.Sequence, this._bricks)); } }
 
         public static bool TryCreate(SolidFloorRule floor, int sequence,
-            System.Collections.Generic.IEnumerable<VoxelSnapshotBrick> bricks, out VoxelSnapshotDocument document)
+            IEnumerable<VoxelSnapshotBrick> bricks, out VoxelSnapshotDocument document)
         {
             document = null;
             if (sequence < 0 || bricks == null) {
                 return false;
             }
-            var ownedBricks = new System.Collections.Generic.List<VoxelSnapshotBrick>();
+            var ownedBricks = new List<VoxelSnapshotBrick>();
             foreach (VoxelSnapshotBrick brick in bricks) {
                 // The count is checked before Add, so at most 4096 bricks are accepted. A single
                 // null rejects the whole document.
@@ -665,7 +665,7 @@ namespace Ralderix.Core
         }
 
         private static VoxelSnapshotDigest ComputeDigest(SolidFloorRule floor, int sequence,
-            System.Collections.Generic.IReadOnlyList<VoxelSnapshotBrick> bricks)
+            IReadOnlyList<VoxelSnapshotBrick> bricks)
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
             using (var digest = new System.Security.Cryptography.CryptoStream(
@@ -689,7 +689,7 @@ namespace Ralderix.Core
                     writer.Write(brick.Coordinate.Z);
                     // BlockCopy reinterprets each sbyte as a byte, so -127 becomes 0x81. The
                     // buffer is reused across bricks, and Write(byte[]) adds no length prefix.
-                    System.Buffer.BlockCopy(brick.UnsafeDensities, 0, payload, 0, payload.Length);
+                    Buffer.BlockCopy(brick.UnsafeDensities, 0, payload, 0, payload.Length);
                     writer.Write(payload);
                 }
                 writer.Flush();
@@ -700,7 +700,7 @@ namespace Ralderix.Core
         }
     }
 
-    public sealed class VoxelSnapshotDigest : System.IEquatable<VoxelSnapshotDigest>
+    public sealed class VoxelSnapshotDigest : IEquatable<VoxelSnapshotDigest>
     {
         public const int Size = 32;
         private readonly byte[] _bytes;
@@ -745,7 +745,7 @@ namespace Ralderix.Core
         {
             // BitConverter gives uppercase pairs joined by dashes. Removing the dashes leaves 64
             // hex characters.
-            return System.BitConverter.ToString(this._bytes).Replace("-", "");
+            return BitConverter.ToString(this._bytes).Replace("-", "");
         }
     }
 }
