@@ -142,7 +142,7 @@ namespace Ralderix.Core
             var replacement = HeadlessVoxelField.Clone(regenerated.Field);
             // The floor is never raised. For example, a regenerated floor at 10 with the current
             // floor at 4 keeps 4, and rows 4 through 9 are filled from generated data.
-            var newFloorY = System.Math.Min(
+            var newFloorY = Math.Min(
                 replacement.Floor.Y, field.Floor.Y);
             if (newFloorY < replacement.Floor.Y)
                 LowerGeneratedFloor(
@@ -150,7 +150,7 @@ namespace Ralderix.Core
             var touched = new HashSet<Int3>();
             var redundant = new HashSet<Int3>();
             // Widened so that validation covers any floor rows that were lowered.
-            var scanLo = System.Math.Min(regenerated.ScanLo, newFloorY);
+            var scanLo = Math.Min(regenerated.ScanLo, newFloorY);
             var scanHi = regenerated.ScanHi;
             if (hasEdited)
             {
@@ -168,10 +168,10 @@ namespace Ralderix.Core
                         EditedBrickMargin;
                     var editedCeiling = newContext.InitialScanHi +
                         EditedBrickMargin;
-                    scanLo = System.Math.Min(
-                        scanLo, System.Math.Max(y0, editedFloor));
-                    scanHi = System.Math.Max(
-                        scanHi, System.Math.Min(
+                    scanLo = Math.Min(
+                        scanLo, Math.Max(y0, editedFloor));
+                    scanHi = Math.Max(
+                        scanHi, Math.Min(
                             y0 + BrickSize - 1, editedCeiling));
                     var transferred = TransferAuthoredBrick(
                         field,
@@ -388,11 +388,11 @@ namespace Ralderix.Core
             }
             if (!current.Floor.Equals(replacement.Floor))
             {
-                var lo = System.Math.Min(
+                var lo = Math.Min(
                     current.Floor.Y, replacement.Floor.Y);
                 // The span is exclusive of the higher floor. For example, floors at 4 and 10 cover
                 // y 4 through 9 across the whole footprint.
-                var hi = System.Math.Max(
+                var hi = Math.Max(
                     current.Floor.Y, replacement.Floor.Y) - 1;
                 bounds.Include(new Int3(
                     replacement.Floor.X0, lo, replacement.Floor.Z0));
