@@ -293,10 +293,8 @@ namespace Ralderix.Core
             var x0 = coordinate.X << BrickShift;
             var y0 = coordinate.Y << BrickShift;
             var z0 = coordinate.Z << BrickShift;
-            var floorMargin = EditedBrickMargin;
-            var ceilingMargin = EditedBrickMargin;
-            var scanLo = context.Floor.Y - floorMargin;
-            var scanHi = context.InitialScanHi + ceilingMargin;
+            var scanLo = context.Floor.Y - EditedBrickMargin;
+            var scanHi = context.InitialScanHi + EditedBrickMargin;
             // A brick must lie entirely inside the floor footprint horizontally, but only needs to
             // overlap the scan range vertically. For example, with the floor at 0, brick y = -64
             // (voxels -1024 to -1009) passes and y = -65 fails.
