@@ -3,7 +3,7 @@ using System;
 namespace Ralderix.Core
 {
     /// <summary>
-    /// The sphere-SDF sculpt tools (docs/terraforming-spec.md §2.3) as pure,
+    /// The sphere-SDF sculpt tools as pure,
     /// self-contained voxel mutations: no client, no RPC, no save path. Each
     /// `Apply*` rewrites one shape's cells of a <see cref="VoxelField"/> and
     /// returns exactly the span it changed. Everything here is headlessly
@@ -25,7 +25,7 @@ namespace Ralderix.Core
         public static float VerticalReach(float radiusVoxels) =>
             Math.Max(2f * radiusVoxels, NoiseWavelength);
 
-        /// <summary>§2.1's radial noise: trilinear, in [-1, 1], keyed by
+        /// <summary>Radial noise: trilinear, in [-1, 1], keyed by
         /// `world_seed`.</summary>
         public readonly struct SphereNoise
         {
@@ -44,7 +44,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// §2.1's sphere SDF in voxel units: the exact distance with the
+        /// The sphere SDF in voxel units: the exact distance with the
         /// radial noise field displacing the boundary.
         /// </summary>
         public static float SphereSdf(Float3 p, Float3 centerVoxels,
@@ -60,7 +60,7 @@ namespace Ralderix.Core
         /// <summary>
         /// Lattice value noise: trilinear interpolation between per-cell hash
         /// values (<see cref="Hash01"/>), origin-anchored and therefore
-        /// seam-exact across zones (§2.1, §2.5, §2.10).
+        /// seam-exact across zones.
         /// </summary>
         private static float ValueNoise(float x, float y, float z, int seed)
         {
@@ -87,8 +87,7 @@ namespace Ralderix.Core
 
         /// <summary>
         /// Cross-platform integer hash over the lattice coordinates mapped
-        /// to [0, 1]: the lattice contract the seam port must reproduce
-        /// (§2.10).
+        /// to [0, 1]: the lattice contract the seam port must reproduce.
         /// </summary>
         public static float Hash01(int x, int y, int z, int seed)
         {
@@ -106,7 +105,7 @@ namespace Ralderix.Core
 
         /// <summary>
         /// One Hit or Smudge: <see cref="SphereSdf"/>'s blend with the
-        /// tool's polarity (§2.1, §2.2), only ever visiting the sphere's
+        /// tool's polarity, only ever visiting the sphere's
         /// cells. The full-bounds overload is the unclipped path; the
         /// <paramref name="clip"/> overloads skip columns outside the
         /// clip. The default noise is none.
@@ -149,7 +148,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// The §4.3 Hit capture read: a no-mutation sibling of
+        /// The Hit capture read: a no-mutation sibling of
         /// <see cref="ApplySphere"/> that reads the field's cells inside
         /// the capture grid (its one-cell border excluded) under the same
         /// sphere test and clip, and accumulates into the capture instead
@@ -191,7 +190,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// Level's per-column plane snap (§4.3): within the disc (or square),
+        /// Level's per-column plane snap: within the disc (or square),
         /// air is forced above the plane up to the vertical reach, and
         /// material is forced below it down to the same reach.
         /// </summary>
@@ -239,7 +238,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// The raise/lower profile family (§2.6, §4.3): a per-column
+        /// The raise/lower profile family: a per-column
         /// cylinder with the membership test `square ? chebyshev :
         /// euclidean`. Lowering carves from the profiled height up through
         /// the vertical reach; raising fills from two voxels below the
@@ -294,7 +293,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// Smoothing (§2.3): blend each cell's density toward the plane at
+        /// Smoothing: blend each cell's density toward the plane at
         /// `planeY`. The blend weight falls off horizontally as
         /// `1 - t^power` over a euclidean cylinder (no square knob) and
         /// vertically linearly over the vertical reach.
@@ -348,7 +347,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// §6.5's pass over a span (padded by one voxel): every inside voxel
+        /// A pass over a span (padded by one voxel): every inside voxel
         /// with air on both sides along some axis is a one-cell sliver and
         /// is set to the 0.5 surface level. Columns outside
         /// <paramref name="clip"/> are left alone. Returns the changed span.
