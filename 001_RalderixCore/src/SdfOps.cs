@@ -214,10 +214,10 @@ namespace Ralderix.Core
                     for (int x = footpadMin; x <= footpadMax; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
-                        float rx = x - centerVoxels.X, ry = z - centerVoxels.Z;
+                        float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
                         float horizontal = square
-                            ? Math.Max(Math.Abs(rx), Math.Abs(ry))
-                            : (float)Math.Sqrt(rx * rx + ry * ry);
+                            ? Math.Max(Math.Abs(rx), Math.Abs(rz))
+                            : (float)Math.Sqrt(rx * rx + rz * rz);
                         float sphere = horizontal - radiusVoxels;
                         if (sphere > 1f) continue;
                         Int3 v = new Int3(x, y, z);
@@ -267,9 +267,9 @@ namespace Ralderix.Core
                     for (int x = footpadMin; x <= footpadMax; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
-                        float rx = x - centerVoxels.X, ry = z - centerVoxels.Z;
-                        float euclidean = (float)Math.Sqrt(rx * rx + ry * ry);
-                        float sphere = (square ? Math.Max(Math.Abs(rx), Math.Abs(ry)) : euclidean)
+                        float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
+                        float euclidean = (float)Math.Sqrt(rx * rx + rz * rz);
+                        float sphere = (square ? Math.Max(Math.Abs(rx), Math.Abs(rz)) : euclidean)
                                        - radiusVoxels;
                         if (sphere > 1f) continue;
                         // Clamped at zero because band cells lie up to a voxel past the rim, where
@@ -316,8 +316,8 @@ namespace Ralderix.Core
                     for (int x = footpadMin; x <= footpadMax; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
-                        float rx = x - centerVoxels.X, ry = z - centerVoxels.Z;
-                        float horizontal = (float)Math.Sqrt(rx * rx + ry * ry);
+                        float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
+                        float horizontal = (float)Math.Sqrt(rx * rx + rz * rz);
                         if (horizontal > radiusVoxels) continue;
                         float t = horizontal / radiusVoxels;
                         float columnPower =
