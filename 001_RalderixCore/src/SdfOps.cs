@@ -201,8 +201,8 @@ namespace Ralderix.Core
             float reach = VerticalReach(radiusVoxels);
             // The footprint spans radius + 1 on either side of the centre on X and Z. Centre X
             // 10.4 with radius 3 scans 6 to 15.
-            int footpadMin = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
-            int footpadMax = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
+            int footpadMinX = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
+            int footpadMaxX = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
             int footpadMinZ = (int)Math.Floor(centerVoxels.Z - radiusVoxels - 1f);
             int footpadMaxZ = (int)Math.Ceiling(centerVoxels.Z + radiusVoxels + 1f);
             // The column runs one voxel past the reach in both directions, so the blend bands at
@@ -211,7 +211,7 @@ namespace Ralderix.Core
             int colMaxY = (int)Math.Ceiling(planeY + reach + 1f);
             for (int z = footpadMinZ; z <= footpadMaxZ; z++)
                 for (int y = colMinY; y <= colMaxY; y++)
-                    for (int x = footpadMin; x <= footpadMax; x++)
+                    for (int x = footpadMinX; x <= footpadMaxX; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
                         float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
@@ -252,8 +252,8 @@ namespace Ralderix.Core
             VoxelBounds affected = default;
             bool lowering = deltaVoxels < 0f;
             float reach = VerticalReach(radiusVoxels);
-            int footpadMin = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
-            int footpadMax = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
+            int footpadMinX = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
+            int footpadMaxX = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
             int footpadMinZ = (int)Math.Floor(centerVoxels.Z - radiusVoxels - 1f);
             int footpadMaxZ = (int)Math.Ceiling(centerVoxels.Z + radiusVoxels + 1f);
             // Rows start three voxels below the centre, plus any downward delta: two for the
@@ -264,7 +264,7 @@ namespace Ralderix.Core
             int colMaxY = (int)Math.Ceiling(centerVoxels.Y + (lowering ? reach : deltaVoxels) + 1f);
             for (int z = footpadMinZ; z <= footpadMaxZ; z++)
                 for (int y = colMinY; y <= colMaxY; y++)
-                    for (int x = footpadMin; x <= footpadMax; x++)
+                    for (int x = footpadMinX; x <= footpadMaxX; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
                         float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
@@ -303,8 +303,8 @@ namespace Ralderix.Core
         {
             VoxelBounds affected = default;
             float reach = VerticalReach(radiusVoxels);
-            int footpadMin = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
-            int footpadMax = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
+            int footpadMinX = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
+            int footpadMaxX = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
             int footpadMinZ = (int)Math.Floor(centerVoxels.Z - radiusVoxels - 1f);
             int footpadMaxZ = (int)Math.Ceiling(centerVoxels.Z + radiusVoxels + 1f);
             // No extra voxel is needed here because planeWeight is already zero at reach from the
@@ -313,7 +313,7 @@ namespace Ralderix.Core
             int colMaxY = (int)Math.Ceiling(planeY + reach);
             for (int z = footpadMinZ; z <= footpadMaxZ; z++)
                 for (int y = colMinY; y <= colMaxY; y++)
-                    for (int x = footpadMin; x <= footpadMax; x++)
+                    for (int x = footpadMinX; x <= footpadMaxX; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
                         float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
