@@ -218,19 +218,19 @@ namespace Ralderix.Core
                         float horizontal = square
                             ? Math.Max(Math.Abs(rx), Math.Abs(rz))
                             : (float)Math.Sqrt(rx * rx + rz * rz);
-                        float sphere = horizontal - radiusVoxels;
-                        if (sphere > 1f) continue;
+                        float footprint = horizontal - radiusVoxels;
+                        if (footprint > 1f) continue;
                         Int3 v = new Int3(x, y, z);
                         // Air slab: negative only where the cell is in the footprint and planeY <=
                         // y <= planeY + reach. The carve applies it.
-                        float air = Math.Max(sphere, Math.Max(planeY - y, y - (planeY + reach)));
+                        float air = Math.Max(footprint, Math.Max(planeY - y, y - (planeY + reach)));
                         if (air <= 1f)
                             Combine(field, v, air, carve: true, ref affected);
                         // Solid slab: planeY - reach <= y <= planeY. Well inside the disc, a cell
                         // within a voxel of the plane gets both passes with opposite bounds and
                         // ends at y - planeY after quantization. A cell at planeY + 0.5 ends at
                         // SDF 0.5 whatever it held before.
-                        float solid = Math.Max(sphere, Math.Max(y - planeY, planeY - reach - y));
+                        float solid = Math.Max(footprint, Math.Max(y - planeY, planeY - reach - y));
                         if (solid <= 1f)
                             Combine(field, v, solid, carve: false, ref affected);
                     }
@@ -269,9 +269,9 @@ namespace Ralderix.Core
                         if (!clip.Contains(x, z)) continue;
                         float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
                         float euclidean = (float)Math.Sqrt(rx * rx + rz * rz);
-                        float sphere = (square ? Math.Max(Math.Abs(rx), Math.Abs(rz)) : euclidean)
-                                       - radiusVoxels;
-                        if (sphere > 1f) continue;
+                        float footprint = (square ? Math.Max(Math.Abs(rx), Math.Abs(rz)) : euclidean)
+                                          - radiusVoxels;
+                        if (footprint > 1f) continue;
                         // Clamped at zero because band cells lie up to a voxel past the rim, where
                         // a negative base would make Math.Pow return NaN for fractional powers.
                         // Power 2 at half radius gives 0.25, so that column rises a quarter of
@@ -284,8 +284,8 @@ namespace Ralderix.Core
                         // Lowering carves renderedY <= y <= renderedY + reach. Raising fills
                         // centre.Y - 2 <= y <= renderedY.
                         float blend = lowering
-                            ? Math.Max(sphere, Math.Max(renderedY - y, y - (renderedY + reach)))
-                            : Math.Max(sphere, Math.Max(y - renderedY, centerVoxels.Y - 2f - y));
+                            ? Math.Max(footprint, Math.Max(renderedY - y, y - (renderedY + reach)))
+                            : Math.Max(footprint, Math.Max(y - renderedY, centerVoxels.Y - 2f - y));
                         if (blend <= 1f)
                             Combine(field, v, blend, lowering, ref affected);
                     }
