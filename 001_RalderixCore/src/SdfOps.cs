@@ -279,13 +279,13 @@ namespace Ralderix.Core
                         float profile = !square && power > 0f
                             ? (float)Math.Pow(Math.Max(0f, 1f - euclidean / radiusVoxels), power)
                             : 1f;
-                        float renderedY = centerVoxels.Y + deltaVoxels * profile;
+                        float profiledY = centerVoxels.Y + deltaVoxels * profile;
                         Int3 v = new Int3(x, y, z);
-                        // Lowering carves renderedY <= y <= renderedY + reach. Raising fills
-                        // centre.Y - 2 <= y <= renderedY.
+                        // Lowering carves profiledY <= y <= profiledY + reach. Raising fills
+                        // centre.Y - 2 <= y <= profiledY.
                         float blend = lowering
-                            ? Math.Max(footprint, Math.Max(renderedY - y, y - (renderedY + reach)))
-                            : Math.Max(footprint, Math.Max(y - renderedY, centerVoxels.Y - 2f - y));
+                            ? Math.Max(footprint, Math.Max(profiledY - y, y - (profiledY + reach)))
+                            : Math.Max(footprint, Math.Max(y - profiledY, centerVoxels.Y - 2f - y));
                         if (blend <= 1f)
                             Combine(field, v, blend, lowering, ref affected);
                     }
