@@ -320,21 +320,21 @@ namespace Ralderix.Core
                         float horizontal = (float)Math.Sqrt(rx * rx + rz * rz);
                         if (horizontal > radiusVoxels) continue;
                         float t = horizontal / radiusVoxels;
-                        float columnPower =
+                        float columnWeight =
                             1f - (power == 3f ? t * t * t : (float)Math.Pow(t, power));
                         // Linear in distance from the plane. With reach 5, a cell 2 voxels off
                         // gives 0.6.
                         float planeWeight = 1f - Math.Abs(y - planeY) / reach;
-                        // A power at or below zero makes columnPower zero or negative in every
+                        // A power at or below zero makes columnWeight zero or negative in every
                         // column, so the op then changes nothing.
-                        if (columnPower <= 0f || planeWeight <= 0f) continue;
+                        if (columnWeight <= 0f || planeWeight <= 0f) continue;
                         Int3 v = new Int3(x, y, z);
                         sbyte before = field.Get(v);
                         float sdf = Density.ToSdf(before);
                         // The target is a flat surface at planeY, clamped to the [-1, 1] band.
                         float plane = Math.Max(-1f, Math.Min(1f, y - planeY));
                         sbyte after = Density.FromSdf(
-                            sdf + (plane - sdf) * columnPower * planeWeight);
+                            sdf + (plane - sdf) * columnWeight * planeWeight);
                         // Only cells whose quantized density changes are written and counted in
                         // the span.
                         if (after != before)
