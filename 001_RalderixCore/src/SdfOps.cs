@@ -402,10 +402,10 @@ namespace Ralderix.Core
                             continue;
                         // Axes are tried in the order x, y, z and stop at the first hit, so a cell
                         // is added at most once.
-                        bool alone = Air(x - 1, y, z) && Air(x + 1, y, z);
-                        bool tall = !alone && Air(x, y - 1, z) && Air(x, y + 1, z);
-                        bool deep = !alone && !tall && Air(x, y, z - 1) && Air(x, y, z + 1);
-                        if (alone || tall || deep)
+                        bool thinX = Air(x - 1, y, z) && Air(x + 1, y, z);
+                        bool thinY = !thinX && Air(x, y - 1, z) && Air(x, y + 1, z);
+                        bool thinZ = !thinX && !thinY && Air(x, y, z - 1) && Air(x, y, z + 1);
+                        if (thinX || thinY || thinZ)
                             thin.Add(v);
                     }
 
