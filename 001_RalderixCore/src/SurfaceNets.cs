@@ -164,11 +164,11 @@ namespace Ralderix.Core
 
             // Quad pass: a sign change between two neighbouring samples seams the
             // four cells around that edge.
-            int ii = Math.Max(quadMin.X, 0);
+            int iMin = Math.Max(quadMin.X, 0);
             int iMax = Math.Min(quadMax.X, cx - 1);
-            int j = Math.Max(quadMin.Y, 0);
+            int jMin = Math.Max(quadMin.Y, 0);
             int jMax = Math.Min(quadMax.Y, cy - 1);
-            int kk = Math.Max(quadMin.Z, 0);
+            int kMin = Math.Max(quadMin.Z, 0);
             int kMax = Math.Min(quadMax.Z, cz - 1);
 
             int i0 = Math.Max(quadMin.X, 1);
@@ -180,21 +180,21 @@ namespace Ralderix.Core
 
             for (int k = k0; k <= k1; k++)
             {
-                for (int jj = j0; jj <= j1; jj++)
+                for (int j = j0; j <= j1; j++)
                 {
-                    for (int i = ii; i <= iMax; i++)
+                    for (int i = iMin; i <= iMax; i++)
                     {
-                        float a = samples[SampleIndex(i, jj, k)];
-                        float b = samples[SampleIndex(i + 1, jj, k)];
+                        float a = samples[SampleIndex(i, j, k)];
+                        float b = samples[SampleIndex(i + 1, j, k)];
                         if ((a < 0f) != (b < 0f))
                         {
                             // All four cells around a sign-changing edge have that edge as one of
                             // their own edges, so none of them is -1 here.
                             EmitQuad(
-                                cellVertex[CellIndex(i, jj - 1, k - 1)],
-                                cellVertex[CellIndex(i, jj, k - 1)],
-                                cellVertex[CellIndex(i, jj, k)],
-                                cellVertex[CellIndex(i, jj - 1, k)],
+                                cellVertex[CellIndex(i, j - 1, k - 1)],
+                                cellVertex[CellIndex(i, j, k - 1)],
+                                cellVertex[CellIndex(i, j, k)],
+                                cellVertex[CellIndex(i, j - 1, k)],
                                 a >= 0f);
                         }
                     }
@@ -202,39 +202,39 @@ namespace Ralderix.Core
             }
             for (int k = k0; k <= k1; k++)
             {
-                for (int jj = j; jj <= jMax; jj++)
+                for (int j = jMin; j <= jMax; j++)
                 {
                     for (int i = i0; i <= i1; i++)
                     {
-                        float a = samples[SampleIndex(i, jj, k)];
-                        float b = samples[SampleIndex(i, jj + 1, k)];
+                        float a = samples[SampleIndex(i, j, k)];
+                        float b = samples[SampleIndex(i, j + 1, k)];
                         if ((a < 0f) != (b < 0f))
                         {
                             EmitQuad(
-                                cellVertex[CellIndex(i - 1, jj, k - 1)],
-                                cellVertex[CellIndex(i - 1, jj, k)],
-                                cellVertex[CellIndex(i, jj, k)],
-                                cellVertex[CellIndex(i, jj, k - 1)],
+                                cellVertex[CellIndex(i - 1, j, k - 1)],
+                                cellVertex[CellIndex(i - 1, j, k)],
+                                cellVertex[CellIndex(i, j, k)],
+                                cellVertex[CellIndex(i, j, k - 1)],
                                 a >= 0f);
                         }
                     }
                 }
             }
-            for (int kk2 = kk; kk2 <= kMax; kk2++)
+            for (int k = kMin; k <= kMax; k++)
             {
-                for (int jj = j0; jj <= j1; jj++)
+                for (int j = j0; j <= j1; j++)
                 {
                     for (int i = i0; i <= i1; i++)
                     {
-                        float a = samples[SampleIndex(i, jj, kk2)];
-                        float b = samples[SampleIndex(i, jj, kk2 + 1)];
+                        float a = samples[SampleIndex(i, j, k)];
+                        float b = samples[SampleIndex(i, j, k + 1)];
                         if ((a < 0f) != (b < 0f))
                         {
                             EmitQuad(
-                                cellVertex[CellIndex(i - 1, jj - 1, kk2)],
-                                cellVertex[CellIndex(i, jj - 1, kk2)],
-                                cellVertex[CellIndex(i, jj, kk2)],
-                                cellVertex[CellIndex(i - 1, jj, kk2)],
+                                cellVertex[CellIndex(i - 1, j - 1, k)],
+                                cellVertex[CellIndex(i, j - 1, k)],
+                                cellVertex[CellIndex(i, j, k)],
+                                cellVertex[CellIndex(i - 1, j, k)],
                                 a >= 0f);
                         }
                     }
