@@ -33,7 +33,7 @@ public static class IngredientList
     public static bool TryParse(string value, out IReadOnlyList<IngredientAmount> ingredients, out string error)
     {
         var result = new List<IngredientAmount>();
-        var indexByItem = new Dictionary<string, int>(System.StringComparer.Ordinal);
+        var indexByItem = new Dictionary<string, int>(StringComparer.Ordinal);
         if (string.IsNullOrWhiteSpace(value)) {
             ingredients = result;
             error = "the ingredient list is empty";
