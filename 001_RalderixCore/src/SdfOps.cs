@@ -3,7 +3,7 @@ using System;
 namespace Ralderix.Core
 {
     /// <summary>
-    /// The sphere-SDF sculpt tools (docs/terraforming-spec.md §2.3) as pure,
+    /// The sphere-SDF sculpt tools as pure,
     /// self-contained voxel mutations: no client, no RPC, no save path. Each
     /// `Apply*` rewrites one shape's cells of a <see cref="VoxelField"/> and
     /// returns exactly the span it changed. Everything here is headlessly
@@ -25,7 +25,7 @@ namespace Ralderix.Core
         public static float VerticalReach(float radiusVoxels) =>
             Math.Max(2f * radiusVoxels, NoiseWavelength);
 
-        /// <summary>§2.1's radial noise: trilinear, in [-1, 1], keyed by
+        /// <summary>Radial noise: trilinear, in [-1, 1], keyed by
         /// `world_seed`.</summary>
         public readonly struct SphereNoise
         {
@@ -44,7 +44,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// §2.1's sphere SDF in voxel units: the exact distance with the
+        /// The sphere SDF in voxel units: the exact distance with the
         /// radial noise field displacing the boundary.
         /// </summary>
         public static float SphereSdf(Float3 p, Float3 centerVoxels,
@@ -60,7 +60,7 @@ namespace Ralderix.Core
         /// <summary>
         /// Lattice value noise: trilinear interpolation between per-cell hash
         /// values (<see cref="Hash01"/>), origin-anchored and therefore
-        /// seam-exact across zones (§2.1, §2.5, §2.10).
+        /// seam-exact across zones.
         /// </summary>
         private static float ValueNoise(float x, float y, float z, int seed)
         {
@@ -87,8 +87,7 @@ namespace Ralderix.Core
 
         /// <summary>
         /// Cross-platform integer hash over the lattice coordinates mapped
-        /// to [0, 1]: the lattice contract the seam port must reproduce
-        /// (§2.10).
+        /// to [0, 1]: the lattice contract the seam port must reproduce.
         /// </summary>
         public static float Hash01(int x, int y, int z, int seed)
         {
@@ -106,7 +105,7 @@ namespace Ralderix.Core
 
         /// <summary>
         /// One Hit or Smudge: <see cref="SphereSdf"/>'s blend with the
-        /// tool's polarity (§2.1, §2.2), only ever visiting the sphere's
+        /// tool's polarity, only ever visiting the sphere's
         /// cells. The full-bounds overload is the unclipped path; the
         /// <paramref name="clip"/> overloads skip columns outside the
         /// clip. The default noise is none.
@@ -149,7 +148,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// The §4.3 Hit capture read: a no-mutation sibling of
+        /// The Hit capture read: a no-mutation sibling of
         /// <see cref="ApplySphere"/> that reads the field's cells inside
         /// the capture grid (its one-cell border excluded) under the same
         /// sphere test and clip, and accumulates into the capture instead
@@ -191,7 +190,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// Level's per-column plane snap (§4.3): within the disc (or square),
+        /// Level's per-column plane snap: within the disc (or square),
         /// air is forced above the plane up to the vertical reach, and
         /// material is forced below it down to the same reach.
         /// </summary>
@@ -202,8 +201,8 @@ namespace Ralderix.Core
             float reach = VerticalReach(radiusVoxels);
             // The footprint spans radius + 1 on either side of the centre on X and Z. Centre X
             // 10.4 with radius 3 scans 6 to 15.
-            int footpadMin = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
-            int footpadMax = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
+            int footpadMinX = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
+            int footpadMaxX = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
             int footpadMinZ = (int)Math.Floor(centerVoxels.Z - radiusVoxels - 1f);
             int footpadMaxZ = (int)Math.Ceiling(centerVoxels.Z + radiusVoxels + 1f);
             // The column runs one voxel past the reach in both directions, so the blend bands at
@@ -212,26 +211,26 @@ namespace Ralderix.Core
             int colMaxY = (int)Math.Ceiling(planeY + reach + 1f);
             for (int z = footpadMinZ; z <= footpadMaxZ; z++)
                 for (int y = colMinY; y <= colMaxY; y++)
-                    for (int x = footpadMin; x <= footpadMax; x++)
+                    for (int x = footpadMinX; x <= footpadMaxX; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
-                        float rx = x - centerVoxels.X, ry = z - centerVoxels.Z;
+                        float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
                         float horizontal = square
-                            ? Math.Max(Math.Abs(rx), Math.Abs(ry))
-                            : (float)Math.Sqrt(rx * rx + ry * ry);
-                        float sphere = horizontal - radiusVoxels;
-                        if (sphere > 1f) continue;
+                            ? Math.Max(Math.Abs(rx), Math.Abs(rz))
+                            : (float)Math.Sqrt(rx * rx + rz * rz);
+                        float footprint = horizontal - radiusVoxels;
+                        if (footprint > 1f) continue;
                         Int3 v = new Int3(x, y, z);
                         // Air slab: negative only where the cell is in the footprint and planeY <=
                         // y <= planeY + reach. The carve applies it.
-                        float air = Math.Max(sphere, Math.Max(planeY - y, y - (planeY + reach)));
+                        float air = Math.Max(footprint, Math.Max(planeY - y, y - (planeY + reach)));
                         if (air <= 1f)
                             Combine(field, v, air, carve: true, ref affected);
                         // Solid slab: planeY - reach <= y <= planeY. Well inside the disc, a cell
                         // within a voxel of the plane gets both passes with opposite bounds and
                         // ends at y - planeY after quantization. A cell at planeY + 0.5 ends at
                         // SDF 0.5 whatever it held before.
-                        float solid = Math.Max(sphere, Math.Max(y - planeY, planeY - reach - y));
+                        float solid = Math.Max(footprint, Math.Max(y - planeY, planeY - reach - y));
                         if (solid <= 1f)
                             Combine(field, v, solid, carve: false, ref affected);
                     }
@@ -239,7 +238,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// The raise/lower profile family (§2.6, §4.3): a per-column
+        /// The raise/lower profile family: a per-column
         /// cylinder with the membership test `square ? chebyshev :
         /// euclidean`. Lowering carves from the profiled height up through
         /// the vertical reach; raising fills from two voxels below the
@@ -253,8 +252,8 @@ namespace Ralderix.Core
             VoxelBounds affected = default;
             bool lowering = deltaVoxels < 0f;
             float reach = VerticalReach(radiusVoxels);
-            int footpadMin = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
-            int footpadMax = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
+            int footpadMinX = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
+            int footpadMaxX = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
             int footpadMinZ = (int)Math.Floor(centerVoxels.Z - radiusVoxels - 1f);
             int footpadMaxZ = (int)Math.Ceiling(centerVoxels.Z + radiusVoxels + 1f);
             // Rows start three voxels below the centre, plus any downward delta: two for the
@@ -265,14 +264,14 @@ namespace Ralderix.Core
             int colMaxY = (int)Math.Ceiling(centerVoxels.Y + (lowering ? reach : deltaVoxels) + 1f);
             for (int z = footpadMinZ; z <= footpadMaxZ; z++)
                 for (int y = colMinY; y <= colMaxY; y++)
-                    for (int x = footpadMin; x <= footpadMax; x++)
+                    for (int x = footpadMinX; x <= footpadMaxX; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
-                        float rx = x - centerVoxels.X, ry = z - centerVoxels.Z;
-                        float euclidean = (float)Math.Sqrt(rx * rx + ry * ry);
-                        float sphere = (square ? Math.Max(Math.Abs(rx), Math.Abs(ry)) : euclidean)
-                                       - radiusVoxels;
-                        if (sphere > 1f) continue;
+                        float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
+                        float euclidean = (float)Math.Sqrt(rx * rx + rz * rz);
+                        float footprint = (square ? Math.Max(Math.Abs(rx), Math.Abs(rz)) : euclidean)
+                                          - radiusVoxels;
+                        if (footprint > 1f) continue;
                         // Clamped at zero because band cells lie up to a voxel past the rim, where
                         // a negative base would make Math.Pow return NaN for fractional powers.
                         // Power 2 at half radius gives 0.25, so that column rises a quarter of
@@ -280,13 +279,13 @@ namespace Ralderix.Core
                         float profile = !square && power > 0f
                             ? (float)Math.Pow(Math.Max(0f, 1f - euclidean / radiusVoxels), power)
                             : 1f;
-                        float renderedY = centerVoxels.Y + deltaVoxels * profile;
+                        float profiledY = centerVoxels.Y + deltaVoxels * profile;
                         Int3 v = new Int3(x, y, z);
-                        // Lowering carves renderedY <= y <= renderedY + reach. Raising fills
-                        // centre.Y - 2 <= y <= renderedY.
+                        // Lowering carves profiledY <= y <= profiledY + reach. Raising fills
+                        // centre.Y - 2 <= y <= profiledY.
                         float blend = lowering
-                            ? Math.Max(sphere, Math.Max(renderedY - y, y - (renderedY + reach)))
-                            : Math.Max(sphere, Math.Max(y - renderedY, centerVoxels.Y - 2f - y));
+                            ? Math.Max(footprint, Math.Max(profiledY - y, y - (profiledY + reach)))
+                            : Math.Max(footprint, Math.Max(y - profiledY, centerVoxels.Y - 2f - y));
                         if (blend <= 1f)
                             Combine(field, v, blend, lowering, ref affected);
                     }
@@ -294,7 +293,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// Smoothing (§2.3): blend each cell's density toward the plane at
+        /// Smoothing: blend each cell's density toward the plane at
         /// `planeY`. The blend weight falls off horizontally as
         /// `1 - t^power` over a euclidean cylinder (no square knob) and
         /// vertically linearly over the vertical reach.
@@ -304,8 +303,8 @@ namespace Ralderix.Core
         {
             VoxelBounds affected = default;
             float reach = VerticalReach(radiusVoxels);
-            int footpadMin = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
-            int footpadMax = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
+            int footpadMinX = (int)Math.Floor(centerVoxels.X - radiusVoxels - 1f);
+            int footpadMaxX = (int)Math.Ceiling(centerVoxels.X + radiusVoxels + 1f);
             int footpadMinZ = (int)Math.Floor(centerVoxels.Z - radiusVoxels - 1f);
             int footpadMaxZ = (int)Math.Ceiling(centerVoxels.Z + radiusVoxels + 1f);
             // No extra voxel is needed here because planeWeight is already zero at reach from the
@@ -314,28 +313,28 @@ namespace Ralderix.Core
             int colMaxY = (int)Math.Ceiling(planeY + reach);
             for (int z = footpadMinZ; z <= footpadMaxZ; z++)
                 for (int y = colMinY; y <= colMaxY; y++)
-                    for (int x = footpadMin; x <= footpadMax; x++)
+                    for (int x = footpadMinX; x <= footpadMaxX; x++)
                     {
                         if (!clip.Contains(x, z)) continue;
-                        float rx = x - centerVoxels.X, ry = z - centerVoxels.Z;
-                        float horizontal = (float)Math.Sqrt(rx * rx + ry * ry);
+                        float rx = x - centerVoxels.X, rz = z - centerVoxels.Z;
+                        float horizontal = (float)Math.Sqrt(rx * rx + rz * rz);
                         if (horizontal > radiusVoxels) continue;
                         float t = horizontal / radiusVoxels;
-                        float columnPower =
+                        float columnWeight =
                             1f - (power == 3f ? t * t * t : (float)Math.Pow(t, power));
                         // Linear in distance from the plane. With reach 5, a cell 2 voxels off
                         // gives 0.6.
                         float planeWeight = 1f - Math.Abs(y - planeY) / reach;
-                        // A power at or below zero makes columnPower zero or negative in every
+                        // A power at or below zero makes columnWeight zero or negative in every
                         // column, so the op then changes nothing.
-                        if (columnPower <= 0f || planeWeight <= 0f) continue;
+                        if (columnWeight <= 0f || planeWeight <= 0f) continue;
                         Int3 v = new Int3(x, y, z);
                         sbyte before = field.Get(v);
                         float sdf = Density.ToSdf(before);
                         // The target is a flat surface at planeY, clamped to the [-1, 1] band.
                         float plane = Math.Max(-1f, Math.Min(1f, y - planeY));
                         sbyte after = Density.FromSdf(
-                            sdf + (plane - sdf) * columnPower * planeWeight);
+                            sdf + (plane - sdf) * columnWeight * planeWeight);
                         // Only cells whose quantized density changes are written and counted in
                         // the span.
                         if (after != before)
@@ -348,7 +347,7 @@ namespace Ralderix.Core
         }
 
         /// <summary>
-        /// §6.5's pass over a span (padded by one voxel): every inside voxel
+        /// A pass over a span (padded by one voxel): every inside voxel
         /// with air on both sides along some axis is a one-cell sliver and
         /// is set to the 0.5 surface level. Columns outside
         /// <paramref name="clip"/> are left alone. Returns the changed span.
@@ -403,10 +402,10 @@ namespace Ralderix.Core
                             continue;
                         // Axes are tried in the order x, y, z and stop at the first hit, so a cell
                         // is added at most once.
-                        bool alone = Air(x - 1, y, z) && Air(x + 1, y, z);
-                        bool tall = !alone && Air(x, y - 1, z) && Air(x, y + 1, z);
-                        bool deep = !alone && !tall && Air(x, y, z - 1) && Air(x, y, z + 1);
-                        if (alone || tall || deep)
+                        bool thinX = Air(x - 1, y, z) && Air(x + 1, y, z);
+                        bool thinY = !thinX && Air(x, y - 1, z) && Air(x, y + 1, z);
+                        bool thinZ = !thinX && !thinY && Air(x, y, z - 1) && Air(x, y, z + 1);
+                        if (thinX || thinY || thinZ)
                             thin.Add(v);
                     }
 
