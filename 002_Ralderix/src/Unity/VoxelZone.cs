@@ -203,9 +203,9 @@ namespace Ralderix.Unity
                 return false;
             // s_scale is set by the first activation, so it has a value whenever s_zones is
             // non-empty.
-            float scale = 1f / s_scale;
-            voxel = new Int3(Mathf.RoundToInt(worldPos.x * scale), Mathf.RoundToInt(worldPos.y * scale),
-                Mathf.RoundToInt(worldPos.z * scale));
+            float inverseScale = 1f / s_scale;
+            voxel = new Int3(Mathf.RoundToInt(worldPos.x * inverseScale), Mathf.RoundToInt(worldPos.y * inverseScale),
+                Mathf.RoundToInt(worldPos.z * inverseScale));
             // A pending zone answers false, so probes get nothing from it until Complete.
             return s_zones.TryGetValue(ZoneKeyOfColumn(voxel.X, voxel.Z), out zone) && zone._isActive;
         }
@@ -396,11 +396,11 @@ namespace Ralderix.Unity
             Int3 voxel;
             if (!TryResolve(globalCoord, out zone, out voxel) || zone._field == null ||
                 !AuthorityAdapters.Finite(globalYFirst) || !AuthorityAdapters.Finite(globalYLast)) return false;
-            float scale = 1f / s_scale;
+            float inverseScale = 1f / s_scale;
             // Only voxel centres inside [first, last] count. For example, 1.2..3.8 at scale 1
             // gives Y 2..3.
-            int firstY = Mathf.CeilToInt(globalYFirst * scale);
-            int lastY = Mathf.FloorToInt(globalYLast * scale);
+            int firstY = Mathf.CeilToInt(globalYFirst * inverseScale);
+            int lastY = Mathf.FloorToInt(globalYLast * inverseScale);
             return zone._field.HasSolidInColumn(voxel.X, voxel.Z, firstY, lastY);
         }
 
