@@ -1698,12 +1698,12 @@ namespace Ralderix.Unity
             {
                 VoxelZone zone = kv.Value;
                 if (zone == null) continue;
-                long tris = 0;
+                long vertexCount = 0;
                 foreach (BrickView view in zone._bricks.Values)
-                    if (view.Mesh != null) tris += view.Mesh.vertexCount;
+                    if (view.Mesh != null) vertexCount += view.Mesh.vertexCount;
                 string line = string.Format("zone ({0},{1}) at {2}: ", kv.Key.x, kv.Key.y, zone.transform.position) +
                     string.Format("bricks={0} canonical={1} ", zone._field.BrickCount, zone._canonicalBricks.Count) +
-                    string.Format("views={0} verts={1}", zone._bricks.Count, tris) +
+                    string.Format("views={0} verts={1}", zone._bricks.Count, vertexCount) +
                     (zone._pending ? " PENDING" : "");
                 sb.AppendLine(line);
             }
