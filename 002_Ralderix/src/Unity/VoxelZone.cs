@@ -2817,16 +2817,16 @@ namespace Ralderix.Unity
             Int3 sampleDims;
             MeshData mesh = GenerateBrickMesh(coord, out samples, out sampleDims);
             long validationStarted = HitchMonitor.Now;
-            int invalidRun = MeshTrianglePolicy.CountRejectedTriangles(mesh);
+            int rejectedTriangles = MeshTrianglePolicy.CountRejectedTriangles(mesh);
             HitchMonitor.Add(HitchMonitor.Phase.BrickValidate, validationStarted);
-            if (invalidRun > 0)
+            if (rejectedTriangles > 0)
             {
                 // The visible mesh must converge even if a remote byte stream or an unauthorized
                 // external write supplies an invalid voxel. The authority snapshot remains the source.
                 MeshTrianglePolicy.Sanitize(mesh, s_meshSanitizeScratch, s_sanitizedMeshData);
                 Plugin.Log.LogError("generated mesh invariant failed at zone " +
                     string.Format("{0}, brick {1}: removed {2} of ", transform.position, coord,
-                        invalidRun) +
+                        rejectedTriangles) +
                     string.Format("{0} triangle(s)", mesh.Triangles.Count / 3));
                 // From here on, mesh is the sanitized copy; the rejected triangles are never
                 // published.
