@@ -126,7 +126,7 @@ internal static class TarPolicy
         // Lowest protected height in voxel units. With y = 30, maxDepth 5 and scale 0.5, this
         // gives (30 - 5 + 1) / 0.5 = 52.
         return new TarFootprint(columns,
-            (center.y - volume.m_maxDepth + 1f) / voxelScale);
+            (center.y - volume.m_maxDepth + DepthMargin) / voxelScale);
     }
 
     private static void RemoveStaleVolumes()
