@@ -2115,13 +2115,13 @@ namespace Ralderix.Unity
         }
 
         const float TerrainModifierZoneMargin = 4f;
-        const float ZoneHalfExtent = 32f;
+        const float ZoneHalfExtent = ZoneSystem.c_ZoneHalfSize;
 
         static int MinTouchedZone(float low)
         {
             // The smallest zone index whose 64-unit span, centred on that index, reaches low. For
             // example, low 40 gives ceil(8/64) = 1, and low -10 gives ceil(-42/64) = 0.
-            return Mathf.CeilToInt((low - ZoneHalfExtent) / 64f);
+            return Mathf.CeilToInt((low - ZoneHalfExtent) / ZoneSystem.c_ZoneSize);
         }
 
         static void AddPoiDepartureBarrier(Vector2i zoneKey, TerrainModifier modifier)
