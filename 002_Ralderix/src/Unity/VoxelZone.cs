@@ -2195,8 +2195,7 @@ namespace Ralderix.Unity
                 {
                     Plugin.Log.LogError("installed authority baseline no longer matches zone " +
                         string.Format("({0},{1}) geometry", _zoneKey.x, _zoneKey.y));
-                    AuthorityClientTransport client = _authorityClient;
-                    client?.RejectApplication(ToAuthorityZoneKey(_zoneKey), _authoritySubscriptionId);
+                    _authorityClient?.RejectApplication(ToAuthorityZoneKey(_zoneKey), _authoritySubscriptionId);
                     HitchMonitor.Add(HitchMonitor.Phase.Regen, regenStarted);
                     return;
                 }
@@ -2542,8 +2541,7 @@ namespace Ralderix.Unity
             VoxelBounds merged = entry.EnvelopeActive ? entry.EnvelopeRegion : new VoxelBounds();
             while (entry.EnvelopeRegions.Count > 0)
             {
-                VoxelBounds next = entry.EnvelopeRegions.Dequeue();
-                merged.Union(next);
+                merged.Union(entry.EnvelopeRegions.Dequeue());
             }
             entry.EnvelopeActive = false;
             entry.EnvelopeRow = 0;
