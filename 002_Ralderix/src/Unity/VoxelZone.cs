@@ -203,9 +203,9 @@ namespace Ralderix.Unity
                 return false;
             // s_scale is set by the first activation, so it has a value whenever s_zones is
             // non-empty.
-            float scale = 1f / s_scale;
-            voxel = new Int3(Mathf.RoundToInt(worldPos.x * scale), Mathf.RoundToInt(worldPos.y * scale),
-                Mathf.RoundToInt(worldPos.z * scale));
+            float inverseScale = 1f / s_scale;
+            voxel = new Int3(Mathf.RoundToInt(worldPos.x * inverseScale), Mathf.RoundToInt(worldPos.y * inverseScale),
+                Mathf.RoundToInt(worldPos.z * inverseScale));
             // A pending zone answers false, so probes get nothing from it until Complete.
             return s_zones.TryGetValue(ZoneKeyOfColumn(voxel.X, voxel.Z), out zone) && zone._isActive;
         }
@@ -396,11 +396,11 @@ namespace Ralderix.Unity
             Int3 voxel;
             if (!TryResolve(globalCoord, out zone, out voxel) || zone._field == null ||
                 !AuthorityAdapters.Finite(globalYFirst) || !AuthorityAdapters.Finite(globalYLast)) return false;
-            float scale = 1f / s_scale;
+            float inverseScale = 1f / s_scale;
             // Only voxel centres inside [first, last] count. For example, 1.2..3.8 at scale 1
             // gives Y 2..3.
-            int firstY = Mathf.CeilToInt(globalYFirst * scale);
-            int lastY = Mathf.FloorToInt(globalYLast * scale);
+            int firstY = Mathf.CeilToInt(globalYFirst * inverseScale);
+            int lastY = Mathf.FloorToInt(globalYLast * inverseScale);
             return zone._field.HasSolidInColumn(voxel.X, voxel.Z, firstY, lastY);
         }
 
@@ -1698,12 +1698,12 @@ namespace Ralderix.Unity
             {
                 VoxelZone zone = kv.Value;
                 if (zone == null) continue;
-                long tris = 0;
+                long vertexCount = 0;
                 foreach (BrickView view in zone._bricks.Values)
-                    if (view.Mesh != null) tris += view.Mesh.vertexCount;
+                    if (view.Mesh != null) vertexCount += view.Mesh.vertexCount;
                 string line = string.Format("zone ({0},{1}) at {2}: ", kv.Key.x, kv.Key.y, zone.transform.position) +
                     string.Format("bricks={0} canonical={1} ", zone._field.BrickCount, zone._canonicalBricks.Count) +
-                    string.Format("views={0} verts={1}", zone._bricks.Count, tris) +
+                    string.Format("views={0} verts={1}", zone._bricks.Count, vertexCount) +
                     (zone._pending ? " PENDING" : "");
                 sb.AppendLine(line);
             }
@@ -2115,13 +2115,13 @@ namespace Ralderix.Unity
         }
 
         const float TerrainModifierZoneMargin = 4f;
-        const float ZoneHalfExtent = 32f;
+        const float ZoneHalfExtent = ZoneSystem.c_ZoneHalfSize;
 
         static int MinTouchedZone(float low)
         {
             // The smallest zone index whose 64-unit span, centred on that index, reaches low. For
             // example, low 40 gives ceil(8/64) = 1, and low -10 gives ceil(-42/64) = 0.
-            return Mathf.CeilToInt((low - ZoneHalfExtent) / 64f);
+            return Mathf.CeilToInt((low - ZoneHalfExtent) / ZoneSystem.c_ZoneSize);
         }
 
         static void AddPoiDepartureBarrier(Vector2i zoneKey, TerrainModifier modifier)
@@ -2195,8 +2195,7 @@ namespace Ralderix.Unity
                 {
                     Plugin.Log.LogError("installed authority baseline no longer matches zone " +
                         string.Format("({0},{1}) geometry", _zoneKey.x, _zoneKey.y));
-                    AuthorityClientTransport client = _authorityClient;
-                    client?.RejectApplication(ToAuthorityZoneKey(_zoneKey), _authoritySubscriptionId);
+                    _authorityClient?.RejectApplication(ToAuthorityZoneKey(_zoneKey), _authoritySubscriptionId);
                     HitchMonitor.Add(HitchMonitor.Phase.Regen, regenStarted);
                     return;
                 }
@@ -2542,8 +2541,7 @@ namespace Ralderix.Unity
             VoxelBounds merged = entry.EnvelopeActive ? entry.EnvelopeRegion : new VoxelBounds();
             while (entry.EnvelopeRegions.Count > 0)
             {
-                VoxelBounds next = entry.EnvelopeRegions.Dequeue();
-                merged.Union(next);
+                merged.Union(entry.EnvelopeRegions.Dequeue());
             }
             entry.EnvelopeActive = false;
             entry.EnvelopeRow = 0;
@@ -2817,16 +2815,16 @@ namespace Ralderix.Unity
             Int3 sampleDims;
             MeshData mesh = GenerateBrickMesh(coord, out samples, out sampleDims);
             long validationStarted = HitchMonitor.Now;
-            int invalidRun = MeshTrianglePolicy.CountRejectedTriangles(mesh);
+            int rejectedTriangles = MeshTrianglePolicy.CountRejectedTriangles(mesh);
             HitchMonitor.Add(HitchMonitor.Phase.BrickValidate, validationStarted);
-            if (invalidRun > 0)
+            if (rejectedTriangles > 0)
             {
                 // The visible mesh must converge even if a remote byte stream or an unauthorized
                 // external write supplies an invalid voxel. The authority snapshot remains the source.
                 MeshTrianglePolicy.Sanitize(mesh, s_meshSanitizeScratch, s_sanitizedMeshData);
                 Plugin.Log.LogError("generated mesh invariant failed at zone " +
                     string.Format("{0}, brick {1}: removed {2} of ", transform.position, coord,
-                        invalidRun) +
+                        rejectedTriangles) +
                     string.Format("{0} triangle(s)", mesh.Triangles.Count / 3));
                 // From here on, mesh is the sanitized copy; the rejected triangles are never
                 // published.
