@@ -24,8 +24,8 @@ namespace Ralderix.Unity
         /// also widens the sector search radius.
         /// </summary>
         internal const float MaxInputReach = 512f;
-        private static readonly System.Reflection.FieldInfo RandomSpawnNviewField = HarmonyLib.AccessTools.Field(typeof(global::RandomSpawn), "m_nview");
-        private static readonly System.Reflection.FieldInfo RandomSpawnChildrenField = HarmonyLib.AccessTools.Field(typeof(global::RandomSpawn), "m_childNetViews");
+        private static readonly FieldInfo RandomSpawnNviewField = AccessTools.Field(typeof(RandomSpawn), "m_nview");
+        private static readonly FieldInfo RandomSpawnChildrenField = AccessTools.Field(typeof(RandomSpawn), "m_childNetViews");
         private static readonly Dictionary<int, PrefabTraits> PrefabIndex = new Dictionary<int, PrefabTraits>();
         private static ZNetScene s_indexedScene;
         private static readonly Dictionary<int, float> LocationReach = new Dictionary<int, float>();
@@ -41,7 +41,7 @@ namespace Ralderix.Unity
 
         private sealed class RandomSpawnState
         {
-            internal global::RandomSpawn Spawn;
+            internal RandomSpawn Spawn;
             internal object Nview;
             internal object ChildNetViews;
         }
