@@ -259,7 +259,7 @@ namespace Ralderix.Unity
                 float border = TarHalfExtent(volume);
                 TarDescriptor descriptor = ToTarDescriptor(volume, center, voxelScale);
                 // Grid width in voxels recovered from the extent: extent 32 and scale 1 give 64.
-                if (!TarOverlapsZone(descriptor, zoneCenter, (int)Math.Round((double)(zoneExtent * 2f / voxelScale)), voxelScale))
+                if (!TarOverlapsZone(descriptor, zoneCenter, (int)Math.Round(zoneExtent * 2f / voxelScale), voxelScale))
                     continue;
                 ValidateReach(position, center, border);
                 tar.Add(descriptor);
@@ -773,7 +773,7 @@ namespace Ralderix.Unity
                     Vector3 world = position + rotation * value.transform.position;
                     float radius = TarHalfExtent(value);
                     TarDescriptor descriptor = ToTarDescriptor(value, world, voxelScale);
-                    int width = (int)Math.Round((double)(zoneExtent * 2f / voxelScale));
+                    int width = (int)Math.Round(zoneExtent * 2f / voxelScale);
                     if (!TarOverlapsZone(descriptor, zoneCenter, width, voxelScale)) continue;
                     if (IsNetworkChild(value.transform, root.transform)) continue;
                     ValidateReach(position, world, radius);
