@@ -170,8 +170,7 @@ namespace Ralderix.Unity
                     if (!TryInspectLocation(location, proxy.GetInt(ZDOVars.s_seed, 0), position, proxy.GetRotation(),
                             scale, center, extent, modifiers, tar, out failure))
                         return false;
-                    // Same bound as MaxDescriptorsPerZone.
-                    if (modifiers.Count + tar.Count > 4_096)
+                    if (modifiers.Count + tar.Count > MaxDescriptorsPerZone)
                     {
                         failure = "authority baseline descriptor count exceeds its bound";
                         return false;
