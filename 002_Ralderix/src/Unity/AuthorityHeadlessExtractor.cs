@@ -97,7 +97,7 @@ namespace Ralderix.Unity
                 }
                 // Search radius in 64-unit zones, covering the grid plus the largest input reach.
                 // Width 64 and scale 1 give extent 32 and ceil(544 / 64) = 9.
-                int radius = Mathf.CeilToInt((extent + MaxInputReach) / 64f);
+                int radius = Mathf.CeilToInt((extent + MaxInputReach) / ZoneSystem.c_ZoneSize);
                 if (!TryGetSector(zone, radius, out Vector2s sector, out failure)) return false;
                 World world = WorldGenerator.instance.m_world;
                 // A menu world skips the biome readiness check.
@@ -614,7 +614,7 @@ namespace Ralderix.Unity
         /// </summary>
         private static void AddAffectedRect(float centerX, float centerZ, float reach, HashSet<ZoneKey> result)
         {
-            double extent = 64d;
+            double extent = ZoneSystem.c_ZoneSize;
             int minX = (int)Math.Ceiling((centerX - reach - extent * 0.5) / extent);
             int maxX = (int)Math.Floor((centerX + reach + extent * 0.5) / extent);
             int minZ = (int)Math.Ceiling((centerZ - reach - extent * 0.5) / extent);
