@@ -183,7 +183,7 @@ namespace Ralderix.Unity
                     return false;
                 HeadlessZoneInput value = new HeadlessZoneInput(center.x, center.y, center.z, width, scale,
                     (HeadlessBiome)corners[0].Biome, (HeadlessBiome)corners[1].Biome, (HeadlessBiome)corners[2].Biome, (HeadlessBiome)corners[3].Biome, build.m_baseHeights.ToArray(),
-                    modifiers, legacy, tar, 8f,
+                    modifiers, legacy, tar, HeadlessZoneInput.DefaultLevelMaxDelta,
                     WorldGenerator.instance.m_world == null ? 0 : WorldGenerator.instance.m_world.m_seed);
                 baseline = HeadlessBaselineBuilder.Build(value);
                 return true;
