@@ -238,7 +238,7 @@ namespace Ralderix.Unity
             {
                 if (!modifier.enabled || !ActiveUnder(modifier.transform, root)) continue;
                 Vector3 local = TransformPoint(root, modifier.transform, position, rotation, scale);
-                float radius = modifier.GetRadius() + 4f;
+                float radius = modifier.GetRadius() + HeadlessZoneInput.ModifierReach;
                 // Malformed values are rejected before the overlap test. The reach bound is
                 // checked only for pieces that reach this zone, so a distant oversized piece does
                 // not fail it.
@@ -426,7 +426,7 @@ namespace Ralderix.Unity
                     // The local offset is multiplied by the root's scale, because
                     // worldToLocalMatrix removes it.
                     local = Vector3.Scale(local, assetRoot.localScale);
-                    float radius = new Vector2(local.x, local.z).magnitude + component.GetRadius() + 4f;
+                    float radius = new Vector2(local.x, local.z).magnitude + component.GetRadius() + HeadlessZoneInput.ModifierReach;
                     ValidateDescriptor(local, radius);
                     reach = Mathf.Max(reach, radius);
                 }
@@ -576,7 +576,7 @@ namespace Ralderix.Unity
                         {
                             if (!modifier.enabled || !ActiveUnder(modifier.transform, root)) continue;
                             Vector3 local = TransformPoint(root, modifier.transform, position, rotation, scale);
-                            float radius = modifier.GetRadius() + 4f;
+                            float radius = modifier.GetRadius() + HeadlessZoneInput.ModifierReach;
                             ValidateReach(position, local, radius);
                             relevant = true;
                             AddAffectedRect(local.x, local.z, radius, result);
@@ -757,7 +757,7 @@ namespace Ralderix.Unity
                     // Location modifiers get creation time 0.
                     if (!value.enabled) continue;
                     Vector3 world = position + rotation * value.transform.position;
-                    float radius = value.GetRadius() + 4f;
+                    float radius = value.GetRadius() + HeadlessZoneInput.ModifierReach;
                     ValidateDescriptor(world, radius);
                     if (!HeadlessGeometry.TerrainVSModifier(world.x, world.z, radius, zoneCenter.x, zoneCenter.z, zoneExtent)) continue;
                     // Network children are skipped only after the overlap test. ValidateDescriptor
