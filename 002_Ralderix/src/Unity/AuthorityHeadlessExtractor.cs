@@ -292,7 +292,7 @@ namespace Ralderix.Unity
         private static float TarHalfExtent(LiquidVolume volume)
         {
             // The border is the half width plus 4. Non-finite input or a negative result throws.
-            float border = volume.m_width * volume.m_scale * 0.5f + 4f;
+            float border = volume.m_width * volume.m_scale * 0.5f + TarPolicy.TerrainMargin;
             if (!Finite(volume.m_width) || !Finite(volume.m_scale) || !Finite(volume.m_maxDepth) ||
                 !Finite(border) || border < 0f)
                 throw new InvalidOperationException("tar descriptor is malformed");
