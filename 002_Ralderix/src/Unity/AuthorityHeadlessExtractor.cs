@@ -752,29 +752,29 @@ namespace Ralderix.Unity
                     Vector3 offset = randomObject.transform.position;
                     randomObject.Randomize(position + rotation * offset, component, null);
                 }
-                foreach (TerrainModifier value in Utils.GetEnabledComponentsInChildren<TerrainModifier>(root))
+                foreach (TerrainModifier modifier in Utils.GetEnabledComponentsInChildren<TerrainModifier>(root))
                 {
                     // Location modifiers get creation time 0.
-                    if (!value.enabled) continue;
-                    Vector3 world = position + rotation * value.transform.position;
-                    float radius = value.GetRadius() + HeadlessZoneInput.ModifierReach;
+                    if (!modifier.enabled) continue;
+                    Vector3 world = position + rotation * modifier.transform.position;
+                    float radius = modifier.GetRadius() + HeadlessZoneInput.ModifierReach;
                     ValidateDescriptor(world, radius);
                     if (!HeadlessGeometry.TerrainVSModifier(world.x, world.z, radius, zoneCenter.x, zoneCenter.z, zoneExtent)) continue;
                     // Network children are skipped only after the overlap test. ValidateDescriptor
                     // has already run for every piece.
-                    if (IsNetworkChild(value.transform, root.transform)) continue;
+                    if (IsNetworkChild(modifier.transform, root.transform)) continue;
                     ValidateReach(position, world, radius);
-                    modifiers.Add(ToDescriptor(value, world, 0L));
+                    modifiers.Add(ToDescriptor(modifier, world, 0L));
                 }
-                foreach (LiquidVolume value in Utils.GetEnabledComponentsInChildren<LiquidVolume>(root))
+                foreach (LiquidVolume volume in Utils.GetEnabledComponentsInChildren<LiquidVolume>(root))
                 {
-                    if (!value.enabled || value.m_liquidType != LiquidType.Tar) continue;
-                    Vector3 world = position + rotation * value.transform.position;
-                    float radius = TarHalfExtent(value);
-                    TarDescriptor descriptor = ToTarDescriptor(value, world, voxelScale);
+                    if (!volume.enabled || volume.m_liquidType != LiquidType.Tar) continue;
+                    Vector3 world = position + rotation * volume.transform.position;
+                    float radius = TarHalfExtent(volume);
+                    TarDescriptor descriptor = ToTarDescriptor(volume, world, voxelScale);
                     int width = (int)Math.Round(zoneExtent * 2f / voxelScale);
                     if (!TarOverlapsZone(descriptor, zoneCenter, width, voxelScale)) continue;
-                    if (IsNetworkChild(value.transform, root.transform)) continue;
+                    if (IsNetworkChild(volume.transform, root.transform)) continue;
                     ValidateReach(position, world, radius);
                     tar.Add(descriptor);
                 }
