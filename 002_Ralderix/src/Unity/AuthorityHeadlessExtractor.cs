@@ -181,11 +181,11 @@ namespace Ralderix.Unity
                 FilterTar(tar, center, width, scale);
                 if (!TryReadPersistedLegacy(legacyCarrier, width, out LegacyCompilerDeltas legacy, out failure))
                     return false;
-                HeadlessZoneInput value = new HeadlessZoneInput(center.x, center.y, center.z, width, scale,
+                HeadlessZoneInput input = new HeadlessZoneInput(center.x, center.y, center.z, width, scale,
                     (HeadlessBiome)corners[0].Biome, (HeadlessBiome)corners[1].Biome, (HeadlessBiome)corners[2].Biome, (HeadlessBiome)corners[3].Biome, build.m_baseHeights.ToArray(),
                     modifiers, legacy, tar, HeadlessZoneInput.DefaultLevelMaxDelta,
                     WorldGenerator.instance.m_world == null ? 0 : WorldGenerator.instance.m_world.m_seed);
-                baseline = HeadlessBaselineBuilder.Build(value);
+                baseline = HeadlessBaselineBuilder.Build(input);
                 return true;
             }
             catch (Exception error)
