@@ -829,9 +829,9 @@ namespace Ralderix.Unity
                 return;
             Vector3 interiorOffset = component.m_interiorTransform.localPosition;
             Vector3 generatorOffset = component.m_generator.transform.localPosition;
-            Vector3 spawnZoneWithOffset = ZoneSystem.GetZonePos(ZoneSystem.GetZone(position));
+            Vector3 spawnZonePosition = ZoneSystem.GetZonePos(ZoneSystem.GetZone(position));
             component.m_generator.transform.localPosition = Vector3.zero;
-            Vector3 difference = spawnZoneWithOffset + interiorOffset + generatorOffset - position;
+            Vector3 difference = spawnZonePosition + interiorOffset + generatorOffset - position;
             // Column 3 of Rotate * Translate is the difference vector rotated by the inverse
             // rotation.
             Vector3 inverseRotatedLocal = (Matrix4x4.Rotate(Quaternion.Inverse(rotation)) * Matrix4x4.Translate(difference)).GetColumn(3);
