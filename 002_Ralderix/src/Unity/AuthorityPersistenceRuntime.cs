@@ -115,8 +115,8 @@ namespace Ralderix.Unity
                     }
                     sources.Add(i);
                 }
-                // The import rejects more than 1048576 distinct zones.
-                if (sourcesByZone.Count > 1048576) {
+                // The import rejects more than AuthorityPersistenceImporter.MaxRecords distinct zones.
+                if (sourcesByZone.Count > AuthorityPersistenceImporter.MaxRecords) {
                     throw new InvalidOperationException("authority persistence record count exceeds its bound");
                 }
                 var consolidated = new Dictionary<ZoneKey, AuthorityPersistenceValue>();
