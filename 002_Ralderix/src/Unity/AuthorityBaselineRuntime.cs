@@ -968,7 +968,7 @@ namespace Ralderix.Unity
         /// </summary>
         private static IReadOnlyList<ZoneKey> FallbackZones(UnityEngine.Vector3 position)
         {
-            const float margin = 512f;
+            const float margin = AuthorityHeadlessExtractor.MaxInputReach;
             Vector2s minimum = ZoneSystem.GetZone(position - new UnityEngine.Vector3(margin, 0f, margin));
             Vector2s maximum = ZoneSystem.GetZone(position + new UnityEngine.Vector3(margin, 0f, margin));
             var zones = new List<ZoneKey>();
