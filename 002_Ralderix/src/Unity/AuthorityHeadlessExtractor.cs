@@ -24,8 +24,8 @@ namespace Ralderix.Unity
         /// also widens the sector search radius.
         /// </summary>
         internal const float MaxInputReach = 512f;
-        private static readonly System.Reflection.FieldInfo RandomSpawnNviewField = HarmonyLib.AccessTools.Field(typeof(global::RandomSpawn), "m_nview");
-        private static readonly System.Reflection.FieldInfo RandomSpawnChildrenField = HarmonyLib.AccessTools.Field(typeof(global::RandomSpawn), "m_childNetViews");
+        private static readonly FieldInfo RandomSpawnNviewField = AccessTools.Field(typeof(RandomSpawn), "m_nview");
+        private static readonly FieldInfo RandomSpawnChildrenField = AccessTools.Field(typeof(RandomSpawn), "m_childNetViews");
         private static readonly Dictionary<int, PrefabTraits> PrefabIndex = new Dictionary<int, PrefabTraits>();
         private static ZNetScene s_indexedScene;
         private static readonly Dictionary<int, float> LocationReach = new Dictionary<int, float>();
@@ -41,7 +41,7 @@ namespace Ralderix.Unity
 
         private sealed class RandomSpawnState
         {
-            internal global::RandomSpawn Spawn;
+            internal RandomSpawn Spawn;
             internal object Nview;
             internal object ChildNetViews;
         }
@@ -97,7 +97,7 @@ namespace Ralderix.Unity
                 }
                 // Search radius in 64-unit zones, covering the grid plus the largest input reach.
                 // Width 64 and scale 1 give extent 32 and ceil(544 / 64) = 9.
-                int radius = Mathf.CeilToInt((extent + MaxInputReach) / 64f);
+                int radius = Mathf.CeilToInt((extent + MaxInputReach) / ZoneSystem.c_ZoneSize);
                 if (!TryGetSector(zone, radius, out Vector2s sector, out failure)) return false;
                 World world = WorldGenerator.instance.m_world;
                 // A menu world skips the biome readiness check.
@@ -170,8 +170,7 @@ namespace Ralderix.Unity
                     if (!TryInspectLocation(location, proxy.GetInt(ZDOVars.s_seed, 0), position, proxy.GetRotation(),
                             scale, center, extent, modifiers, tar, out failure))
                         return false;
-                    // Same bound as MaxDescriptorsPerZone.
-                    if (modifiers.Count + tar.Count > 4_096)
+                    if (modifiers.Count + tar.Count > MaxDescriptorsPerZone)
                     {
                         failure = "authority baseline descriptor count exceeds its bound";
                         return false;
@@ -182,11 +181,11 @@ namespace Ralderix.Unity
                 FilterTar(tar, center, width, scale);
                 if (!TryReadPersistedLegacy(legacyCarrier, width, out LegacyCompilerDeltas legacy, out failure))
                     return false;
-                HeadlessZoneInput value = new HeadlessZoneInput(center.x, center.y, center.z, width, scale,
+                HeadlessZoneInput input = new HeadlessZoneInput(center.x, center.y, center.z, width, scale,
                     (HeadlessBiome)corners[0].Biome, (HeadlessBiome)corners[1].Biome, (HeadlessBiome)corners[2].Biome, (HeadlessBiome)corners[3].Biome, build.m_baseHeights.ToArray(),
-                    modifiers, legacy, tar, 8f,
+                    modifiers, legacy, tar, HeadlessZoneInput.DefaultLevelMaxDelta,
                     WorldGenerator.instance.m_world == null ? 0 : WorldGenerator.instance.m_world.m_seed);
-                baseline = HeadlessBaselineBuilder.Build(value);
+                baseline = HeadlessBaselineBuilder.Build(input);
                 return true;
             }
             catch (Exception error)
@@ -239,7 +238,7 @@ namespace Ralderix.Unity
             {
                 if (!modifier.enabled || !ActiveUnder(modifier.transform, root)) continue;
                 Vector3 local = TransformPoint(root, modifier.transform, position, rotation, scale);
-                float radius = modifier.GetRadius() + 4f;
+                float radius = modifier.GetRadius() + HeadlessZoneInput.ModifierReach;
                 // Malformed values are rejected before the overlap test. The reach bound is
                 // checked only for pieces that reach this zone, so a distant oversized piece does
                 // not fail it.
@@ -259,7 +258,7 @@ namespace Ralderix.Unity
                 float border = TarHalfExtent(volume);
                 TarDescriptor descriptor = ToTarDescriptor(volume, center, voxelScale);
                 // Grid width in voxels recovered from the extent: extent 32 and scale 1 give 64.
-                if (!TarOverlapsZone(descriptor, zoneCenter, (int)Math.Round((double)(zoneExtent * 2f / voxelScale)), voxelScale))
+                if (!TarOverlapsZone(descriptor, zoneCenter, (int)Math.Round(zoneExtent * 2f / voxelScale), voxelScale))
                     continue;
                 ValidateReach(position, center, border);
                 tar.Add(descriptor);
@@ -293,7 +292,7 @@ namespace Ralderix.Unity
         private static float TarHalfExtent(LiquidVolume volume)
         {
             // The border is the half width plus 4. Non-finite input or a negative result throws.
-            float border = volume.m_width * volume.m_scale * 0.5f + 4f;
+            float border = volume.m_width * volume.m_scale * 0.5f + TarPolicy.TerrainMargin;
             if (!Finite(volume.m_width) || !Finite(volume.m_scale) || !Finite(volume.m_maxDepth) ||
                 !Finite(border) || border < 0f)
                 throw new InvalidOperationException("tar descriptor is malformed");
@@ -427,7 +426,7 @@ namespace Ralderix.Unity
                     // The local offset is multiplied by the root's scale, because
                     // worldToLocalMatrix removes it.
                     local = Vector3.Scale(local, assetRoot.localScale);
-                    float radius = new Vector2(local.x, local.z).magnitude + component.GetRadius() + 4f;
+                    float radius = new Vector2(local.x, local.z).magnitude + component.GetRadius() + HeadlessZoneInput.ModifierReach;
                     ValidateDescriptor(local, radius);
                     reach = Mathf.Max(reach, radius);
                 }
@@ -577,7 +576,7 @@ namespace Ralderix.Unity
                         {
                             if (!modifier.enabled || !ActiveUnder(modifier.transform, root)) continue;
                             Vector3 local = TransformPoint(root, modifier.transform, position, rotation, scale);
-                            float radius = modifier.GetRadius() + 4f;
+                            float radius = modifier.GetRadius() + HeadlessZoneInput.ModifierReach;
                             ValidateReach(position, local, radius);
                             relevant = true;
                             AddAffectedRect(local.x, local.z, radius, result);
@@ -615,7 +614,7 @@ namespace Ralderix.Unity
         /// </summary>
         private static void AddAffectedRect(float centerX, float centerZ, float reach, HashSet<ZoneKey> result)
         {
-            double extent = 64d;
+            double extent = ZoneSystem.c_ZoneSize;
             int minX = (int)Math.Ceiling((centerX - reach - extent * 0.5) / extent);
             int maxX = (int)Math.Floor((centerX + reach + extent * 0.5) / extent);
             int minZ = (int)Math.Ceiling((centerZ - reach - extent * 0.5) / extent);
@@ -753,29 +752,29 @@ namespace Ralderix.Unity
                     Vector3 offset = randomObject.transform.position;
                     randomObject.Randomize(position + rotation * offset, component, null);
                 }
-                foreach (TerrainModifier value in Utils.GetEnabledComponentsInChildren<TerrainModifier>(root))
+                foreach (TerrainModifier modifier in Utils.GetEnabledComponentsInChildren<TerrainModifier>(root))
                 {
                     // Location modifiers get creation time 0.
-                    if (!value.enabled) continue;
-                    Vector3 world = position + rotation * value.transform.position;
-                    float radius = value.GetRadius() + 4f;
+                    if (!modifier.enabled) continue;
+                    Vector3 world = position + rotation * modifier.transform.position;
+                    float radius = modifier.GetRadius() + HeadlessZoneInput.ModifierReach;
                     ValidateDescriptor(world, radius);
                     if (!HeadlessGeometry.TerrainVSModifier(world.x, world.z, radius, zoneCenter.x, zoneCenter.z, zoneExtent)) continue;
                     // Network children are skipped only after the overlap test. ValidateDescriptor
                     // has already run for every piece.
-                    if (IsNetworkChild(value.transform, root.transform)) continue;
+                    if (IsNetworkChild(modifier.transform, root.transform)) continue;
                     ValidateReach(position, world, radius);
-                    modifiers.Add(ToDescriptor(value, world, 0L));
+                    modifiers.Add(ToDescriptor(modifier, world, 0L));
                 }
-                foreach (LiquidVolume value in Utils.GetEnabledComponentsInChildren<LiquidVolume>(root))
+                foreach (LiquidVolume volume in Utils.GetEnabledComponentsInChildren<LiquidVolume>(root))
                 {
-                    if (!value.enabled || value.m_liquidType != LiquidType.Tar) continue;
-                    Vector3 world = position + rotation * value.transform.position;
-                    float radius = TarHalfExtent(value);
-                    TarDescriptor descriptor = ToTarDescriptor(value, world, voxelScale);
-                    int width = (int)Math.Round((double)(zoneExtent * 2f / voxelScale));
+                    if (!volume.enabled || volume.m_liquidType != LiquidType.Tar) continue;
+                    Vector3 world = position + rotation * volume.transform.position;
+                    float radius = TarHalfExtent(volume);
+                    TarDescriptor descriptor = ToTarDescriptor(volume, world, voxelScale);
+                    int width = (int)Math.Round(zoneExtent * 2f / voxelScale);
                     if (!TarOverlapsZone(descriptor, zoneCenter, width, voxelScale)) continue;
-                    if (IsNetworkChild(value.transform, root.transform)) continue;
+                    if (IsNetworkChild(volume.transform, root.transform)) continue;
                     ValidateReach(position, world, radius);
                     tar.Add(descriptor);
                 }
@@ -830,9 +829,9 @@ namespace Ralderix.Unity
                 return;
             Vector3 interiorOffset = component.m_interiorTransform.localPosition;
             Vector3 generatorOffset = component.m_generator.transform.localPosition;
-            Vector3 spawnZoneWithOffset = ZoneSystem.GetZonePos(ZoneSystem.GetZone(position));
+            Vector3 spawnZonePosition = ZoneSystem.GetZonePos(ZoneSystem.GetZone(position));
             component.m_generator.transform.localPosition = Vector3.zero;
-            Vector3 difference = spawnZoneWithOffset + interiorOffset + generatorOffset - position;
+            Vector3 difference = spawnZonePosition + interiorOffset + generatorOffset - position;
             // Column 3 of Rotate * Translate is the difference vector rotated by the inverse
             // rotation.
             Vector3 inverseRotatedLocal = (Matrix4x4.Rotate(Quaternion.Inverse(rotation)) * Matrix4x4.Translate(difference)).GetColumn(3);
