@@ -24,7 +24,7 @@ namespace Ralderix.Patches
         zdo is null
         || !Ralderix.Unity.AuthoritySessionRuntime.TryGetAuthorityCarrierZone(
           zdo.m_uid,
-          out Ralderix.Core.ZoneKey zone))
+          out ZoneKey zone))
       {
         return true;
       }
@@ -273,7 +273,7 @@ namespace Ralderix.Patches
       bool compatibilityPath =
         !server
         || Ralderix.Unity.AuthoritySessionRuntime.Service?.Phase
-          == Ralderix.Core.AuthorityServicePhase.Loading;
+          == AuthorityServicePhase.Loading;
       if (compatibilityPath)
       {
         byte[] rawVoxelData =

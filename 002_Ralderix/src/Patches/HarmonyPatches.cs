@@ -183,7 +183,7 @@ namespace Ralderix.Patches
             else
                 return true; // nothing tracked: vanilla search.
 
-            var trackedZone = global::ZoneSystem.GetZone(trackedPoint).ToVector2i();
+            var trackedZone = ZoneSystem.GetZone(trackedPoint).ToVector2i();
             var resolvedZone = VoxelZone.ProbeZone(trackedPoint);
             // Pending means active and not yet resolved, so an inactive zone never holds the
             // spawn.
@@ -500,7 +500,7 @@ namespace Ralderix.Patches
                 // kind.
                 var intent = new TerrainOperationIntent(
                     kind, ToFloat3(position),
-                    new Ralderix.Core.Float3(0f, 1f, 0f), radius,
+                    new Float3(0f, 1f, 0f), radius,
                     s.m_levelOffset, s.m_smoothPower, s.m_raiseDelta,
                     s.m_raisePower, s.m_square, ignoreSupport,
                     materialHash);
@@ -571,8 +571,8 @@ namespace Ralderix.Patches
             s_playerPlacementObserved = true;
             s_playerPlacementSucceeded |= succeeded;
         }
-        static Ralderix.Core.Float3 ToFloat3(UnityEngine.Vector3 value) =>
-            new Ralderix.Core.Float3(value.x, value.y, value.z);
+        static Float3 ToFloat3(Vector3 value) =>
+            new Float3(value.x, value.y, value.z);
     }
 
     // === World simulation validation ===
