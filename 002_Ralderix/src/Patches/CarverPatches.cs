@@ -29,7 +29,7 @@ namespace Ralderix.Patches
       if (op == null)
         return true;
 
-      string soundError;
+      string applyMessage;
       if (
         op.Mode != CarverMode.Tear
         && !HoeProgression.IsModeEnabled(op.Mode, __instance)
@@ -99,7 +99,7 @@ namespace Ralderix.Patches
         s_lastApplySucceeded = VoxelZone.TearApply(
           target,
           CarverTool.GetRadius(CarverMode.Tear),
-          out soundError,
+          out applyMessage,
           out ulong tearRequestId);
         if (s_lastApplySucceeded)
         {
@@ -112,9 +112,9 @@ namespace Ralderix.Patches
             : MinDragDistance;
           BeginAuthorityTear(tearRequestId, tearDistance);
         }
-        if (!string.IsNullOrEmpty(soundError))
+        if (!string.IsNullOrEmpty(applyMessage))
         {
-          __instance.Message(MessageHud.MessageType.TopLeft, soundError);
+          __instance.Message(MessageHud.MessageType.TopLeft, applyMessage);
         }
       }
       else
@@ -124,9 +124,9 @@ namespace Ralderix.Patches
           normal,
           CarverTool.GetRadius(op.Mode),
           op.Mode == CarverMode.Carve,
-          out soundError);
-        if (!string.IsNullOrEmpty(soundError))
-          __instance.Message(MessageHud.MessageType.TopLeft, soundError);
+          out applyMessage);
+        if (!string.IsNullOrEmpty(applyMessage))
+          __instance.Message(MessageHud.MessageType.TopLeft, applyMessage);
       }
 
       if (s_lastApplySucceeded)
