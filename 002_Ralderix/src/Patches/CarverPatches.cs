@@ -380,9 +380,9 @@ namespace Ralderix.Patches
 
       // The radius marker is a child of the ghost and is shown only while
       // the radius can be adjusted.
-      Transform reach = ghost.transform.Find("radius_visual");
-      if (reach != null)
-        reach.gameObject.SetActive(visible);
+      Transform radiusVisual = ghost.transform.Find("radius_visual");
+      if (radiusVisual != null)
+        radiusVisual.gameObject.SetActive(visible);
     }
 
     /// <summary>
