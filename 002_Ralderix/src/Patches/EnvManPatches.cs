@@ -16,7 +16,7 @@ internal static class EnvManPatches
         if (!Plugin.WeatherParticleCollisionEnabled || env == null || env.m_psystems == null) return;
         if (UndergroundEnv.IsUndergroundEnvName(env.m_name)) return;
 
-        int added = 0;
+        int covered = 0;
         foreach (GameObject go in env.m_psystems)
         {
             if (go == null) continue;
@@ -26,18 +26,18 @@ internal static class EnvManPatches
             {
                 // Counts every system found, including ones that already had a culler, so the log
                 // reports coverage rather than new components.
-                ++added;
+                ++covered;
                 // This check keeps a repeated initialization of the same environment from stacking
                 // a second culler.
                 if (ps.GetComponent<VoxelPrecipitationCuller>() == null)
                     ps.gameObject.AddComponent<VoxelPrecipitationCuller>();
             }
         }
-        if (added > 0)
+        if (covered > 0)
         {
             Plugin.Log.LogInfo(
                 $"weather culler: env '{env.m_name}' outsideOnly={env.m_psystemsOutsideOnly} " +
-                $"covers {added} particle system(s)");
+                $"covers {covered} particle system(s)");
         }
     }
 
