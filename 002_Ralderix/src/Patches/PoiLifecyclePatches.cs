@@ -38,13 +38,13 @@ internal static class PoiLifecyclePatches
         // Collect the terrain modifiers of location roots that are not retained.
         foreach (var instance in ___m_instances)
         {
-            var go = instance.Value;
+            var view = instance.Value;
             // Only location roots, recognised by LocationProxy, contribute; retained and already
             // destroyed objects are skipped.
-            if (s_retained.Contains(instance.Key) || go == null ||
-                !go.TryGetComponent(out LocationProxy _)) continue;
+            if (s_retained.Contains(instance.Key) || view == null ||
+                !view.TryGetComponent(out LocationProxy _)) continue;
             s_departingModifiers.AddRange(
-                go.GetComponentsInChildren<TerrainModifier>(true));
+                view.GetComponentsInChildren<TerrainModifier>(true));
         }
         // One rebaseline covers all departing locations and runs before the original removes them,
         // while their modifiers still exist.
