@@ -36,11 +36,11 @@ namespace Ralderix.Patches
             // The probe sits 1 unit above the feet.
             if (!VoxelZone.TryGetSolidAt(
                     __instance.transform.position + Vector3.up,
-                    out bool grace))
+                    out bool solid))
                 return true;
-            // With grace false, the vanilla check is skipped. With grace true and no free position
+            // With solid false, the vanilla check is skipped. With solid true and no free position
             // found, vanilla runs.
-            if (grace
+            if (solid
                 && VoxelZone.TryRelocateOutOfSolid(
                        __instance.transform.position, 1f,
                        2, out var pos))
@@ -55,7 +55,7 @@ namespace Ralderix.Patches
                 return false;
             }
 
-            return grace;
+            return solid;
         }
 
         [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.TerrainCheck))]
@@ -68,9 +68,9 @@ namespace Ralderix.Patches
             // Items probe 0.5 units up, matching ItemProbeUp.
             if (!VoxelZone.TryGetSolidAt(
                     __instance.transform.position + Vector3.up * 0.5f,
-                    out bool grace))
+                    out bool solid))
                 return true;
-            if (grace
+            if (solid
                 && VoxelZone.TryRelocateOutOfSolid(
                        __instance.transform.position, 0.5f,
                        1, out var pos))
@@ -86,7 +86,7 @@ namespace Ralderix.Patches
                 return false;
             }
 
-            return grace;
+            return solid;
         }
 
         [HarmonyPatch(typeof(TombStone), nameof(TombStone.PositionCheck))]
@@ -98,9 +98,9 @@ namespace Ralderix.Patches
                 return false;
             if (!VoxelZone.TryGetSolidAt(
                     __instance.transform.position + Vector3.up,
-                    out bool grace))
+                    out bool solid))
                 return true;
-            if (grace
+            if (solid
                 && VoxelZone.TryRelocateOutOfSolid(
                        __instance.transform.position, 1f,
                        2, out var pos))
@@ -115,7 +115,7 @@ namespace Ralderix.Patches
                 return false;
             }
 
-            return grace;
+            return solid;
         }
     }
 
