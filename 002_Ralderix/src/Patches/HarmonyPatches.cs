@@ -420,11 +420,10 @@ namespace Ralderix.Patches
             }
             if (s.m_raise)
             {
-                bool raised = Submit(
+                voxelAuthorityHandled |= Submit(
                     __instance,
                     AuthorityOperationKind.Raise,
                     s.m_raiseRadius, "raise terrain");
-                voxelAuthorityHandled |= raised;
             }
             if (s.m_smooth)
             {
