@@ -603,9 +603,8 @@ namespace Ralderix.Patches
             // bounds even when m_bounds is empty.
             var bounds = new Bounds(
                 __instance.transform.position, Vector3.zero);
-            foreach (var data in __instance.m_bounds)
+            foreach (var bound in __instance.m_bounds)
             {
-                var bound = data;
                 // m_size is treated as a half-extent and rotated per axis. Summing absolute
                 // components gives the axis-aligned box around the rotated one. Example: a size of
                 // (1,2,0.5) rotated 90° about Y gives axes (0,0,-1), (0,2,0), (0.5,0,0), so the
