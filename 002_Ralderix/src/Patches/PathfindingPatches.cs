@@ -138,8 +138,7 @@ internal static class PathfindingPatches
         // vanilla stitch.
         if (!VoxelZone.HasActiveColumn((p0 + p1) * 0.5f)) return true;
 
-        var p = p1 - p0;
-        var normalized = p.normalized;
+        var normalized = (p1 - p0).normalized;
         var lateral = Vector3.Cross(Vector3.up, normalized);
         float edgeLength = Vector3.Distance(p0, p1);
         __instance.tempStitchPoints.Clear();
