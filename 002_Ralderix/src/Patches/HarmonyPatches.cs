@@ -36,11 +36,11 @@ namespace Ralderix.Patches
             // The probe sits 1 unit above the feet.
             if (!VoxelZone.TryGetSolidAt(
                     __instance.transform.position + Vector3.up,
-                    out bool grace))
+                    out bool solid))
                 return true;
-            // With grace false, the vanilla check is skipped. With grace true and no free position
+            // With solid false, the vanilla check is skipped. With solid true and no free position
             // found, vanilla runs.
-            if (grace
+            if (solid
                 && VoxelZone.TryRelocateOutOfSolid(
                        __instance.transform.position, 1f,
                        2, out var pos))
@@ -55,7 +55,7 @@ namespace Ralderix.Patches
                 return false;
             }
 
-            return grace;
+            return solid;
         }
 
         [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.TerrainCheck))]
@@ -68,9 +68,9 @@ namespace Ralderix.Patches
             // Items probe 0.5 units up, matching ItemProbeUp.
             if (!VoxelZone.TryGetSolidAt(
                     __instance.transform.position + Vector3.up * 0.5f,
-                    out bool grace))
+                    out bool solid))
                 return true;
-            if (grace
+            if (solid
                 && VoxelZone.TryRelocateOutOfSolid(
                        __instance.transform.position, 0.5f,
                        1, out var pos))
@@ -86,7 +86,7 @@ namespace Ralderix.Patches
                 return false;
             }
 
-            return grace;
+            return solid;
         }
 
         [HarmonyPatch(typeof(TombStone), nameof(TombStone.PositionCheck))]
@@ -98,9 +98,9 @@ namespace Ralderix.Patches
                 return false;
             if (!VoxelZone.TryGetSolidAt(
                     __instance.transform.position + Vector3.up,
-                    out bool grace))
+                    out bool solid))
                 return true;
-            if (grace
+            if (solid
                 && VoxelZone.TryRelocateOutOfSolid(
                        __instance.transform.position, 1f,
                        2, out var pos))
@@ -115,7 +115,7 @@ namespace Ralderix.Patches
                 return false;
             }
 
-            return grace;
+            return solid;
         }
     }
 
@@ -183,7 +183,7 @@ namespace Ralderix.Patches
             else
                 return true; // nothing tracked: vanilla search.
 
-            var trackedZone = global::ZoneSystem.GetZone(trackedPoint).ToVector2i();
+            var trackedZone = ZoneSystem.GetZone(trackedPoint).ToVector2i();
             var resolvedZone = VoxelZone.ProbeZone(trackedPoint);
             // Pending means active and not yet resolved, so an inactive zone never holds the
             // spawn.
@@ -420,11 +420,10 @@ namespace Ralderix.Patches
             }
             if (s.m_raise)
             {
-                bool raised = Submit(
+                voxelAuthorityHandled |= Submit(
                     __instance,
                     AuthorityOperationKind.Raise,
                     s.m_raiseRadius, "raise terrain");
-                voxelAuthorityHandled |= raised;
             }
             if (s.m_smooth)
             {
@@ -500,7 +499,7 @@ namespace Ralderix.Patches
                 // kind.
                 var intent = new TerrainOperationIntent(
                     kind, ToFloat3(position),
-                    new Ralderix.Core.Float3(0f, 1f, 0f), radius,
+                    new Float3(0f, 1f, 0f), radius,
                     s.m_levelOffset, s.m_smoothPower, s.m_raiseDelta,
                     s.m_raisePower, s.m_square, ignoreSupport,
                     materialHash);
@@ -571,8 +570,8 @@ namespace Ralderix.Patches
             s_playerPlacementObserved = true;
             s_playerPlacementSucceeded |= succeeded;
         }
-        static Ralderix.Core.Float3 ToFloat3(UnityEngine.Vector3 value) =>
-            new Ralderix.Core.Float3(value.x, value.y, value.z);
+        static Float3 ToFloat3(Vector3 value) =>
+            new Float3(value.x, value.y, value.z);
     }
 
     // === World simulation validation ===
@@ -604,9 +603,8 @@ namespace Ralderix.Patches
             // bounds even when m_bounds is empty.
             var bounds = new Bounds(
                 __instance.transform.position, Vector3.zero);
-            foreach (var data in __instance.m_bounds)
+            foreach (var bound in __instance.m_bounds)
             {
-                var bound = data;
                 // m_size is treated as a half-extent and rotated per axis. Summing absolute
                 // components gives the axis-aligned box around the rotated one. Example: a size of
                 // (1,2,0.5) rotated 90° about Y gives axes (0,0,-1), (0,2,0), (0.5,0,0), so the
