@@ -26,8 +26,8 @@ namespace Ralderix.Unity
 
         // One stopwatch owns all instrumentation so every denominator shares one
         // clock base. Longs cannot wrap over any plausible game session.
-        private static readonly long[] s_frameTicks = new long[39];
-        private static readonly long[] s_windowTicks = new long[39];
+        private static readonly long[] s_frameTicks = new long[PhaseCount];
+        private static readonly long[] s_windowTicks = new long[PhaseCount];
         // Names indexed by Phase.
         private static readonly string[] s_phaseNames = {
             "update", "authority", "authorityApply", "authorityServer", "authorityResolve", "authorityTransition",
@@ -41,8 +41,8 @@ namespace Ralderix.Unity
 
         // Small by-origin tally of deferred enqueues, kept beside the timer table.
         internal enum EnqueueOrigin { Neighbor = 0, Heights = 1, Authority = 2 }
-        private static readonly int[] s_frameEnqueued = new int[3];
-        private static readonly int[] s_windowEnqueued = new int[3];
+        private static readonly int[] s_frameEnqueued = new int[EnqueueOriginCount];
+        private static readonly int[] s_windowEnqueued = new int[EnqueueOriginCount];
         /// <summary>
         /// This must match EnqueueOrigin and both enqueue arrays.
         /// </summary>
