@@ -94,7 +94,7 @@ namespace Ralderix.Unity {
 
             // The candidate state must hold for 1 s before the player goes underground, but only
             // 0.15 s before returning to the surface.
-            float debounce = s_candidate ? 1f : ExitDebounceSeconds;
+            float debounce = s_candidate ? EnterDebounceSeconds : ExitDebounceSeconds;
             // s_candidateSince restarts each time the candidate flips, so only a steady candidate
             // is committed.
             if (s_candidate != s_current && Time.time - s_candidateSince >= debounce) {
