@@ -458,7 +458,7 @@ internal static class SeamDebug
     {
         var text = new StringBuilder(32 * 1024);
         text.AppendLine("Ralderix seam capture");
-        text.AppendLine($"plugin={"0.1.6"} utc={DateTime.UtcNow:O} frame={Time.frameCount}");
+        text.AppendLine($"plugin={Plugin.PluginVersion} utc={DateTime.UtcNow:O} frame={Time.frameCount}");
         text.AppendLine($"point={Format(point)} radius={F(radius)} meshes={meshes.Count}");
         if (meshes.Count > 0)
         {
