@@ -62,7 +62,7 @@ namespace Ralderix.Unity {
                     _answered++;
                 }
 
-                if (Ralderix.Core.SkyOcclusionPolicy.ShouldSuppressWeatherParticle(answered, blocked)) {
+                if (SkyOcclusionPolicy.ShouldSuppressWeatherParticle(answered, blocked)) {
                     _culled++;
                 } else {
                     _particles[keptCount++] = _particles[i];
