@@ -44,10 +44,10 @@ internal static class ItemTerrainMotion {
         // state rather than the old local state.
         ApplyOwnershipHandoff(item);
 
-        long phase = HitchMonitor.Now;
+        long started = HitchMonitor.Now;
         bool ready = TerrainSimulationReadiness.CanSimulate(
             item.transform.position, "item motion");
-        HitchMonitor.Add(HitchMonitor.Phase.ItemMotionReady, phase);
+        HitchMonitor.Add(HitchMonitor.Phase.ItemMotionReady, started);
         if (ready) {
             Release(item, true);
             return false;
@@ -87,11 +87,11 @@ internal static class ItemTerrainMotion {
     /// Called before the physics step; refreshes every loose item.
     /// </summary>
     internal static void BeforePhysics() {
-        long phase = HitchMonitor.Now;
+        long started = HitchMonitor.Now;
         foreach (var item in ItemDrop.s_instances) {
             Refresh(item);
         }
-        HitchMonitor.Add(HitchMonitor.Phase.ItemMotion, phase);
+        HitchMonitor.Add(HitchMonitor.Phase.ItemMotion, started);
     }
 
     /// <summary>
