@@ -40,13 +40,13 @@ internal static class IslandCleanup {
         Vector3 pos = worldPos + Vector3.up * 0.5f
                     + new Vector3(jitter.x, 0f, jitter.y);
         var drop = Object.Instantiate(policy.Prefab, pos, Quaternion.identity);
-        var comp = drop.GetComponent<ItemDrop>();
+        var itemDrop = drop.GetComponent<ItemDrop>();
         // The int Random.Range excludes its upper bound, so the +1 makes the stack 1..MaximumStack
         // inclusive (max 3 gives 1, 2 or 3). The int.MaxValue check in ResolvePickaxeLootPolicy
         // keeps this +1 from overflowing.
-        comp.m_itemData.m_stack = Random.Range(
+        itemDrop.m_itemData.m_stack = Random.Range(
             1, policy.Distribution.MaximumStack + 1);
-        ItemDrop.OnCreateNew(comp);
+        ItemDrop.OnCreateNew(itemDrop);
         var body = drop.GetComponent<Rigidbody>();
         if (body != null) body.linearVelocity = Vector3.up * 4f;
     }
@@ -75,9 +75,9 @@ internal static class IslandCleanup {
             Vector3 pos = worldPos + Vector3.up * 0.5f
                         + Random.insideUnitSphere * 0.3f;
             var drop = Object.Instantiate(prefab, pos, Quaternion.identity);
-            var comp = drop.GetComponent<ItemDrop>();
-            comp.m_itemData.m_stack = stack;  // must be set before OnCreateNew
-            ItemDrop.OnCreateNew(comp);
+            var itemDrop = drop.GetComponent<ItemDrop>();
+            itemDrop.m_itemData.m_stack = stack;  // must be set before OnCreateNew
+            ItemDrop.OnCreateNew(itemDrop);
             var body = drop.GetComponent<Rigidbody>();
             if (body != null) body.linearVelocity = Vector3.up * 4f;
         }
