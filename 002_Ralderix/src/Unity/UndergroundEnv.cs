@@ -350,13 +350,13 @@ namespace Ralderix.Unity {
             }
             // The midpoint of the night and day ambient, so the result does not depend on the time
             // of day.
-            Color neutralByLuminance = Color.Lerp(env.m_ambColorNight, env.m_ambColorDay, 0.5f);
+            Color neutralAmbient = Color.Lerp(env.m_ambColorNight, env.m_ambColorDay, 0.5f);
             float lift = Mathf.Clamp(Plugin.UndergroundAmbientLift, -1f, 1f);
             // The lift is clamped to [-1, 1]. A lift of 0.5 moves halfway toward mid grey, and
             // -0.5 moves halfway toward black.
             ambient = lift >= 0f
-                ? Color.Lerp(neutralByLuminance, LiftTarget, lift)
-                : Color.Lerp(neutralByLuminance, Color.black, -lift);
+                ? Color.Lerp(neutralAmbient, LiftTarget, lift)
+                : Color.Lerp(neutralAmbient, Color.black, -lift);
             return true;
         }
 
