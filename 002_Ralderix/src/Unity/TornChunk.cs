@@ -607,9 +607,7 @@ namespace Ralderix.Unity
                 vertices.Add(new Vector3(v.X, v.Y, v.Z) * VisualInflation);
                 normals.Add(new Vector3(n.X, n.Y, n.Z));
                 colors.Add(white);
-                float u = mapped.U[i] * rep;
-                float vv = mapped.V[i] * rep;
-                uvs.Add(new Vector2(u, vv));
+                uvs.Add(new Vector2(mapped.U[i] * rep, mapped.V[i] * rep));
             }
 
             _mesh = new Mesh { name = PrefabName };
