@@ -285,7 +285,7 @@ namespace Ralderix.Unity
                 Mathf.FloorToInt((center.x + border) / voxelScale),
                 Mathf.CeilToInt((center.z - border) / voxelScale),
                 Mathf.FloorToInt((center.z + border) / voxelScale),
-                (center.y - volume.m_maxDepth + 1f) / voxelScale,
+                (center.y - volume.m_maxDepth + TarPolicy.DepthMargin) / voxelScale,
                 volume.m_width, volume.m_scale, volume.m_maxDepth);
         }
 
