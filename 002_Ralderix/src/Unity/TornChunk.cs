@@ -603,8 +603,9 @@ namespace Ralderix.Unity
                 Float3 v = mapped.Vertices[i];
                 Float3 n = mapped.Normals[i];
                 // Render-time visual inflation only; collider stays exact.
-                exactVertices.Add(new Vector3(v.X, v.Y, v.Z));
-                vertices.Add(new Vector3(v.X, v.Y, v.Z) * VisualInflation);
+                Vector3 exact = new Vector3(v.X, v.Y, v.Z);
+                exactVertices.Add(exact);
+                vertices.Add(exact * VisualInflation);
                 normals.Add(new Vector3(n.X, n.Y, n.Z));
                 colors.Add(white);
                 uvs.Add(new Vector2(mapped.U[i] * rep, mapped.V[i] * rep));
